@@ -1,0 +1,34 @@
+using Microsoft.UI.Xaml.Data;
+using System;
+
+namespace SyreTo.Winui3.Converters;
+
+/// <summary>
+/// Multiplies a double value by a scale factor from a converter parameter.
+/// </summary>
+public class ScaleValueConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, string language)
+    {
+        // Non-double values are returned unchanged.
+        if (value is not double offset)
+        {
+            return value;
+        }
+
+        double scale = 1d;
+        // Parsed with the current culture. A missing or unparseable factor leaves scale at 1. For
+        // example, "0.5" with 200 gives 100.
+        if (parameter is string factor && double.TryParse(factor, out var parsed))
+        {
+            scale = parsed;
+        }
+
+        return offset * scale;
+    }
+
+    public object ConvertBack(object value, Type targetType, object parameter, string language)
+    {
+        throw new NotSupportedException();
+    }
+}

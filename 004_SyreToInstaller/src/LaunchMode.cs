@@ -1,0 +1,8 @@
+namespace SyreTo.Installer;
+
+public enum LaunchMode
+{
+    Normal,
+    Maintenance,
+    Repair
+}

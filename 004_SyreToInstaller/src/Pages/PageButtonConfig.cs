@@ -1,0 +1,14 @@
+namespace SyreTo.Installer.Pages;
+
+/// <summary>
+/// Configures which installer shell buttons are visible and their labels.
+/// </summary>
+/// <param name="ShowBack">Whether the Back shell button is visible.</param>
+/// <param name="ShowNext">Whether the Next/primary shell button is visible.</param>
+/// <param name="ShowCancel">Whether the Cancel shell button is visible.</param>
+/// <param name="NextText">Label on the primary action button.</param>
+public record PageButtonConfig(
+    bool ShowBack,
+    bool ShowNext,
+    bool ShowCancel,
+    string NextText = "Next");

@@ -1,0 +1,9 @@
+namespace SyreTo.Core.Logging;
+
+public enum LogFlushMode
+{
+    Immediate,
+    Batched,
+    ImmediateShutdown,
+    ImmediateWhenLoggingErrorsThenShutdownFlush
+}

@@ -1,0 +1,8 @@
+namespace SyreTo.Core.Models;
+
+public enum ProcessingPriority
+{
+    Low,
+    Medium,
+    High
+}

@@ -1,9 +1,6 @@
 using SyreTo.Core.Configuration;
-using SyreTo.Core.Diagnostics;
 using SyreTo.Core.Logging;
 using SyreTo.Core.Models;
-using SyreTo.Core.Services.Database.Classes;
-using SyreTo.Core.Tasks.Manual.Update;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
@@ -165,7 +162,7 @@ public partial class SyreTo_DbContextFactory : IDbContextFactory<SyreTo_DbContex
             },
             logger: message =>
             {
-                LiveGalleryLogger.Instance?.LogWarning(message, nameof(SyreTo_DbContextFactory));
+                LiveGalleryLogger.Instance?.LogWarning(message.ToString(), nameof(SyreTo_DbContextFactory));
             });
 
         return new SyreTo_DbContext(optionsBuilder.Options);

@@ -75,8 +75,11 @@ internal class Program
 
             LiveGalleryLogger.Instance?.LogInformation($"MigrationManager: Starting migration with settings: {settingsPath}");
 
-            // Directory_Data is treated as the database file path itself, not a folder.
-            var dbFilePath = settings.Directory_Data;
+            // Directory_Data is the data folder; Core keeps the database as SyreTo.db inside it
+            // (SyreTo_DbContextFactory), so that file is the one checked and backed up.
+            var dbFilePath = string.IsNullOrWhiteSpace(settings.Directory_Data)
+                ? settings.Directory_Data
+                : SyreTo_DbContextFactory.GetFullyQualifiedDatabaseName(settings.Directory_Data);
             if (string.IsNullOrWhiteSpace(dbFilePath))
                 {
                 LiveGalleryLogger.Instance?.LogCritical($"MigrationManager: DatabaseFilePath is missing in settings.");

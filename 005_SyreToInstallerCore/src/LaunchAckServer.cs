@@ -45,12 +45,23 @@ public sealed class LaunchAckServer : IDisposable
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(
                 timeoutCts.Token, _disposeCts.Token);
             // linkedCts fires when timeout or dispose occurs, causing the await to
-            // throw OperationCanceledException.
-            await _pipe.WaitForConnectionAsync(linkedCts.Token).ConfigureAwait(false);
-            log?.Invoke("[LaunchAck] App connected to ack pipe — reading ack byte.");
-
+            // throw OperationCanceledException. Mono does not watch the token while waiting, so
+            // the pipe is also closed when it fires, and the error that follows counts as the
+            // cancellation.
+            var pipe = _pipe;
+            using var closeOnCancel = linkedCts.Token.Register(() => pipe.Dispose());
             var buf = new byte[1];
-            int bytesRead = await _pipe.ReadAsync(buf, linkedCts.Token).ConfigureAwait(false);
+            int bytesRead;
+            try
+            {
+                await _pipe.WaitForConnectionAsync(linkedCts.Token).ConfigureAwait(false);
+                log?.Invoke("[LaunchAck] App connected to ack pipe — reading ack byte.");
+                bytesRead = await _pipe.ReadAsync(buf, linkedCts.Token).ConfigureAwait(false);
+            }
+            catch (Exception) when (linkedCts.IsCancellationRequested)
+            {
+                throw new OperationCanceledException(linkedCts.Token);
+            }
             bool acked = bytesRead == 1 && buf[0] == AckByte;
 
             log?.Invoke(acked

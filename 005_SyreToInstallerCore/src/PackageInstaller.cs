@@ -75,7 +75,7 @@ public static class PackageInstaller
 
         try
         {
-            System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, extractTo, overwriteFiles: true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(zipPath, extractTo);
             // Copy files from extractTo into the install folder
             CopyDirectory(extractTo, installFolder);
 

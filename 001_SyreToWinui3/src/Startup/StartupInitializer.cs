@@ -1,6 +1,5 @@
 using SyreTo.Core.DataBase;
 using SyreTo.Core.Services;
-using Microsoft.UI.Xaml;
 using System;
 using System.Threading.Tasks;
 using System.Threading;

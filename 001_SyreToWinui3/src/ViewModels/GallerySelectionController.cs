@@ -233,7 +233,7 @@ public sealed class GallerySelectionController : ObservableObject
     {
         bool hasSelection = this.HasSelection;
         bool isClickedItemSelected = this.selectedIds.Contains(imageId);
-        GalleryRightClickSelectionDecision decision = this.rightClickSelectionPolicy.Evaluate(hasSelection, isClickedItemSelected);
+        RightClickSelectionDecision decision = this.rightClickSelectionPolicy.Evaluate(hasSelection, isClickedItemSelected);
 
         if (decision.Behavior == RightClickSelectionBehavior.ReplaceWithClickedItem)
         {

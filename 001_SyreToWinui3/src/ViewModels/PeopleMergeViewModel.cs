@@ -2,15 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using SyreTo.Core.DataBase;
 using SyreTo.Core.Models;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.UI.Xaml;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Windows.Foundation;
-using Windows.System;
-using Microsoft.UI.Dispatching;
 
 
 namespace SyreTo.Winui3.ViewModels

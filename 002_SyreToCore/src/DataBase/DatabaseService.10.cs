@@ -8,8 +8,6 @@
     using SyreTo.Core.Helpers;
     using SyreTo.Core.Interfaces;
     using SyreTo.Core.Models;
-    using SyreTo.Core.Models.LiveTags.Models;
-    using SyreTo.Core.Models.Runtime.Logging;
     using Microsoft.EntityFrameworkCore;
     using Microsoft.Extensions.Logging;
 
@@ -31,19 +29,15 @@
         {
             await using SyreTo_DbContext context = _dbContextFactory.CreateDbContext();
 
-            // Images with no storage directory are left out of the counts; grouping on the
-            // nullable key would otherwise add a null-keyed group, which a dictionary key cannot
-            // hold.
             var directoryCounts = await context.ImageEntities
-                .Where(i => i.StorageDirectoryEntityId.HasValue)
-                .GroupBy(i => i.StorageDirectoryEntityId!.Value)
+                .GroupBy(i => i.StorageDirectoryId)
                 .Select(g => new { DirectoryId = g.Key, Count = g.Count() })
                 .ToDictionaryAsync(x => x.DirectoryId, x => x.Count, cancellationToken)
                 .ConfigureAwait(false);
 
             // Counts are loaded in a separate grouped query, so only the directory rows and their
             // storage directories are materialised here, not the images.
-            var directories = await context.MediaSourceDirectoryEntities
+            var directories = await context.MediaSourceDirectories
                 .Include(d => d.StorageDirectories)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);

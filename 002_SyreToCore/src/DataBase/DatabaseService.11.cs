@@ -6,7 +6,6 @@ using SixLabors.ImageSharp;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime;
-using static SyreTo.Core.Models.AppLogger;
 
 namespace SyreTo.Core.DataBase;
 
@@ -18,7 +17,7 @@ namespace SyreTo.Core.DataBase;
 /// files, source directories, image entities, and associated processing results. All methods are thread-safe and
 /// designed for asynchronous operations. This service is suitable for applications that require efficient
 /// querying and manipulation of image and directory metadata in a local database context.</remarks>
-public partial class DatabaseService(IDbContextFactory<SyreTo_DbContext> dbContextFactory) : IAsyncDisposable, IDisposable, IImageRepository
+public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepository
 {
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using SyreTo.Core.Configuration;
-using SyreTo.Core.Model;
 using SyreTo.Core.Models;
 using SixLabors.ImageSharp.Formats;
 using System;
@@ -10,13 +9,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Channels;
-using SyreTo.Core.Gallery;
 using NetVips;
 using System.Collections.Immutable;
 using SixLabors.ImageSharp;
 using static System.Net.Mime.MediaTypeNames;
 using System.Data;
-using SyreTo.Core.Interfaces.Logging;
+using Microsoft.Extensions.Logging;
 using SixLabors.ImageSharp.Metadata.Profiles.Xmp;
 using SyreTo.Core.Logging;
 using System.Collections.Frozen;
@@ -297,7 +295,7 @@ namespace SyreTo.Core.DataBase
                 {
                         // The channel is always completed on every path below so the consumer's
                         // enumeration can finish.
-                        await StreamLibraryStatsCoreAsync(channel.Writer, cancellationToken).ConfigureAwait(false);
+                        await GetLibraryStatsIncrementallyAsync(patch => channel.Writer.WriteAsync(patch, cancellationToken).AsTask(), cancellationToken).ConfigureAwait(false);
                         channel.Writer.TryComplete();
                     }
                     catch (OperationCanceledException ex)

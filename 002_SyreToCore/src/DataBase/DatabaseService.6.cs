@@ -206,7 +206,7 @@ namespace SyreTo.Core.DataBase
                 .ConfigureAwait(false);
 
             return rows
-                .Select(row => new TagPhotoCountRow(row.Tag, row.PhotoCount))
+                .Select(row => new TagPhotoCountRow(row.Tag.Id, row.Tag.Name, row.Tag.TagType, row.Tag.Designation, row.PhotoCount))
                 .ToList();
         }
 

@@ -3,7 +3,6 @@ using System.Runtime;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 using SyreTo.Core.Configuration;
-using SyreTo.Core.Debugging;
 using SyreTo.Core.Helpers;
 using SyreTo.Core.Interfaces;
 using SyreTo.Core.Models;
@@ -20,11 +19,15 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
     /// images are resolved in that order, and each phase saves first so the next can use the new
     /// IDs.
     /// </summary>
-    public async Task AddFilesFromFolderAsync(IEnumerable<FileDiscoveredResult> discoveredFiles, CancellationToken cancellationToken = default)
+    public async Task<List<ImageEntity>> AddFilesFromFolderAsync(IEnumerable<FileDiscoveredResult> discoveredFiles, CancellationToken cancellationToken = default)
     {
         // The input is enumerated once, and an empty input exits before any database query.
         var files = discoveredFiles.ToList();
-        if (files.Count == 0) return;
+        var insertedImages = new List<ImageEntity>();
+        if (files.Count == 0) return insertedImages;
+
+        await using var writeLock = await AsyncSemaphoreLock.WaitAsync(WriteSemaphore, cancellationToken);
+        using var _dbContext = _dbContextFactory.CreateDbContext();
 
         // 1. Group the discovered files by their parent directory
         var groups = files
@@ -149,7 +152,7 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
 
         // BATCH RESOLVE IMAGES
         var dirEntityIds = existingDirectoryLookup.Values.Select(d => d.Id).ToList();
-        var existingImages = await _dbContext.Images
+        var existingImages = await _dbContext.ImageEntities
            .Where(p => dirEntityIds.Contains(p.StorageDirectoryId))
            .Select(p => new { p.StorageDirectoryId, p.FileName })
            .ToListAsync(cancellationToken);
@@ -190,15 +193,12 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
                 {
                     FileName = item.FileName,
                     FileSizeBytes = fileInfo.Length,
-                    LastModifiedDate = fileInfo.LastWriteTime,
-                    CreatedDate = fileInfo.CreationTime,
+                    DateFileCreated = fileInfo.CreationTime,
                     StorageDirectoryId = dirEntity.Id,
-                    StorageVolumeId = dirEntity.StorageVolume.Id,
-                    ImageIndexStatusId = item.ProcessingStatus == FileQueueStatus.Success ? 1 : 2,
-                    IsFavorite = false,
-                    OriginalWidth = 0,
-                    OriginalHeight = 0,
-                    OriginalFilePath = item.FilePath
+                    MediaSourceDirectoryEntityId = item.MediaSourceDirectoryEntityId,
+                    IsValidImage = item.ProcessingStatus == FileQueueStatus.Success ? null : false,
+                    Width = 0,
+                    Height = 0
                 });
 
                 // Flushing every BatchSize images bounds the tracked set. There is no surrounding
@@ -206,8 +206,9 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
                 // cancelled.
                 if (imagesToInsert.Count >= BatchSize)
                 {
-                    await _dbContext.Images.AddRangeAsync(imagesToInsert, cancellationToken);
+                    await _dbContext.ImageEntities.AddRangeAsync(imagesToInsert, cancellationToken);
                     await _dbContext.SaveChangesAsync(cancellationToken);
+                    insertedImages.AddRange(imagesToInsert);
                     imagesToInsert.Clear();
                 }
             }
@@ -215,21 +216,50 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
 
         if (imagesToInsert.Count > 0)
         {
-            await _dbContext.Images.AddRangeAsync(imagesToInsert, cancellationToken);
+            await _dbContext.ImageEntities.AddRangeAsync(imagesToInsert, cancellationToken);
             await _dbContext.SaveChangesAsync(cancellationToken);
+            insertedImages.AddRange(imagesToInsert);
             await BroadcastCountsAsync(cancellationToken);
         }
+        return insertedImages;
+    }
+
+    /// <summary>
+    /// Persists a batch of discovered files (see AddFilesFromFolderAsync); returns the new images.
+    /// </summary>
+    public Task<List<ImageEntity>> HandleFileDiscoveredResultAsync(List<FileDiscoveredResult> discoveredFiles, CancellationToken cancellationToken)
+        => AddFilesFromFolderAsync(discoveredFiles, cancellationToken);
+
+    /// <summary>
+    /// Full paths of the images already recorded for a media source directory.
+    /// </summary>
+    public Task<HashSet<string>> GetExistingImagePathsForMediaSourceDirectoryEntityAsync(int mediaSourceDirectoryEntityId, CancellationToken cancellationToken)
+        => GetRelativePathsByDirectoryPathAsync(mediaSourceDirectoryEntityId, cancellationToken);
+
+    private const int BatchSize = 1000;
+
+    private static StorageVolume GetOrCreateVolume(string volumeName) => new()
+    {
+        VolumeName = volumeName,
+        MountPath = volumeName,
+        IsAvailable = true,
+        LastSeen = DateTime.UtcNow
+    };
+
+    /// <summary>Logs the number of images now recorded.</summary>
+    private async Task BroadcastCountsAsync(CancellationToken cancellationToken)
+    {
+        using var context = _dbContextFactory.CreateDbContext();
+        var count = await context.ImageEntities.CountAsync(cancellationToken);
+        _liveGalleryLogger.LogInformation($"[DatabaseService] Images recorded: {count}");
     }
 
     public async Task DeleteIndexStatusByFilePathsAsync(IEnumerable<string> filePaths, CancellationToken cancellationToken = default)
     {
         // Duplicate paths collapse here.
         var pathsSet = new HashSet<string>(filePaths, StringComparer.OrdinalIgnoreCase);
-        var idsToDelete = await _dbContext.Images
-           .AsNoTracking()
-           .Where(p => !string.IsNullOrEmpty(p.OriginalFilePath) && pathsSet.Contains(p.OriginalFilePath))
-           .Select(p => p.Id)
-           .ToListAsync(cancellationToken);
+        var idsToDelete = (await GetImageIdsByPathsAsync(pathsSet, cancellationToken)).Values.ToList();
+        using var _dbContext = _dbContextFactory.CreateDbContext();
 
         // Counts are broadcast only when something was actually deleted.
         if (idsToDelete.Count > 0)
@@ -238,7 +268,7 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
             // in SQL and does not go through the change tracker.
             foreach (var chunk in idsToDelete.Chunk(BatchSize))
             {
-                await _dbContext.Images.Where(p => chunk.Contains(p.Id))
+                await _dbContext.ImageEntities.Where(p => chunk.Contains(p.Id))
                    .ExecuteDeleteAsync(cancellationToken);
             }
             await BroadcastCountsAsync(cancellationToken);

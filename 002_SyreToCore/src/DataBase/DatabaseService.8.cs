@@ -1,9 +1,6 @@
 using SyreTo.Core.Interfaces;
 using SyreTo.Core.Models;
 using SyreTo.Core.Logging;
-using SyreTo.Core.Gallery;
-using SyreTo.Core.Wlpg;
-using SyreTo.Core.IO;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Data.Sqlite;
@@ -120,7 +117,7 @@ namespace SyreTo.Core.DataBase
                             {
                                 await using var db = _dbContextFactory.CreateDbContext();
                                 return await db.ImageEntities.AsNoTracking()
-                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && i.HasGpsCoordinates, cancellationToken)
+                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && i.Latitude != null && i.Longitude != null, cancellationToken)
                                     .ConfigureAwait(false);
                             },
                             (patch, v) => patch.ImagesWithGps = v,
@@ -296,7 +293,7 @@ namespace SyreTo.Core.DataBase
                             {
                                 var db = _dbContextFactory.CreateDbContext();
                                 return db.ImageEntities.AsNoTracking()
-                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && i.HasExifThumbnail, cancellationToken)
+                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && i.HasValidExifThumbnail == true, cancellationToken)
                                     .ContinueWith(t =>
                                     {
                                         db.Dispose();
@@ -313,7 +310,7 @@ namespace SyreTo.Core.DataBase
                                 // image with both flags set is counted only in
                                 // ImagesWithExifThumbnails.
                                 return db.ImageEntities.AsNoTracking()
-                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && !i.HasExifThumbnail && i.HasThumbnail, cancellationToken)
+                                    .CountAsync(i => i.IsValidImage != false && i.AvailabilityState == ImageAvailabilityState.Available && i.HasValidExifThumbnail != true && i.HasThumbnail, cancellationToken)
                                     .ContinueWith(t =>
                                     {
                                         db.Dispose();

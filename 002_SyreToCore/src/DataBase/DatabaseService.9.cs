@@ -20,18 +20,18 @@ namespace SyreTo.Core.DataBase
                 using (var db = _dbContextFactory.CreateDbContext())
                 {
                     var list = await db.ImageEntities.AsNoTracking()
-                        .Where(i => i.DirectoryPath.DirectoryId == directoryId)
+                        .Where(i => i.StorageDirectoryId == directoryId)
                         .Select(i => new        // <-- проекция, которую EF переведёт в SQL
                         {
-                            i.FilePath,
-                            i.FileName,
-                            i.Extension
+                            i.StorageDirectory.StorageVolume.VolumeName,
+                            i.StorageDirectory.DirectoryName,
+                            i.FileName
                         })
                         .ToListAsync(cancellationToken); // <- загружаем только эти три поля
 
                     var hashSet = new HashSet<string>();
                     foreach (var img in list)
-                        hashSet.Add(Path.Combine(img.FilePath, img.FileName) + img.Extension);
+                        hashSet.Add(Path.Combine(img.VolumeName, img.DirectoryName, img.FileName));
                     return hashSet;
                 }
             }

@@ -118,7 +118,7 @@ namespace SyreTo.Core.DataBase
                         // share a cluster even when A and C are beyond the threshold.
                         if (IsEncodingWithinDistanceThreshold(embeddings[i], embeddings[j], threshold))
                         {
-                            Union(parent, i, j);
+                            UnionRoots(parent, i, j);
                         }
                     }
                 }
@@ -126,7 +126,7 @@ namespace SyreTo.Core.DataBase
                 var clusters = new Dictionary<int, List<FaceEntity>>();
                 for (int i = 0; i < allFaces.Count; i++)
                 {
-                    var root = Find(parent, i);
+                    var root = FindRoot(parent, i);
                     if (!clusters.TryGetValue(root, out var faces))
                     {
                         faces = [];

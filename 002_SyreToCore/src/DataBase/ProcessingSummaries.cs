@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SyreTo.Core.Enums;
 
 namespace SyreTo.Core.DataBase
 {
@@ -36,5 +37,15 @@ namespace SyreTo.Core.DataBase
 
         /// <summary>Service name correlated with the statistics row.</summary>
         public string ServiceName { get; set; } = string.Empty;
+
+        public string FolderSourcePath { get; set; } = string.Empty;
+
+        public FolderSourceType FolderSourceType { get; set; }
+
+        public string FolderDisplayName { get; set; } = string.Empty;
+
+        public int MediaItemsCount { get; set; }
+
+        public int StorageDirectoryId { get; set; }
     }
 }

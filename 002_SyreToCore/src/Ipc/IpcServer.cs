@@ -257,11 +257,13 @@ public class IpcServer
             try
             {
                 // Create a new pipe instance for each connection
+                // Message mode exists only on Windows; packets carry their own length, so byte
+                // mode elsewhere reads them the same way.
                 acceptPipeServer = new NamedPipeServerStream(
                     pipeName,
                     PipeDirection.InOut,
                     MaxClientConnections,
-                    PipeTransmissionMode.Message,
+                    OperatingSystem.IsWindows() ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous);
 
                 _logger.LogInformation($"IPC Server listening on {pipeName}");

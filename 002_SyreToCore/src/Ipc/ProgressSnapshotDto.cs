@@ -9,7 +9,7 @@ public class ProgressSnapshotDto
 {
     public bool IsRunning { get; set; }
     public bool IsPaused { get; set; }
-    public ServiceOrchestrator.ProcessingState ProcessingState { get; set; }
+    public SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState ProcessingState { get; set; }
 
     public int TotalItems { get; set; }
     public int TotalImagesOnDisk { get; set; }

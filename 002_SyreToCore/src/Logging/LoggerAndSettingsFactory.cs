@@ -1,7 +1,6 @@
 #region Using Directives
 
 using SyreTo.Core.Configuration;
-using SyreTo.Core.Extensions;
 using SyreTo.Core.Services;
 
 #endregion

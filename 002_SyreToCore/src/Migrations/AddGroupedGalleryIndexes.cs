@@ -1,4 +1,6 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using SyreTo.Core.Models;
 
 namespace SyreTo.Core.Migrations;
 
@@ -6,6 +8,8 @@ namespace SyreTo.Core.Migrations;
 /// Adds indexes for the grouped gallery views; every statement uses IF NOT EXISTS, so rerunning
 /// over a database that already has some of them does not fail.
 /// </summary>
+[DbContext(typeof(SyreTo_DbContext))]
+[Migration("20260101000003_AddGroupedGalleryIndexes")]
 public class AddGroupedGalleryIndexes : Migration
 {
     /// <summary>

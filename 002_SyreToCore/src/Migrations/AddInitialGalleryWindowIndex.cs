@@ -1,8 +1,12 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
+using SyreTo.Core.Models;
 
 namespace SyreTo.Core.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(SyreTo_DbContext))]
+    [Migration("20260101000001_AddInitialGalleryWindowIndex")]
     public class AddInitialGalleryWindowIndex : Migration
     {
         /// <inheritdoc />

@@ -43,6 +43,11 @@ public sealed class ImageGroup : INotifyPropertyChanged
 	public BulkObservableCollection<ImageModel> Images { get; set; } = new BulkObservableCollection<ImageModel> ( );
 
 	/// <summary>
+	/// The grouping mode that produced this group.
+	/// </summary>
+	public GroupingMode GroupBy { get; set; }
+
+	/// <summary>
 	/// Optional metadata about this group (e.g. full DateGroupMetadata instance).
 	/// </summary>
 	public object? Metadata { get; set; }

@@ -1,5 +1,4 @@
 using SyreTo.Core.Interfaces;
-using SyreTo.Core.Interfaces.RepositoryInterfaces;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Sqlite;
@@ -56,6 +55,9 @@ namespace SyreTo.Core.Models
         // Tagging system
         public DbSet<TagEntity> Tags { get; set; }
         public DbSet<TaggedEntity> TaggedEntities { get; set; }
+
+        // Duplicate detection
+        public DbSet<NearDuplicatePair> NearDuplicatePairs { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

@@ -130,6 +130,10 @@ namespace SyreTo.Core.Utils
                 }
             }
 
+            public override bool CanCount => true;
+
+            public override int Count => _channel.Count;
+
             /// <summary>
             /// Always reports as already completed, so it does not track whether the channel has
             /// drained.

@@ -217,7 +217,9 @@ public sealed class StorageLocationPage : WizardPageBase, IWizardPage
             using var dialog = new FolderBrowserDialog
             {
                 Description             = "Select the gallery storage folder",
+#if NET
                 UseDescriptionForTitle  = true,
+#endif
                 SelectedPath            = Directory.Exists(textboxGalleryRoot.Text.Trim())
                                             ? textboxGalleryRoot.Text.Trim()
                                             : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),

@@ -100,10 +100,10 @@ namespace SyreTo.Installer.Pages
         public UserControl Control => this;
 
         public PageButtonConfig ButtonConfig => new(
-            backEnabled: false,
-            nextEnabled: false,
-            finishEnabled: false,
-            nextText: "Next");
+            ShowBack: false,
+            ShowNext: false,
+            ShowCancel: false,
+            NextText: "Next");
 
         public Task OnEnterAsync()
         {

@@ -66,6 +66,9 @@ namespace SyreTo.Installer.Pages
 
         public UserControl Control => this;
 
+        /// <summary>No own configuration: the shell's default buttons apply.</summary>
+        public PageButtonConfig? ButtonConfig => null;
+
         public Task OnEnterAsync()
         {
             InstallerLogger.Info("Entered WelcomePage.");

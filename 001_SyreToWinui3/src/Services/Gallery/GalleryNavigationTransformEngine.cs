@@ -1,6 +1,3 @@
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-
 namespace SyreTo.Winui3.Services.Gallery;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using SyreTo.Core.Configuration;
-using SyreTo.Core.events;
 using SyreTo.Core.Interfaces;
 using SyreTo.Core.Logging;
 using SyreTo.Core.Models;
@@ -7,6 +6,7 @@ using MetadataExtractor;
 using MetadataExtractor.Formats.Exif;
 using MetadataExtractor.Formats.Iptc;
 using MetadataExtractor.Formats.Xmp;
+using MetadataExtractor.IO;
 using NetVips;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -15,6 +15,7 @@ using System.Buffers;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using Image = SixLabors.ImageSharp.Image;
 
 namespace SyreTo.Core.Services.Ingestion;
 
@@ -267,7 +268,7 @@ public sealed class MetaDataService : ServiceOrchestrator.PhotoProcessingService
 
             Logger.LogInformation($"✅ {stopWatch.ElapsedMilliseconds}ms, {result.MetaDataItems.Count} tags: {imageFilePath}");
         }
-        catch (ImageProcessingException ex)
+        catch (MetadataExtractor.ImageProcessingException ex)
         {
             // Unsupported or corrupt file format.
             // Mark invalid so the service skips it cleanly without an exception cascade.
@@ -978,7 +979,7 @@ public sealed class MetaDataService : ServiceOrchestrator.PhotoProcessingService
 
         // Get the MetadataExtractor's native offset for the thumbnail inside the file.
         // This is typically tag 0x0201 (513).
-        var thumbOffset = thumbDirectory.AdjustedThumbnailOffset;
+        var thumbOffset = GetAdjustedThumbnailOffset(thumbDirectory, sharedStream);
         if (!thumbOffset.HasValue)
             return;
 
@@ -1236,6 +1237,34 @@ public sealed class MetaDataService : ServiceOrchestrator.PhotoProcessingService
         }
         return hash;
     }
+
+    /// <summary>
+    /// The thumbnail offset (tag 513) counts from the TIFF header inside the Exif APP1 segment;
+    /// this returns it as a file position, or null when the tag or the Exif header is missing.
+    /// </summary>
+    private static int? GetAdjustedThumbnailOffset(ExifThumbnailDirectory directory, Stream stream)
+    {
+        if (!directory.TryGetInt32(ExifThumbnailDirectory.TagThumbnailOffset, out int offset))
+            return null;
+
+        long position = stream.Position;
+        try
+        {
+            stream.Seek(0, SeekOrigin.Begin);
+            var head = new byte[(int)Math.Min(stream.Length, 65536)];
+            int read = stream.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
+            int exifHeader = head.AsSpan(0, read).IndexOf("Exif\0\0"u8);
+            return exifHeader < 0 ? null : exifHeader + 6 + offset;
+        }
+        finally
+        {
+            stream.Seek(position, SeekOrigin.Begin);
+        }
+    }
+
+    /// <summary>The first directory of the given kind, or null.</summary>
+    private static T? FindDirectory<T>(IEnumerable<MetadataExtractor.Directory> directories) where T : MetadataExtractor.Directory
+        => directories.OfType<T>().FirstOrDefault();
 
     private static float GetGrayscale(Rgba32 pixel) => 0.299f * pixel.R + 0.587f * pixel.G + 0.114f * pixel.B;
 

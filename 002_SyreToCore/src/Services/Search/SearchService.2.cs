@@ -1,7 +1,4 @@
-using SyreTo.Core.Data;
 using SyreTo.Core.Models;
-using SyreTo.Core.Services.Index;
-using SyreTo.Core.Services.Query;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 
@@ -90,7 +87,7 @@ public partial class SearchService : ISearchService
             // Tag names in this filter are ORed: one link to any listed name is enough. Links
             // whose Tag is null never match.
             query = query.Where(i => taggedEntities
-                .Any(link => (int)link.EntityType == (int)EntityType.Image
+                .Any(link => (int)link.EntityType == (int)TaggedEntityType.Image
                     && link.EntityId == i.Id
                     && link.Tag != null
                     && filter.Tags.Contains(link.Tag.Name)));
@@ -102,7 +99,7 @@ public partial class SearchService : ISearchService
             // Each image is matched to its tag links through EntityId plus the Image entity type,
             // so links to other entity kinds with the same id are excluded.
             query = query.Where(i => taggedEntities
-                .Any(link => (int)link.EntityType == (int)EntityType.Image
+                .Any(link => (int)link.EntityType == (int)TaggedEntityType.Image
                     && link.EntityId == i.Id
                     && filter.TagIds.Contains(link.TagId)));
         }
@@ -191,9 +188,9 @@ public partial class SearchService : ISearchService
     /// <summary>
     /// Generate cache key for query using a hash of the filter.
     /// </summary>
-    private string GenerateCacheKey(SearchFilter filter, string operationType, bool includePagination = true)
+    private string GenerateCacheKey(SearchFilter filter, string operationType, bool includePagination = true, bool converted = false)
     {
-        var filterHash = GetFilterHash(filter, includePagination);
+        var filterHash = GetFilterHash(filter, includePagination, converted);
         
         // Include generation number for cache invalidation
         return $"search_{operationType}_{_cacheGeneration}_{filterHash}";
@@ -201,8 +198,10 @@ public partial class SearchService : ISearchService
 
     /// <summary>
     /// Generate a compact hash from filter properties for cache key uniqueness.
+    /// <paramref name="converted"/> marks a filter already normalised by the caller; it adds nothing
+    /// to the hash, so keys built with and without it match.
     /// </summary>
-    private int GetFilterHash(SearchFilter filter, bool includePagination = true)
+    private int GetFilterHash(SearchFilter filter, bool includePagination = true, bool converted = false)
     {
         // Wrapping is intended: the repeated multiply-by-31 steps overflow int, and unchecked lets
         // them wrap instead of throwing, even if the project enables overflow checking.

@@ -203,7 +203,7 @@ namespace SyreTo.Core.Services.Search
                     DisplayName = $"{g.Year}-{g.Month:D2}",
                     ImageCount = g.Count,
                     ThumbnailCount = g.ThumbnailCount,
-                    GroupBy = GroupByMode.Date
+                    GroupBy = GroupingMode.Date
                 })
                 .ToList();
         }
@@ -259,7 +259,7 @@ namespace SyreTo.Core.Services.Search
             if (!spanCacheHit)
             {
                 var spanSw = enableDiagnostics ? Stopwatch.StartNew() : null;
-                spans = await BuildDateGroupSpansAsync(baseQuery, cancellationToken).ConfigureAwait(false);
+                spans = await GetDateGroupSpansAsync(baseQuery, cancellationToken).ConfigureAwait(false);
                 _cache.Set(spanCacheKey, spans, _countCacheOptions);
                 if (enableDiagnostics && spanSw != null)
                 {
@@ -473,11 +473,10 @@ namespace SyreTo.Core.Services.Search
 
             if (span.IsUnknown)
             {
-                // Unknown-date tiles are selected by DateImageCreated falling before MonthStartUtc
-                // (1601-01-01), while the span's counts come from DatetimeIso being null. The tile
-                // list and ThumbnailCount therefore match only when these two conditions select
-                // the same images.
-                query = query.Where(i => i.DateImageCreated < span.MonthStartUtc);
+                // Unknown-date tiles are those dated before MonthEndUtcExclusive (1900-01-01), the
+                // same cutoff GetDateGroupSpansAsync counts them by, so the tile list matches the
+                // span's ThumbnailCount.
+                query = query.Where(i => i.DateImageCreated < span.MonthEndUtcExclusive);
             }
             else
             {

@@ -76,6 +76,12 @@ public class FileDiscoveryService : IFileDiscoveryService
         });
 
     private readonly List<FileSystemService> _fileSystemServices = new();
+
+    /// <summary>
+    /// Folder scans started by StartAllAsync that have not reported their total yet.
+    /// </summary>
+    public int PendingScans => Volatile.Read(ref _pendingScans);
+    private int _pendingScans;
     private readonly List<Task> _discoveryTasks = new();
 
     /// <summary>
@@ -83,7 +89,9 @@ public class FileDiscoveryService : IFileDiscoveryService
     /// </summary>
     public async Task StartAllAsync(IEnumerable<MediaSourceDirectoryEntity> directories, CancellationToken cancellationToken)
     {
-        foreach (var directory in directories)
+        var directoryList = directories.ToList();
+        Volatile.Write(ref _pendingScans, directoryList.Count);
+        foreach (var directory in directoryList)
         {
             var existingPaths = await _imageRepository.GetExistingImagePathsForMediaSourceDirectoryEntityAsync(directory.Id, cancellationToken).ConfigureAwait(false);
             // Track directory on creation
@@ -94,6 +102,7 @@ public class FileDiscoveryService : IFileDiscoveryService
                     TelemetryService.ProcessingStats.TotalImagesOnDisk += count;
                     TelemetryService.ProcessingStats.TotalImagesDiscovered += count;
                     _folderStatisticsTracker?.AddTotalImagesForDirectory(capturedDirectory.Id, count);
+                    Interlocked.Decrement(ref _pendingScans);
                 },
                 _imageRepository,
                 onDeletedFilesSerialized: _onFilesDeleted,

@@ -9,15 +9,19 @@ namespace SyreTo.Core.Services.Ingestion.ServiceOrchestrator
 {
 	public static class PhotoProcessingService_Provider
 	{
-		[System.Runtime.Versioning.SupportedOSPlatform("windows10.0.17763.0")]
 		public static List<IPhotoProcessingService> GetAll_IPhotoProcessingService(
 			IImageRepository imageRepository,
 			LiveGallerySettings settings,
 			ILiveGalleryLogger logger,
 			CancellationToken cancellationToken)
 		{
-			// One detector is passed only to MetaDataService.
-			var exifFaceDetector = new WindowsExifFaceDetector(logger);
+			// One detector is passed only to MetaDataService. It needs the Windows face-analysis
+			// APIs, so other builds pass none and MetaDataService skips that check.
+#if WINDOWS
+			IExifFaceDetector? exifFaceDetector = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 17763) ? new WindowsExifFaceDetector(logger) : null;
+#else
+			IExifFaceDetector? exifFaceDetector = null;
+#endif
 
 			// Build a single shared resizer once (prevents 3 separate thread pools / VIPS contexts)
 			var imageResizer = new ImageResizer(logger);
@@ -39,7 +43,6 @@ namespace SyreTo.Core.Services.Ingestion.ServiceOrchestrator
 			return services;
 		}
 
-		[System.Runtime.Versioning.SupportedOSPlatform("windows10.0.17763.0")]
 		public static List<IPhotoProcessingService> GetAll_IPhotoProcessingService(
 			ILiveGalleryManager liveGalleryManager,
 			ILiveGalleryLogger logger,

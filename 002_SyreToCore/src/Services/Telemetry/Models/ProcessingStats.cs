@@ -15,7 +15,7 @@ namespace SyreTo.Core.Services.Telemetry.Models
     public sealed class
         ProcessingStats : IStatsModel, System.ComponentModel.INotifyPropertyChanged
     {
-        private ServiceOrchestrator.ProcessingState _processingState;
+        private SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState _processingState;
         private int _totalImagesDiscovered;
         private int _totalImagesOnDisk;
         private int _mediaSourceDirectoriesConfigured;
@@ -50,7 +50,7 @@ namespace SyreTo.Core.Services.Telemetry.Models
             _snapshotTimestamp = DateTime.UtcNow;
             // Starts as Stopped, so IsProcessing is false and EstimatedTimeRemaining is null until
             // the state is set.
-            _processingState = ServiceOrchestrator.ProcessingState.Stopped;
+            _processingState = SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState.Stopped;
             // Built once over the same dictionary, so ServiceProcessedCounts always returns this
             // one instance.
             _serviceProcessedCountsView = new ReadOnlyDictionary<string, int>(_serviceProcessedCounts);
@@ -64,7 +64,7 @@ namespace SyreTo.Core.Services.Telemetry.Models
         /// - Paused: Processing suspended, can be resumed
         /// - Stopped: Idle, no active work
         /// </summary>
-        public ServiceOrchestrator.ProcessingState ProcessingState { get => _processingState; set => SetField(ref _processingState, value); }
+        public SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState ProcessingState { get => _processingState; set => SetField(ref _processingState, value); }
 
         /// <summary>
         /// Total media items discovered during scanning.
@@ -173,8 +173,8 @@ namespace SyreTo.Core.Services.Telemetry.Models
         /// Returns true if ProcessingState == Running OR ProcessingState == Started.
         /// </summary>
         public bool IsProcessing =>
-            this.ProcessingState == ServiceOrchestrator.ProcessingState.Running ||
-            this.ProcessingState == ServiceOrchestrator.ProcessingState.Started;
+            this.ProcessingState == SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState.Running ||
+            this.ProcessingState == SyreTo.Core.Services.Ingestion.ServiceOrchestrator.ProcessingState.Started;
 
            /// <summary>
            /// Progress percentage based on images processed this session vs. images on disk.

@@ -1,0 +1,49 @@
+using System.Threading.Channels;
+using Microsoft.EntityFrameworkCore;
+using SyreTo.Core.Models;
+
+namespace SyreTo.Core.DataBase;
+
+/// <summary>
+/// The shapes in which the front end's screens call the database service.
+/// </summary>
+public partial class DatabaseService
+{
+    /// <summary>Feeds StreamLibraryStatsAsync's channel from the incremental statistics queries.</summary>
+    private Task StreamLibraryStatsCoreAsync(ChannelWriter<LibraryStatsPatch> writer, CancellationToken cancellationToken)
+        => GetLibraryStatsIncrementallyAsync(patch => writer.WriteAsync(patch, cancellationToken).AsTask(), cancellationToken);
+
+    /// <summary>
+    /// Renames a tag, keeping its description and metadata; a null <paramref name="tagType"/> keeps its type.
+    /// </summary>
+    /// <returns>False when no tag has the id.</returns>
+    public async Task<bool> UpdateTagAsync(int tagId, string name, TagType? tagType, CancellationToken cancellationToken = default)
+    {
+        await using var writeLock = await AsyncSemaphoreLock
+            .WaitAsync(WriteSemaphore, cancellationToken)
+            .ConfigureAwait(false);
+        await using var context = _dbContextFactory.CreateDbContext();
+
+        var tag = await context.Tags.FirstOrDefaultAsync(t => t.Id == tagId, cancellationToken).ConfigureAwait(false);
+        if (tag is null)
+            return false;
+
+        tag.Name = string.IsNullOrWhiteSpace(name) ? string.Empty : name.Trim();
+        tag.TagType = tagType ?? tag.TagType;
+        tag.UpdatedAtUtc = DateTime.UtcNow;
+        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        return true;
+    }
+
+    /// <summary>Creates a tag with the parameter names the gallery's tag dialog uses.</summary>
+    public Task<TagEntity?> TryCreateTagAsync(string name, TagType type, TagDesignation designation)
+        => TryCreateTagAsync(name, tagType: type, designation: designation, description: null);
+
+    /// <summary>Merges every listed person other than the target into the target (faces move, the others go).</summary>
+    public async Task<bool> MergePeopleOptimizedAsync(int[] personIds, int targetPersonId, CancellationToken cancellationToken = default)
+    {
+        foreach (var personId in personIds.Distinct().Where(id => id != targetPersonId))
+            await MergePersonsAsync(personId, targetPersonId, cancellationToken).ConfigureAwait(false);
+        return true;
+    }
+}

@@ -1,0 +1,10 @@
+namespace SyreTo.Core.Services.MachineLearning.FaceRecognition;
+
+public enum FaceRejectionReason
+{
+    None,
+    LowScore,
+    TinyBox,
+    InvalidCrop,
+    EncodingFailed
+}

@@ -1,0 +1,21 @@
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+namespace SyreTo.Installer.Pages
+{
+    /// <summary>
+    /// One step of the installer wizard hosted by Form1.
+    /// </summary>
+    public interface IWizardPage
+    {
+        UserControl Control { get; }
+
+        /// <summary>The shell buttons for this page; null takes Form1's defaults.</summary>
+        PageButtonConfig? ButtonConfig { get; }
+
+        Task OnEnterAsync();
+
+        /// <summary>True lets the wizard move to the next page.</summary>
+        Task<bool> OnNextAsync();
+    }
+}

@@ -18,8 +18,11 @@ namespace SyreTo.TrayHost
             });
 
             Application.EnableVisualStyles();
-            using var ipcClient = new IpcClient("SyreTo.Worker", LiveGalleryLogger.Instance!);
+            var ipcClient = new IpcClient("SyreTo.Worker", LiveGalleryLogger.Instance!);
             // The context subscribes to Connected before the first connect attempt can raise it.
+            // The client is not disposed after Run: its loops continue on this thread's message
+            // loop, which has ended by then, so a blocking Dispose would never return. Process
+            // exit closes the pipe.
             var context = new TrayHostApplicationContext(ipcClient);
             ipcClient.Start();
             Application.Run(context);

@@ -23,5 +23,5 @@ public sealed class TagListItemModel : ObservableObject
     public int PhotoCount { get; init; }
 
     /// <summary>Only the user's own tags may be renamed, merged or deleted; system tags are read-only.</summary>
-    public bool CanManage => Designation == TagDesignation.None;
+    public bool CanManage => Designation == TagDesignation.UserCreated;
 }

@@ -147,7 +147,7 @@ public sealed class GalleryBatchActionService : IGalleryBatchActionService
         var created = await databaseService.TryCreateTagAsync(
             name: trimmedName,
             type: TagType.Default,
-            designation: TagDesignation.None);
+            designation: TagDesignation.UserCreated);
 
         if (created != null)
         {

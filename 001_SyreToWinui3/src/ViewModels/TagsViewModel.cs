@@ -506,17 +506,17 @@ public sealed class TagsViewModel : ObservableObject
                 .ThenByDescending(tag => tag.PhotoCount);
         }
 
-        // Designation decides the section: None goes to Tags, System to SystemPublicTags. A tag
+        // Designation decides the section: UserCreated goes to Tags, SystemPublic to SystemPublicTags. A tag
         // with any other designation matches neither filter and appears in no list, though it
         // still counts for duplicate checks and merge selection.
         List<TagListItemModel> userTags = filteredTags
-            .Where(tag => tag.Designation == TagDesignation.None)
+            .Where(tag => tag.Designation == TagDesignation.UserCreated)
             .ToList();
 
         // filteredTags is a deferred query, so the filter and sort run again for this second
         // ToList; both lists keep the same ordering because they come from the same query.
         List<TagListItemModel> systemTags = filteredTags
-            .Where(tag => tag.Designation == TagDesignation.System)
+            .Where(tag => tag.Designation == TagDesignation.SystemPublic)
             .ToList();
 
         Tags.Clear();

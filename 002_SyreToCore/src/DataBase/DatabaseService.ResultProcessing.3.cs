@@ -143,7 +143,8 @@ public partial class DatabaseService
                     for (int i = 0; i < DateCreatedMetaDataKeys.Length; i++)
                     {
                         var dateProp = result.MetaDataItems.FirstOrDefault(p => p.Key == DateCreatedMetaDataKeys[i]);
-                        if (dateProp != null && DateTime.TryParse(dateProp.Value, out var parsedDate))
+                        if (dateProp != null && (DateTime.TryParseExact(dateProp.Value, "yyyy:MM:dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var parsedDate)
+                            || DateTime.TryParse(dateProp.Value, out parsedDate)))
                         {
                             imageEntity.DateImageCreated = parsedDate;
                             break;

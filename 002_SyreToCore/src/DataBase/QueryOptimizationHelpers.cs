@@ -16,13 +16,14 @@ public static class QueryOptimizationHelpers
         this IQueryable<ImageEntity> query,
         string thumbnailDirectory)
     {
-        // Path parts are joined with a backslash, so the result is a Windows-style path; a null
-        // volume name yields a leading backslash rather than a null path.
+        // Path parts are joined with the platform's separator; a null volume name yields a leading
+        // separator rather than a null path.
+        var separator = Path.DirectorySeparatorChar.ToString();
         return query.Select(e => new ImageSummaryDto(
             e.Id,
-            (e.StorageDirectory.StorageVolume.VolumeName ?? string.Empty) + "\\" + e.StorageDirectory.DirectoryName + "\\" + e.FileName,
+            (e.StorageDirectory.StorageVolume.VolumeName ?? string.Empty) + separator + e.StorageDirectory.DirectoryName + separator + e.FileName,
             e.FileName,
-            e.PrimaryThumbnail == null || e.PrimaryThumbnail == string.Empty ? null : thumbnailDirectory + "\\" + e.PrimaryThumbnail,
+            e.PrimaryThumbnail == null || e.PrimaryThumbnail == string.Empty ? null : thumbnailDirectory + separator + e.PrimaryThumbnail,
             0,
             0,
             e.FileSizeBytes,
@@ -44,11 +45,12 @@ public static class QueryOptimizationHelpers
     {
         // Same shape as the full-path projection, but the path slot carries only the file name,
         // avoiding the joins to directory and volume.
+        var separator = Path.DirectorySeparatorChar.ToString();
         return query.Select(e => new ImageSummaryDto(
             e.Id,
             e.FileName,
             e.FileName,
-            e.PrimaryThumbnail == null || e.PrimaryThumbnail == string.Empty ? null : thumbnailDirectory + "\\" + e.PrimaryThumbnail,
+            e.PrimaryThumbnail == null || e.PrimaryThumbnail == string.Empty ? null : thumbnailDirectory + separator + e.PrimaryThumbnail,
             0,
             0,
             e.FileSizeBytes,

@@ -133,7 +133,7 @@ internal sealed class TrayRun : IDisposable
             exited.Wait(5000);
         }
 
-        Client.Dispose();
+        // As in Program.Main, the client is not disposed: its loops ran on the ended message loop.
         Worker.Dispose();
     }
 

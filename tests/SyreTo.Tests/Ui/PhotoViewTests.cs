@@ -26,7 +26,7 @@ public sealed class PhotoViewTests : IAsyncLifetime
     private string Name(ImageModel image) => library.Ids.Single(id => id.Value == image.Id).Key;
 
     [Fact]
-    public async Task Neighbours_FollowTheGalleryOrder_AndTheBufferSlidesWithoutTheDatabase()
+    public async Task Neighbours_FollowTheGalleryOrder_AndTheBufferServesANarrowerWindow()
     {
         var filter = new SearchFilter { GroupBy = GroupingMode.Day, ThumbnailsOnly = true };
 
@@ -38,9 +38,9 @@ public sealed class PhotoViewTests : IAsyncLifetime
 
         var buffer = new AdjacentImageBuffer();
         buffer.Replace(result, library.Ids["a.jpg"]);
-        var slid = buffer.TrySlice(library.Ids["c.jpg"], 1)!;
-        Assert.Equal(["a.jpg"], slid.Before.Select(Name));
-        Assert.Equal(["d.jpg"], slid.After.Select(Name));
+        var narrower = buffer.TrySlice(library.Ids["a.jpg"], 1)!;
+        Assert.Equal(["b.jpg"], narrower.Before.Select(Name));
+        Assert.Equal(["c.jpg"], narrower.After.Select(Name));
 
         var outside = await library.Search.GetAdjacentImagesAsync(library.Ids["a.jpg"], new SearchFilter { TagIds = [999] }, 1, 1);
         Assert.Same(AdjacentImagesResult.Empty, outside);

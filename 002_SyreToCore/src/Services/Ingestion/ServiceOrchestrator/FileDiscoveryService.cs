@@ -82,6 +82,12 @@ public class FileDiscoveryService : IFileDiscoveryService
     /// </summary>
     public int PendingScans => Volatile.Read(ref _pendingScans);
     private int _pendingScans;
+
+    /// <summary>
+    /// True when every folder scan has reported and every discovered file has been saved.
+    /// </summary>
+    public bool IsIdle => PendingScans <= 0 && _discoveryChannel.Reader.Count == 0 && Volatile.Read(ref _batchesInFlight) == 0;
+    private int _batchesInFlight;
     private readonly List<Task> _discoveryTasks = new();
 
     /// <summary>
@@ -127,6 +133,9 @@ public class FileDiscoveryService : IFileDiscoveryService
             // Blocks for at least one item, then takes whatever else is queued without waiting, up
             // to the configured batch size.
             var first = await reader.ReadAsync(cancellationToken).ConfigureAwait(false);
+            Interlocked.Increment(ref _batchesInFlight);
+            try
+            {
             processingResults.Add(first);
             for (var i = 1; i < _configuration.MinimumBatchProcessingSize_FileSystem; i++)
             {
@@ -146,6 +155,11 @@ public class FileDiscoveryService : IFileDiscoveryService
                     // Consumers are woken only when rows were actually saved.
                     _newDataSignal?.Set();
                 }
+            }
+            }
+            finally
+            {
+                Interlocked.Decrement(ref _batchesInFlight);
             }
         }
     }

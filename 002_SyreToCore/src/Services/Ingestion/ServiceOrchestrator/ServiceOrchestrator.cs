@@ -229,20 +229,19 @@ public sealed class ServiceOrchestrator : IServiceOrchestrator
     }
 
     /// <summary>
-    /// Feeds the stages until cancelled. With autoComplete, returns true once discovery is done
-    /// and two polls in a row find nothing queued or in flight and no batch saved within the last
-    /// poll interval.
+    /// Feeds the stages until cancelled. With autoComplete, returns true once discovery is done and
+    /// polls over two poll intervals find nothing queued or in flight and no batch being saved.
     /// </summary>
     private async Task<bool> PollAsync(FileDiscoveryService discovery, bool autoComplete, CancellationToken token)
     {
-        int idlePolls = 0;
+        DateTime? idleSinceUtc = null;
         long lastActivity = -1;
         DateTime lastChangeUtc = DateTime.UtcNow;
         while (!token.IsCancellationRequested)
         {
             await _databasePollerTrigger.WaitAsync(Configuration.DatabasePollerInterval, token).ConfigureAwait(false);
 
-            bool idle = discovery.PendingScans <= 0 && discovery.DiscoveryResults.Count == 0;
+            bool idle = discovery.IsIdle;
             List<ServiceChannels> channels;
             lock (_channels)
             {
@@ -273,8 +272,11 @@ public sealed class ServiceOrchestrator : IServiceOrchestrator
 
             StatisticsTracker.UpdateChannelCounts(channels);
 
-            idlePolls = idle ? idlePolls + 1 : 0;
-            if (autoComplete && idlePolls >= 2)
+            if (!idle)
+                idleSinceUtc = null;
+            else if (idleSinceUtc == null)
+                idleSinceUtc = DateTime.UtcNow;
+            else if (autoComplete && DateTime.UtcNow - idleSinceUtc >= 2 * Configuration.DatabasePollerInterval)
                 return true;
         }
         return false;

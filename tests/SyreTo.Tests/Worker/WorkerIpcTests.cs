@@ -64,13 +64,16 @@ public sealed class WorkerIpcTests
         await harness.CreateLibraryAsync();
         await harness.StartAsync();
 
-        await harness.SendAsync(CommandType.SetPriority, "High");
-        await harness.WaitForProgressAsync(p => p.CurrentPriority == ProcessingPriority.High, 20);
-        await harness.SendAsync(CommandType.SetPriority, "0");
+        // The worker starts at Medium; a name, then a number.
+        await harness.SendAsync(CommandType.SetPriority, "Low");
         await harness.WaitForProgressAsync(p => p.CurrentPriority == ProcessingPriority.Low, 20);
+        await harness.SendAsync(CommandType.SetPriority, "2");
+        await harness.WaitForProgressAsync(p => p.CurrentPriority == ProcessingPriority.High, 20);
 
+        // An unknown name, and the settings screen's SetProcessingPriority, which the worker ignores.
         int before = harness.Progress.Count;
         await harness.SendAsync(CommandType.SetPriority, "Fastest");
+        await harness.SendAsync(CommandType.SetProcessingPriority, "Low");
         await harness.Client!.RequestHealthAsync();
         await WaitUntil(() => harness.Health.Count > 0);
         Assert.Equal(before, harness.Progress.Count);

@@ -41,7 +41,7 @@ public static class IpcSerializer
         );
 
         // Write header to stream using BinaryWriter
-        await using var headerStream = new MemoryStream();
+        using var headerStream = new MemoryStream();
         // The writer is disposed before ToArray so that the whole header has been flushed into the
         // memory stream.
         using (var writer = new BinaryWriter(headerStream))

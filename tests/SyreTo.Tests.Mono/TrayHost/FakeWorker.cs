@@ -67,7 +67,12 @@ internal sealed class FakeWorker : IDisposable
 
     public bool HasCommand() => commands.Count > 0;
 
-    public void DropClient() => client?.Close();
+    public void DropClient()
+    {
+        var socket = Interlocked.Exchange(ref client, null);
+        socket?.Shutdown(SocketShutdown.Both);
+        socket?.Close();
+    }
 
     private void ReadLoop(Socket socket)
     {
@@ -112,7 +117,7 @@ internal sealed class FakeWorker : IDisposable
 
     public void Dispose()
     {
-        client?.Close();
+        DropClient();
         listener.Close();
         File.Delete(SocketPath);
     }

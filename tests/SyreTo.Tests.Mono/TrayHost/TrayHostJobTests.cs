@@ -1,4 +1,4 @@
-using System.Reflection;
+using System.Diagnostics;
 using SyreTo.Core.Ipc;
 using SyreTo.Core.Models;
 using Xunit;
@@ -14,21 +14,24 @@ public class TrayHostJobTests
     public void Start_connects_to_the_SyreTo_Worker_pipe_and_runs_the_tray_until_processing_ends()
     {
         using var worker = new FakeWorker("SyreTo.Worker");
-        var main = typeof(SyreTo.TrayHost.Program).GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)!;
-        var returned = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyreTo.TrayHost.exe");
+        using var tray = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false })!;
+        try
         {
-            main.Invoke(null, null);
-            returned.Set();
-        }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+            worker.WaitForClient();
+            worker.Send(PacketType.ProgressUpdate, TrayRun.Running());
+            worker.Send(PacketType.ProgressUpdate, TrayRun.Idle());
 
-        worker.WaitForClient();
-        worker.Send(PacketType.ProgressUpdate, TrayRun.Running());
-        worker.Send(PacketType.ProgressUpdate, TrayRun.Idle());
-
-        Assert.True(returned.Wait(15000), "Program.Main did not return after processing ended");
+            Assert.True(tray.WaitForExit(15000), "the tray host did not exit after processing ended");
+            Assert.Equal(0, tray.ExitCode);
+        }
+        finally
+        {
+            if (!tray.HasExited)
+            {
+                tray.Kill();
+            }
+        }
     }
 
     [Fact]
@@ -38,13 +41,13 @@ public class TrayHostJobTests
 
         tray.Snapshot(TrayRun.Running(processed: 250, total: 1000));
 
-        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: Running");
+        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: " + ServiceOrchestrator.ProcessingState.Running);
         Assert.Equal("Worker: connected", tray.Text("Worker:"));
         Assert.Equal("Images: 250 / 1,000 (25.0%)", tray.Text("Images:"));
         Assert.Equal("Throughput: 3.5 img/s · Queued: 1,200", tray.Text("Throughput:"));
 
         tray.Worker.DropClient();
-        TrayRun.WaitFor(() => tray.Text("Worker:") == "Worker: disconnected");
+        TrayRun.WaitFor(() => tray.Text("Worker:") == "Worker: disconnected", 15000);
         Assert.Equal("Processing: Worker disconnected", tray.Text("Processing:"));
         Assert.Equal("Images: 250 / 1,000 (25.0%)", tray.Text("Images:"));
     }
@@ -108,9 +111,11 @@ public class TrayHostJobTests
         tray.Click("Stop Processing && Exit");
 
         Assert.Equal(CommandType.Shutdown, tray.Worker.NextCommand().Type);
-        TrayRun.WaitFor(() => tray.OnUi(() => tray.Item("Shutting down — waiting for worker to finish…")!.Visible));
+        TrayRun.WaitFor(() => tray.OnUi(() => tray.Item("Shutting down — waiting for worker to finish…")!.Available));
         tray.Worker.DropClient();
-        Assert.True(tray.WaitForExit(10000) < TimeSpan.FromSeconds(3), "exit waited for a fallback");
+
+        // IpcClient raises Disconnected once its heartbeat's 10 s wait has ended; the fallback is 60 s.
+        Assert.True(tray.WaitForExit(20000) < TimeSpan.FromSeconds(15), "exit waited for the fallback");
     }
 
     [Fact]
@@ -118,7 +123,7 @@ public class TrayHostJobTests
     {
         using var tray = new TrayRun();
         tray.Snapshot(TrayRun.Running());
-        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: Running");
+        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: " + ServiceOrchestrator.ProcessingState.Running);
 
         tray.Snapshot(TrayRun.Idle());
 

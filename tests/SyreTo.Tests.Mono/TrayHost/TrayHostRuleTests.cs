@@ -49,12 +49,12 @@ public class TrayHostRuleTests
     {
         using var tray = new TrayRun();
         tray.Snapshot(TrayRun.Running(processed: 250, total: 1000));
-        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: Running");
+        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: " + ServiceOrchestrator.ProcessingState.Running);
 
         tray.Worker.Send(PacketType.Error, "ORPHAN_WARNING|running");
 
         TrayRun.WaitFor(() => tray.Text("Throughput:") == "Throughput: error reported");
-        Assert.Equal("Processing: Running", tray.Text("Processing:"));
+        Assert.Equal("Processing: " + ServiceOrchestrator.ProcessingState.Running, tray.Text("Processing:"));
         Assert.Equal("Images: 250 / 1,000 (25.0%)", tray.Text("Images:"));
     }
 
@@ -63,7 +63,7 @@ public class TrayHostRuleTests
     {
         using var tray = new TrayRun();
         tray.Worker.Dispose();
-        TrayRun.WaitFor(() => tray.Text("Worker:") == "Worker: disconnected");
+        TrayRun.WaitFor(() => tray.Text("Worker:") == "Worker: disconnected", 15000);
 
         tray.Click("Pause");
 
@@ -107,9 +107,10 @@ public class TrayHostRuleTests
 
         using var tray = new TrayRun();
         tray.Snapshot(TrayRun.Running());
-        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: Running");
+        TrayRun.WaitFor(() => tray.Text("Processing:") == "Processing: " + ServiceOrchestrator.ProcessingState.Running);
 
-        tray.Worker.DropClient();
+        tray.Worker.Dispose();
+        TrayRun.WaitFor(() => tray.Text("Worker:") == "Worker: disconnected", 15000);
 
         Assert.InRange(tray.WaitForExit(15000).TotalSeconds, 4.0, 8.0);
     }

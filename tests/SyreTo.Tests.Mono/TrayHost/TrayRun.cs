@@ -1,5 +1,6 @@
-// Runs the tray host as Program.Main joins it (IpcClient, TrayHostApplicationContext,
-// Application.Run) on its own UI thread, against a FakeWorker, and reads its menu as a user sees it.
+// Runs the tray host as Program.Main joins it (IpcClient, TrayHostApplicationContext started on a
+// UI thread's message loop) against a FakeWorker, and reads its menu as a user sees it.
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
@@ -15,10 +16,9 @@ namespace SyreTo.Tests.Mono.TrayHost;
 internal sealed class TrayRun : IDisposable
 {
     private static readonly ConcurrentLog Log = new();
+    private static readonly SynchronizationContext Ui = StartUiThread();
     private readonly ManualResetEventSlim exited = new();
-    private readonly ManualResetEventSlim ready = new();
     private TrayHostApplicationContext? context;
-    private SynchronizationContext? ui;
 
     static TrayRun()
     {
@@ -36,25 +36,54 @@ internal sealed class TrayRun : IDisposable
         var pipeName = "SyreTo.Test." + Guid.NewGuid().ToString("N");
         Worker = new FakeWorker(pipeName);
         Client = new IpcClient(pipeName, LiveGalleryLogger.Instance!);
-        var thread = new Thread(() =>
+        Ui.Send(_ =>
         {
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             context = new TrayHostApplicationContext(Client);
-            ui = SynchronizationContext.Current;
+            // Application.Run(context) ends on this event; the runs here share one message loop.
+            context.ThreadExit += (_, _) => exited.Set();
             Client.Start();
-            ready.Set();
-            Application.Run(context);
-            exited.Set();
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.IsBackground = true;
-        thread.Start();
-        Assert.True(ready.Wait(15000), "the tray host did not start");
+        }, null);
         Worker.WaitForClient();
         WaitFor(() => Text("Worker:") == "Worker: connected");
     }
 
     public FakeWorker Worker { get; }
+
+    /// <summary>
+    /// One UI thread for all runs. Mono's WindowsFormsSynchronizationContext marshals every Post and
+    /// Send to the one thread that first created it in the process (another test class may have),
+    /// so this thread's context marshals through a control of its own instead.
+    /// </summary>
+    private static SynchronizationContext StartUiThread()
+    {
+        SynchronizationContext? ui = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            ui = new ControlContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return ui!;
+    }
+
+    private sealed class ControlContext : SynchronizationContext
+    {
+        private readonly Control control = new();
+
+        public ControlContext() => control.CreateControl();
+
+        public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(d, state);
+
+        public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
+
+        public override SynchronizationContext CreateCopy() => this;
+    }
 
     public IpcClient Client { get; }
 
@@ -100,7 +129,7 @@ internal sealed class TrayRun : IDisposable
     public T OnUi<T>(Func<T> read)
     {
         T result = default!;
-        ui!.Send(_ => result = read(), null);
+        Ui.Send(_ => result = read(), null);
         return result;
     }
 
@@ -114,7 +143,7 @@ internal sealed class TrayRun : IDisposable
         }
     }
 
-    /// <summary>Waits until the tray host's Application.Run returns; gives the time it took.</summary>
+    /// <summary>Waits until the tray host ends its thread's message loop; gives the time it took.</summary>
     public TimeSpan WaitForExit(int timeoutMs)
     {
         var watch = Stopwatch.StartNew();
@@ -127,19 +156,20 @@ internal sealed class TrayRun : IDisposable
 
     public void Dispose()
     {
+        // Not awaited, as Program.Main does not dispose the client either: this cancels its loops
+        // and closes the pipe; the rest of the stop ran on the message loop.
+        _ = Client.StopAsync();
         if (!exited.IsSet)
         {
-            ui!.Post(_ => context!.ExitThread(), null);
-            exited.Wait(5000);
+            Ui.Send(_ => context!.ExitThread(), null);
         }
 
-        // As in Program.Main, the client is not disposed: its loops ran on the ended message loop.
         Worker.Dispose();
     }
 
     private sealed class ConcurrentLog
     {
-        private readonly System.Collections.Concurrent.ConcurrentQueue<string> lines = new();
+        private readonly ConcurrentQueue<string> lines = new();
 
         public IEnumerable<string> Lines => lines.ToArray();
 

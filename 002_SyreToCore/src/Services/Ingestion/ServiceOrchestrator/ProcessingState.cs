@@ -7,7 +7,8 @@ public enum ProcessingState
     Starting,
     Started,
     Running,
-    Active,
+    // The worker names a running ingestion Active; clients name it Running.
+    Active = Running,
     Paused,
     Stopping
 }

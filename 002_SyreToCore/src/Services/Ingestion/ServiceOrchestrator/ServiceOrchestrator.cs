@@ -185,8 +185,12 @@ public sealed class ServiceOrchestrator : IServiceOrchestrator
             try { await finished.ConfigureAwait(false); } catch (Exception) { }
 
             _telemetryService.ProcessingStats.ProcessingEndTime = DateTime.UtcNow;
-            SetState(ProcessingState.Stopped);
-            FireProgressUpdate(true);
+            // A completed run stays Idle, which clients read as "processing finished".
+            if (_processingState != ProcessingState.Idle)
+            {
+                SetState(ProcessingState.Stopped);
+                FireProgressUpdate(true);
+            }
         }
     }
 

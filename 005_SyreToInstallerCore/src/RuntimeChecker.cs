@@ -997,10 +997,11 @@ namespace SyreTo.Installer.Core
                             tcs.TrySetCanceled();
                         });
 
-                        // The output builders are read only after the exit code arrives. Lines
-                        // delivered after Exited may still be missing, which callers treat as
-                        // empty output.
+                        // The output builders are read only after the exit code arrives and the
+                        // parameterless WaitForExit has drained the redirected streams, since lines
+                        // can still be delivered after Exited.
                         var exitCode = await tcs.Task.ConfigureAwait(false);
+                        proc.WaitForExit();
                         var outStr = stdout.ToString();
                         var errStr = stderr.ToString();
                         return (exitCode, outStr, errStr, false);

@@ -147,7 +147,7 @@ public sealed class GalleryBatchActionService : IGalleryBatchActionService
         var created = await databaseService.TryCreateTagAsync(
             name: trimmedName,
             type: TagType.Default,
-            designation: TagDesignation.UserCreated);
+            designation: TagDesignation.None);
 
         if (created != null)
         {

@@ -295,7 +295,7 @@ namespace SyreTo.Core.DataBase
                 {
                         // The channel is always completed on every path below so the consumer's
                         // enumeration can finish.
-                        await GetLibraryStatsIncrementallyAsync(patch => channel.Writer.WriteAsync(patch, cancellationToken).AsTask(), cancellationToken).ConfigureAwait(false);
+                        await StreamLibraryStatsCoreAsync(channel.Writer, cancellationToken).ConfigureAwait(false);
                         channel.Writer.TryComplete();
                     }
                     catch (OperationCanceledException ex)

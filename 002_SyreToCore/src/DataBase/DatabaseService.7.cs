@@ -107,8 +107,8 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
         }
 
         var allDirectoryKeys = candidateDirectories.Keys.ToList();
-        // AsNoTracking is enough because only IDs are read, but the Include is required: new
-        // images take StorageVolumeId from dirEntity.StorageVolume.Id.
+        // AsNoTracking is enough because only IDs are read, but the Include is required: the
+        // directory keys below are built from StorageVolume.VolumeName.
         var existingDirectories = await _dbContext.StorageDirectories
            .Include(x => x.StorageVolume)
            .AsNoTracking() // optimization if we just need the IDs

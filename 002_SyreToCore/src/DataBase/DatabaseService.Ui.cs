@@ -14,7 +14,8 @@ public partial class DatabaseService
         => GetLibraryStatsIncrementallyAsync(patch => writer.WriteAsync(patch, cancellationToken).AsTask(), cancellationToken);
 
     /// <summary>
-    /// Renames a tag, keeping its description and metadata; a null <paramref name="tagType"/> keeps its type.
+    /// Renames a tag, keeping its description, metadata and type: <paramref name="tagType"/> is taken
+    /// for the tag screen's call shape only, as a tag's type is not mutable from the editor UI.
     /// </summary>
     /// <returns>False when no tag has the id.</returns>
     public async Task<bool> UpdateTagAsync(int tagId, string name, TagType? tagType, CancellationToken cancellationToken = default)
@@ -29,7 +30,6 @@ public partial class DatabaseService
             return false;
 
         tag.Name = string.IsNullOrWhiteSpace(name) ? string.Empty : name.Trim();
-        tag.TagType = tagType ?? tag.TagType;
         tag.UpdatedAtUtc = DateTime.UtcNow;
         await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return true;

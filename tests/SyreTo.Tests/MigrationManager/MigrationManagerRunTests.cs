@@ -85,7 +85,8 @@ public sealed class MigrationManagerRunTests : IDisposable
         {
             connection.Open();
             using var command = connection.CreateCommand();
-            command.CommandText = $"DELETE FROM __EFMigrationsHistory WHERE MigrationId = '{LastMigration}'";
+            command.CommandText = "DELETE FROM __EFMigrationsHistory WHERE MigrationId = $id";
+            command.Parameters.AddWithValue("$id", LastMigration);
             command.ExecuteNonQuery();
         }
         long sizeBefore = new FileInfo(DatabasePath).Length;

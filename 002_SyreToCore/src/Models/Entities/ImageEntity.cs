@@ -59,8 +59,8 @@ public class ImageEntity
     public string? DebugNotes { get; set; }
 
     /// <summary>
-    /// Date taken as ISO text, stored for filtering; null when the date is unknown (before 1601),
-    /// the same images the gallery's date-unknown span selects by DateImageCreated.
+    /// Date taken as ISO text, stored for filtering; null when DateImageCreated is before 1601
+    /// (the default for an unknown date). The gallery's date-unknown span uses a 1900 cutoff instead.
     /// </summary>
     public string? DatetimeIso
     {

@@ -20,9 +20,9 @@ public sealed class MetadataLookupRepository
     private readonly Lazy<IReadOnlyList<FolderTagLookupEntry>> _namedLocations;
     private readonly Lazy<PersonSuggestionPatternFile> _personPatterns;
 
-    public MetadataLookupRepository(string? lookupDirectory = null)
+    public MetadataLookupRepository()
     {
-        var directory = lookupDirectory ?? Path.Combine(AppContext.BaseDirectory, "Lookups");
+        var directory = Path.Combine(AppContext.BaseDirectory, "Lookups");
         _lifeEvents = new(() => LoadFolderTags(Path.Combine(directory, "lifeevents.json")));
         _events = new(() => LoadFolderTags(Path.Combine(directory, "events.json")));
         _namedLocations = new(() => MapLocations(Load<NamedLocationLookupFile>(Path.Combine(directory, "namedlocations.json"))));

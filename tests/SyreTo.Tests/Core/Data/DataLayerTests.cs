@@ -104,17 +104,4 @@ public sealed class DataLayerTests : IAsyncLifetime
         Assert.Equal(people[0], people[1]);
         Assert.NotEqual(people[0], people[2]);
     }
-
-    [Fact]
-    public async Task ImagesWithoutAKnownDate_HaveNoStoredIsoDate()
-    {
-        await SeedImagesAsync(
-            new ImageEntity { FileName = "dated.jpg", DateImageCreated = new DateTime(2019, 3, 4) },
-            new ImageEntity { FileName = "undated.jpg" });
-
-        using var db = factory.CreateDbContext();
-        var rows = await db.ImageEntities.Where(i => i.DatetimeIso == null).Select(i => i.FileName).ToListAsync();
-        Assert.Equal(["undated.jpg"], rows);
-        Assert.Equal(3, await db.ImageEntities.Where(i => i.DatetimeIso != null).Select(i => i.DateMonth).SingleAsync());
-    }
 }

@@ -147,7 +147,7 @@ public sealed class ServiceOrchestrator : IServiceOrchestrator
                 _folderStatisticsTracker, _databasePollerTrigger);
             discoveryTask = Task.Run(() => discovery.StartAllAsync(directories, token), CancellationToken.None);
 
-            SetState(ProcessingState.Active);
+            SetState(ProcessingState.Running);
             FireProgressUpdate(true);
 
             bool completed = await PollAsync(discovery, autoCompleteIngestion, token).ConfigureAwait(false);

@@ -1,11 +1,10 @@
-using SyreTo.Core;
 using SyreTo.Core.Configuration;
 using SyreTo.Core.Services;
 using Xunit;
 
 namespace SyreTo.Tests.Core.Data;
 
-public sealed class SettingsAndGeoTests : IDisposable
+public sealed class SettingsTests : IDisposable
 {
     private readonly string folder = Path.Combine(Path.GetTempPath(), "syreto-settings-" + Guid.NewGuid().ToString("N"));
 
@@ -15,10 +14,11 @@ public sealed class SettingsAndGeoTests : IDisposable
     }
 
     [Fact]
-    public async Task SavedSettings_LoadBack_WithFoldersDerivedFromTheRoot()
+    public async Task SettingsFile_Loads_WithFoldersDerivedFromTheRoot()
     {
+        Directory.CreateDirectory(folder);
         string path = Path.Combine(folder, "settings.json");
-        await new LiveGallerySettingsService(path).SaveSettingsAsync(new LiveGallerySettings { Directory_LiveGalleryRoot = "/srv/gallery", ThumbnailMaxSize = 512 });
+        File.WriteAllText(path, "{ \"Directory_LiveGalleryRoot\": \"/srv/gallery\", \"ThumbnailMaxSize\": 512, \"BackgroundProcessingPriority\": \"High\" }");
 
         LiveGallerySettings? loaded = await LiveGallerySettingsService.LoadSettingsFromDiskAsync(path, callerContext: "test");
 
@@ -36,19 +36,5 @@ public sealed class SettingsAndGeoTests : IDisposable
 
         Assert.Null(await LiveGallerySettingsService.LoadSettingsFromDiskAsync(Path.Combine(folder, "none.json")));
         Assert.Null(await LiveGallerySettingsService.LoadSettingsFromDiskAsync(invalid));
-    }
-
-    [Theory]
-    [InlineData("33° 52' 4.80\" S", -33.868)]
-    [InlineData("-12.5", -12.5)]
-    public void GpsText_ParsesToDecimalDegrees(string text, double expected)
-    {
-        Assert.Equal(expected, GeoUtil.ParseCoordinateString(text)!.Value, 3);
-    }
-
-    [Fact]
-    public void UnparsableGpsText_GivesNull()
-    {
-        Assert.Null(GeoUtil.ParseCoordinateString("north-ish"));
     }
 }

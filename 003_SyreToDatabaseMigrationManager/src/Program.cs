@@ -70,8 +70,10 @@ internal class Program
 
             // The logger is set up only after settings load, so every earlier failure is reported
             // through the console alone.
-            var loggerConfiguration = LoggerAndSettingsFactory.Get_LiveGalleryLoggerConfiguration(settings);
-            LiveGalleryLogger.Initialize(loggerConfiguration);
+            // Settings without a root have no logs folder either; the logger is then left unset so
+            // the data-folder check below is reached.
+            if (!string.IsNullOrWhiteSpace(settings.Directory_Logs))
+                LiveGalleryLogger.Initialize(LoggerAndSettingsFactory.Get_LiveGalleryLoggerConfiguration(settings));
 
             LiveGalleryLogger.Instance?.LogInformation($"MigrationManager: Starting migration with settings: {settingsPath}");
 
@@ -83,6 +85,7 @@ internal class Program
             if (string.IsNullOrWhiteSpace(dbFilePath))
                 {
                 LiveGalleryLogger.Instance?.LogCritical($"MigrationManager: DatabaseFilePath is missing in settings.");
+                Console.WriteLine("MigrationManager: DatabaseFilePath is missing in settings.");
                 return (int)MigrationExitCode.DatabaseMissing;
             }
 

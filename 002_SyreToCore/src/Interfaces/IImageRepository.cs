@@ -14,6 +14,10 @@ public interface IImageRepository
 
     Task<HashSet<string>> GetExistingImagePathsForMediaSourceDirectoryEntityAsync(int mediaSourceDirectoryEntityId, CancellationToken cancellationToken);
 
+    Task<IReadOnlyDictionary<string, int>> GetImageIdsByPathsAsync(IReadOnlyCollection<string> fullPaths, CancellationToken cancellationToken = default);
+
+    Task MarkImageMissingAsync(int imageId, CancellationToken cancellationToken = default);
+
     Task<List<ImageEntity>> HandleFileDiscoveredResultAsync(List<FileDiscoveredResult> fileDiscoveredResults, CancellationToken cancellationToken);
 
     Task<int> HandleThumbnailCreationResultAsync(List<ThumbnailCreationResult> thumbnailCreationResults, CancellationToken cancellationToken);

@@ -605,6 +605,7 @@ public class IpcServer
                 ProcessingState = snapshot.State,
                 TotalItems = snapshot.TotalImageCount,
                 ProcessedItems = snapshot.Services?.Sum(s => s.ProcessedThisSession) ?? 0,
+                QueuedItems = snapshot.Services?.Sum(s => s.InboundQueueDepth) ?? 0,
                 TotalImagesOnDisk = snapshot.TotalImagesOnDisk,
                 TotalImagesProcessedThisSession = snapshot.TotalImagesProcessedThisSession,
                 TotalMediaSourceDirectoriesCount = snapshot.TotalMediaSourceDirectoriesCount,

@@ -69,6 +69,34 @@ public sealed class FacePipelineTests : IDisposable
         Assert.Equal(2, Directory.GetFiles(settings.Directory_CroppedFaces).Length);
     }
 
+    [Fact]
+    public async Task ImagesRunBeforeTheModelsArrived_GetFacesOnALaterRun()
+    {
+        string models = Path.Combine(root, "models");
+        string photos = Path.Combine(root, "photos");
+        Directory.CreateDirectory(photos);
+        using (var image = new Image<Rgb24>(640, 480, new Rgb24(200, 150, 120)))
+            image.SaveAsJpeg(Path.Combine(photos, "a.jpg"));
+        var settings = new LiveGallerySettings { Directory_LiveGalleryRoot = Path.Combine(root, "gallery"), FaceModelsPath = models };
+        LiveGalleryLogger.Initialize(new LiveGalleryLoggerConfiguration { LogDirectory = settings.Directory_Logs, SessionTimestamp = "test" });
+        async Task<LiveGalleryManager> RunAsync()
+        {
+            var manager = new LiveGalleryManager(settings, NewTelemetry(settings), LiveGalleryLogger.Instance!, applyMigrations: true);
+            await manager.InitializeAsync(CancellationToken.None);
+            await manager.DatabaseService.AddMediaSourceDirectoryAsync(photos);
+            await manager.ServiceOrchestrator.StartAllAsync(CancellationToken.None, autoCompleteIngestion: true).WaitAsync(TimeSpan.FromSeconds(90));
+            return manager;
+        }
+
+        await RunAsync();
+        Directory.CreateDirectory(models);
+        TinyOnnx.WriteDetector(Path.Combine(models, FacialRecognitionService.DetectionModelFileName));
+        TinyOnnx.WriteEncoder(Path.Combine(models, FacialRecognitionService.RecognitionModelFileName));
+        var later = await RunAsync();
+
+        Assert.Equal(1, await later.DatabaseService.GetTotalFaceCountAsync());
+    }
+
     private static TelemetryService NewTelemetry(LiveGallerySettings settings)
         => new(new SyreTo.Core.DataBase.DatabaseService(new SyreTo.Core.SyreTo_DbContextFactory(settings), settings, LiveGalleryLogger.Instance!), LiveGalleryLogger.Instance!);
 }

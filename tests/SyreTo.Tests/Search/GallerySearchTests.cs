@@ -1,5 +1,9 @@
+using System.Threading.Channels;
+using SyreTo.Core.Interfaces;
+using SyreTo.Core.Logging;
 using SyreTo.Core.Models;
 using SyreTo.Core.Models.Gallery;
+using SyreTo.Core.Services.Ingestion;
 using SyreTo.Winui3.Services.Display;
 using Xunit;
 
@@ -68,6 +72,32 @@ public sealed class GallerySearchTests : IAsyncLifetime
         Assert.Equal(2, snapshot.TotalImageCount);
         var personRows = await library.Search.GetFlatGalleryStreamAsync(byPerson, library.Settings.Directory_Thumbnails, 0, 100);
         Assert.Equal(["#2024-03", "b.jpg", "#2023-12", "c.jpg"], Names(personRows.Rows));
+    }
+
+    [Fact]
+    public async Task PhotoDeletedFromDisk_LeavesTheGallery_AfterTheNextScan()
+    {
+        var source = (await library.Db.GetMediaSourceDirectoriesAsync(CancellationToken.None)).Single();
+        File.Delete(Path.Combine(source.Path, "b.jpg"));
+        var known = await library.Db.GetExistingImagePathsForMediaSourceDirectoryEntityAsync(source.Id, CancellationToken.None);
+        IReadOnlyList<int>? deleted = null;
+        using var scanner = new FileSystemService(source, known, library.Settings, LiveGalleryLogger.Instance!, null, library.Db, ids => deleted = ids);
+        await scanner.StartMonitoringAsync(Channel.CreateUnbounded<IPhotoProcessingResult>().Writer, CancellationToken.None);
+
+        Assert.Equal([library.Ids["b.jpg"]], deleted);
+        Assert.Equal(3, (await library.Search.GetGallerySnapshotAsync(GalleryFilter())).TotalImageCount);
+    }
+
+    [Fact]
+    public async Task TagGallery_OpenedAfterAllPhotos_CountsOnlyTheTaggedPhotos()
+    {
+        var tag = await library.Db.TryCreateTagAsync("Family");
+        await library.Db.BulkTagImagesAsync(tag!.Id, [library.Ids["a.jpg"], library.Ids["c.jpg"]]);
+        Assert.Equal(4, (await library.Search.GetGallerySnapshotAsync(GalleryFilter())).TotalImageCount);
+
+        var byTag = GalleryFilter();
+        byTag.TagIds = [tag.Id];
+        Assert.Equal(2, (await library.Search.GetGallerySnapshotAsync(byTag)).TotalImageCount);
     }
 
     [Fact]

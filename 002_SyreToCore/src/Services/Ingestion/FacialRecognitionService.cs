@@ -13,7 +13,8 @@ namespace SyreTo.Core.Services.Ingestion;
 /// Face stage: SCRFD detection, alignment and ArcFace embedding (OnnxFaceEnginePipeline) for each
 /// valid image, one FaceRegion per accepted face. The models are det_500m.onnx and w600k_r50.onnx
 /// in LiveGallerySettings.FaceModelsPath, loaded on first use; when they cannot be loaded every
-/// image gets a failed result, so it is not retried this session and identity resolution skips it.
+/// image gets a failed result, so it is not retried this session (the orchestrator queues an image
+/// once per run) and identity resolution skips it; a later run tries it again.
 /// </summary>
 public sealed class FacialRecognitionService : PhotoProcessingServiceBase, IPhotoProcessingService
 {
@@ -32,13 +33,14 @@ public sealed class FacialRecognitionService : PhotoProcessingServiceBase, IPhot
         _pipeline = new Lazy<OnnxFaceEnginePipeline?>(LoadPipeline, LazyThreadSafetyMode.ExecutionAndPublication);
     }
 
-    /// <summary>Valid images (metadata read) with no result from this stage yet.</summary>
+    /// <summary>Valid images (metadata read) with no successful result from this stage yet.</summary>
     public override Expression<Func<ImageEntity, bool>> WorkFilterPredicate =>
         image =>
             image.IsValidImage == true &&
             !image.ImageProcessingServiceResults.Any(result =>
                 result.ImageProcessingService != null &&
-                result.ImageProcessingService.ServiceName == nameof(FacialRecognitionService));
+                result.ImageProcessingService.ServiceName == nameof(FacialRecognitionService) &&
+                result.Success);
 
     public override bool RequiresThumbnailItems => true;
 

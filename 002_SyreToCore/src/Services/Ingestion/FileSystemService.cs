@@ -12,7 +12,8 @@ namespace SyreTo.Core.Services.Ingestion;
 /// <summary>
 /// Scans one media source folder (recursively, skipping hidden and system folders) for image files
 /// whose extension the licence allows, and writes each file not yet in the database to the
-/// discovery channel as a <see cref="FileDiscoveredResult"/>.
+/// discovery channel as a <see cref="FileDiscoveredResult"/>. Known files no longer found are
+/// marked missing.
 /// </summary>
 public sealed class FileSystemService : IDisposable
 {
@@ -76,10 +77,12 @@ public sealed class FileSystemService : IDisposable
 
             var license = await new LicenseService().GetLicenseAsync().ConfigureAwait(false);
             var allowedExtensions = GetSupportedImageFormatsHashset(license.SupportedFormats);
+            var vanishedPaths = new HashSet<string>(_existingPaths, StringComparer.OrdinalIgnoreCase);
 
             foreach (var file in EnumerateImageFiles(_directory.Path, allowedExtensions, _logger))
             {
                 token.ThrowIfCancellationRequested();
+                vanishedPaths.Remove(file.Path);
                 if (file.IsHiddenOrSystem)
                     continue;
 
@@ -99,7 +102,14 @@ public sealed class FileSystemService : IDisposable
                 newFiles++;
             }
 
-            _logger.LogInformation($"[FileSystemService] {_directory.Path}: {imagesFound} image files, {newFiles} new.");
+            // Known files no longer on disk are marked missing.
+            var deletedIds = (await _imageRepository.GetImageIdsByPathsAsync(vanishedPaths, token).ConfigureAwait(false)).Values.ToList();
+            foreach (var id in deletedIds)
+                await _imageRepository.MarkImageMissingAsync(id, token).ConfigureAwait(false);
+            if (deletedIds.Count > 0)
+                _onDeletedFilesSerialized?.Invoke(deletedIds);
+
+            _logger.LogInformation($"[FileSystemService] {_directory.Path}: {imagesFound} image files, {newFiles} new, {deletedIds.Count} missing.");
         }
         catch (OperationCanceledException)
         {

@@ -228,6 +228,14 @@ public partial class SearchService : ISearchService
                 hash = hash * 31 + personHash;
                 hash = hash * 31 + (int)filter.PersonFilterMode;
             }
+
+            if (filter.TagIds.Count > 0)
+            {
+                int tagIdHash = 0;
+                foreach (var tagId in filter.TagIds)
+                    tagIdHash ^= tagId;
+                hash = hash * 31 + tagIdHash;
+            }
             
             if (filter.DateTaken != null)
             {

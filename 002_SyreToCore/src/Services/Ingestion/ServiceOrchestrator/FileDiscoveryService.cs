@@ -136,26 +136,26 @@ public class FileDiscoveryService : IFileDiscoveryService
             Interlocked.Increment(ref _batchesInFlight);
             try
             {
-            processingResults.Add(first);
-            for (var i = 1; i < _configuration.MinimumBatchProcessingSize_FileSystem; i++)
-            {
-                if (!reader.TryRead(out var next))
-                    break;
-                processingResults.Add(next);
-            }
-
-            if (processingResults.Any())
-            {
-                // Only discovery results are persisted; other result kinds in the batch are
-                // dropped.
-                var savedImages = await _imageRepository.HandleFileDiscoveredResultAsync(processingResults.OfType<FileDiscoveredResult>().ToList(), cancellationToken).ConfigureAwait(false);
-                if (savedImages.Count > 0)
+                processingResults.Add(first);
+                for (var i = 1; i < _configuration.MinimumBatchProcessingSize_FileSystem; i++)
                 {
-                    TelemetryService.UpdateDatabaseStat("TotalMediaItems", savedImages.Count);
-                    // Consumers are woken only when rows were actually saved.
-                    _newDataSignal?.Set();
+                    if (!reader.TryRead(out var next))
+                        break;
+                    processingResults.Add(next);
                 }
-            }
+
+                if (processingResults.Any())
+                {
+                    // Only discovery results are persisted; other result kinds in the batch are
+                    // dropped.
+                    var savedImages = await _imageRepository.HandleFileDiscoveredResultAsync(processingResults.OfType<FileDiscoveredResult>().ToList(), cancellationToken).ConfigureAwait(false);
+                    if (savedImages.Count > 0)
+                    {
+                        TelemetryService.UpdateDatabaseStat("TotalMediaItems", savedImages.Count);
+                        // Consumers are woken only when rows were actually saved.
+                        _newDataSignal?.Set();
+                    }
+                }
             }
             finally
             {

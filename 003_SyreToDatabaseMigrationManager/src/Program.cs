@@ -70,10 +70,11 @@ internal class Program
 
             // The logger is set up only after settings load, so every earlier failure is reported
             // through the console alone.
+            var loggerConfiguration = LoggerAndSettingsFactory.Get_LiveGalleryLoggerConfiguration(settings);
             // Settings without a root have no logs folder either; the logger is then left unset so
             // the data-folder check below is reached.
             if (!string.IsNullOrWhiteSpace(settings.Directory_Logs))
-                LiveGalleryLogger.Initialize(LoggerAndSettingsFactory.Get_LiveGalleryLoggerConfiguration(settings));
+                LiveGalleryLogger.Initialize(loggerConfiguration);
 
             LiveGalleryLogger.Instance?.LogInformation($"MigrationManager: Starting migration with settings: {settingsPath}");
 

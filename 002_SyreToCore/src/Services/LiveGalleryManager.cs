@@ -1,7 +1,9 @@
+using CommunityToolkit.Mvvm.Messaging;
 using SyreTo.Core.Configuration;
 using SyreTo.Core.DataBase;
 using SyreTo.Core.Interfaces;
 using SyreTo.Core.Logging;
+using SyreTo.Core.Messages;
 using SyreTo.Core.Services.Ingestion.ServiceOrchestrator;
 using SyreTo.Core.Services.Telemetry;
 
@@ -49,10 +51,13 @@ public sealed class LiveGalleryManager : ILiveGalleryManager
             return;
 
         _logger.LogInformation($"[LiveGalleryManager] Initialising (settings: {_migrationSettingsPathProvider.GetSettingsFilePath()})");
+        WeakReferenceMessenger.Default.Send(new InitializationProgressMessage("Opening the library database...", InitializationSeverity.Informational, 1, 3));
         DatabaseService = new DatabaseService(new SyreTo_DbContextFactory(LiveGallerySettings), LiveGallerySettings, _logger);
         if (_applyMigrations)
             await DatabaseService.InitialiseDatabaseAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
 
+        WeakReferenceMessenger.Default.Send(new InitializationProgressMessage("Starting the processing services...", InitializationSeverity.Informational, 2, 3));
         ServiceOrchestrator = new Ingestion.ServiceOrchestrator.ServiceOrchestrator(DatabaseService, LiveGallerySettings, _logger, TelemetryService);
+        WeakReferenceMessenger.Default.Send(new InitializationProgressMessage("Library ready", InitializationSeverity.Success, 3, 3));
     }
 }

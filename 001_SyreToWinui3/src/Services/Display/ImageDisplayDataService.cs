@@ -30,7 +30,7 @@ public class ImageDisplayDataService : ObservableObject
     /// captured here, so a new search needs a new delegate. Any failure is logged and returned as
     /// an empty collection, which the collection reads as the end of the data.
     /// </summary>
-    private Func<int, int, Task<SyreTo.Core.ViewModels.ImageModelCollection>> GetFetchFunctionOffset(string? searchText)
+    private Func<int, int, Task<SyreTo.Core.Models.ImageModelCollection>> GetFetchFunctionOffset(string? searchText)
     {
         return async (offset, take) =>
         {
@@ -43,7 +43,6 @@ public class ImageDisplayDataService : ObservableObject
                     .GetAllImagesByOffsetAsync(
                         offset,
                         take,
-                        _liveGalleryManager.LiveGallerySettings,
                         safeSearch,
                         System.Threading.CancellationToken.None)
                     .ConfigureAwait(false);
@@ -54,7 +53,7 @@ public class ImageDisplayDataService : ObservableObject
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine("[Loader] Exception: " + ex.Message);
-                return new SyreTo.Core.ViewModels.ImageModelCollection();
+                return new SyreTo.Core.Models.ImageModelCollection();
             }
         };
     }
@@ -62,7 +61,7 @@ public class ImageDisplayDataService : ObservableObject
     /// <summary>
     /// Page-based variant: its arguments are a page index and a page size, not an item offset.
     /// </summary>
-    private Func<int, int, Task<SyreTo.Core.ViewModels.ImageModelCollection>> GetFetchFunctionPaged(string? searchText)
+    private Func<int, int, Task<SyreTo.Core.Models.ImageModelCollection>> GetFetchFunctionPaged(string? searchText)
     {
         return async (pageIndex, pageSize) =>
         {
@@ -74,7 +73,6 @@ public class ImageDisplayDataService : ObservableObject
                     .GetAllImagesAsync(
                         pageIndex,
                         pageSize,
-                        _liveGalleryManager.LiveGallerySettings,
                         safeSearch,
                         System.Threading.CancellationToken.None)
                     .ConfigureAwait(false);
@@ -85,7 +83,7 @@ public class ImageDisplayDataService : ObservableObject
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine("[Loader] Exception: " + ex.Message);
-                return new SyreTo.Core.ViewModels.ImageModelCollection();
+                return new SyreTo.Core.Models.ImageModelCollection();
             }
         };
     }

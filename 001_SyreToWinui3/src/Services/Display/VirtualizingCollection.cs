@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices.WindowsRuntime;
-using SyreTo.Core.ViewModels;
+using SyreTo.Core.Models;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml.Data;
 using Windows.Foundation;
@@ -10,10 +10,10 @@ namespace SyreTo.Winui3.Services.Display;
 /// <summary>
 /// Incremental loading collection that lazy-loads records from the database in pages.
 /// </summary>
-public class VirtualizingCollection : ObservableCollection<SyreTo.Core.ViewModels.ImageModel>, ISupportIncrementalLoading, IItemsRangeInfo, IDisposable
+public class VirtualizingCollection : ObservableCollection<SyreTo.Core.Models.ImageModel>, ISupportIncrementalLoading, IItemsRangeInfo, IDisposable
 {
-    private readonly Func<int, int, Task<SyreTo.Core.ViewModels.ImageModelCollection>> _fetchFunc;
-    private readonly List<SyreTo.Core.ViewModels.ImageModel> _items;
+    private readonly Func<int, int, Task<SyreTo.Core.Models.ImageModelCollection>> _fetchFunc;
+    private readonly List<SyreTo.Core.Models.ImageModel> _items;
     private readonly int _defaultPageSize;
     private int _totalCount;
     private int _currentOffset;

@@ -6,7 +6,9 @@
 #   SyreTo-<version>.zip              install package: App/ and Installer/, extracted into the install root
 #   app-bundle.zip(.sha256/.version)  update bundle for <root>/App
 #   installer-bundle.zip(...)         update bundle for <root>/Installer
-# App/SyreTo.exe is the stand-in app from stubs/app; Installer/ is the built installer, if built.
+# App/SyreTo.exe is the stand-in app from stubs/app; beside it the real migration manager (published
+# from 003, run with dotnet) and its stand-in launcher App/SyreTo.DatabaseMigrationManager.exe;
+# Installer/ is the built installer, if built.
 # Usage: stubs/make-feed.sh <feed-dir> [version]
 set -euo pipefail
 feed=$(realpath -m "$1"); version=${2:-1.0.0}
@@ -16,6 +18,10 @@ work=$(mktemp -d); trap 'rm -rf "$work"' EXIT
 mkdir -p "$feed" "$work/pkg/App" "$work/pkg/Installer"
 
 mcs -nologo -out:"$work/pkg/App/SyreTo.exe" -r:System.Core "$here/app/SyreTo.cs"
+rid=$(dotnet --info | awk '/RID:/ { print $2; exit }')   # this machine's native libraries only
+dotnet publish "$here/../003_SyreToDatabaseMigrationManager/SyreTo.DatabaseMigrationManager.csproj" -c Debug -r "$rid" \
+  --self-contained false -p:UseAppHost=false -o "$work/pkg/App" --nologo -v q >&2
+mcs -nologo -out:"$work/pkg/App/SyreTo.DatabaseMigrationManager.exe" -r:System.Core "$here/app/MigrationManagerLauncher.cs"
 if [ -d "$installer_bin" ]; then cp "$installer_bin"/*.exe "$installer_bin"/*.dll "$installer_bin"/*.config "$work/pkg/Installer/"; fi
 echo "$version" > "$work/pkg/App/VERSION"; echo "$version" > "$work/pkg/Installer/VERSION"
 

@@ -14,7 +14,9 @@ namespace SyreTo.Installer.Pages
     /// <summary>
     /// Installs (or, in repair mode, reinstalls) the newest build listed in the builds feed's
     /// builds.json into the install root, after checking the package's SHA-256. Running SyreTo
-    /// processes are stopped first. Moves on by itself when done; a failure offers Try Again.
+    /// processes are stopped first. A fresh install then names the chosen gallery folder in the
+    /// programs' settings file and creates the database with the installed migration manager; a
+    /// repair reads the folder back from that file. Moves on by itself when done; a failure offers Try Again.
     /// </summary>
     public sealed class InstallOperationPage : WizardPageBase, IWizardPage
     {
@@ -116,7 +118,13 @@ namespace SyreTo.Installer.Pages
                 {
                     Directory.CreateDirectory(InstallerSession.GalleryRootPath);
                     Log($"Gallery storage folder: {InstallerSession.GalleryRootPath}");
+                    var settingsPath = InstallerManager.SaveGalleryRoot(InstallerSession.GalleryRootPath);
+                    Log($"Settings file: {settingsPath}");
+                    if (await manager.RunMigrationManagerAsync(installRoot, settingsPath).ConfigureAwait(false) != 0)
+                        throw new InvalidOperationException("The gallery database could not be created.");
                 }
+                else
+                    InstallerSession.GalleryRootPath = InstallerManager.ReadGalleryRoot() ?? InstallerSession.GalleryRootPath;
                 ShortcutHelper.CreateStartMenuShortcut(Path.Combine(installRoot, "App", "SyreTo.exe"), "SyreTo");
 
                 succeeded = true;

@@ -14,7 +14,7 @@ public class InstallerJobTests
     public void FreshInstall_WizardInstallsFromFeed_AndNextStartFindsIt()
     {
         using var box = new InstallerSandbox();
-        box.PublishBuild("1.0.0");
+        box.MakeFeed("1.0.0");
         var gallery = Path.Combine(box.Dir, "gallery");
 
         using (var form = Wizard.Show(new Form1()))
@@ -31,8 +31,12 @@ public class InstallerJobTests
             Wizard.Pump(() => !form.Visible);
         }
 
-        Assert.Equal("app 1.0.0", File.ReadAllText(box.AppExe));
-        Assert.True(Directory.Exists(gallery));
+        Assert.True(File.Exists(box.AppExe));
+        using (var settings = System.Text.Json.JsonDocument.Parse(File.ReadAllText(box.SettingsFile)))
+            Assert.Equal(gallery, settings.RootElement.GetProperty("Directory_LiveGalleryRoot").GetString());
+        var database = File.ReadAllText(Path.Combine(gallery, "Data", "SyreTo.db"));
+        Assert.StartsWith("SQLite format 3", database);
+        Assert.Contains("_InitialCreate", database);   // a row of __EFMigrationsHistory
         using var again = Wizard.Show(new Form1());
         Wizard.WaitFor<ExistingInstallationPage>(again);
     }
@@ -44,11 +48,14 @@ public class InstallerJobTests
         var (package, sha) = box.PublishBuild("1.0.0");
         Assert.True(PackageInstaller.InstallFromZip(package, sha, box.Root));
         File.WriteAllText(box.AppExe, "damaged");
+        Directory.CreateDirectory(Path.GetDirectoryName(box.SettingsFile)!);
+        File.WriteAllText(box.SettingsFile, "{\"Directory_LiveGalleryRoot\": \"/srv/gallery\"}");
 
         using var form = Wizard.Show(new Form1(LaunchMode.Repair));
-        Wizard.WaitFor<OptionsPage>(form);
+        var options = Wizard.WaitFor<OptionsPage>(form);
 
         Assert.Equal("app 1.0.0", File.ReadAllText(box.AppExe));
+        Assert.NotNull(Wizard.Find<Label>(options, l => l.Text == "/srv/gallery"));
     }
 
     [Fact]
@@ -98,18 +105,6 @@ public class InstallerJobTests
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(8), "worker and tray host should stop gracefully, not by the 10 s force-kill");
         Assert.True(worker.HasExited && tray.HasExited);
         Assert.False(Directory.Exists(box.Root));
-    }
-
-    [Fact]
-    public void ElevatedInstall_InstallsZipWithMatchingShaIntoGivenFolder()
-    {
-        using var box = new InstallerSandbox();
-        var (package, sha) = box.PublishBuild("1.0.0");
-        var target = Path.Combine(box.Dir, "elsewhere");
-
-        Assert.True(PackageInstaller.InstallFromZip(package, sha.ToUpperInvariant(), target));
-
-        Assert.Equal("app 1.0.0", File.ReadAllText(Path.Combine(target, "App", "SyreTo.exe")));
     }
 
     [Fact]

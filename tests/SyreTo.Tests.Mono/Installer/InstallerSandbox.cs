@@ -10,7 +10,8 @@ namespace SyreTo.Tests.Mono.Installer;
 
 /// <summary>
 /// A temporary working folder for one test: the install root (Program Files is the working
-/// folder under Mono), a folder builds feed, the stand-in package store, and stubs/bin on PATH.
+/// folder under Mono), a folder builds feed, the stand-in package store, stubs/bin on PATH, and
+/// its own local application data (XDG_DATA_HOME) for the settings file.
 /// </summary>
 internal sealed class InstallerSandbox : IDisposable
 {
@@ -30,7 +31,10 @@ internal sealed class InstallerSandbox : IDisposable
         SetEnv(InstallerManager.BuildsFeedVariable, Feed);
         SetEnv("SYRETO_STUB_APPX", Path.Combine(Dir, "appx"));
         SetEnv("PATH", StubsBin() + ":" + Environment.GetEnvironmentVariable("PATH"));
+        SetEnv("XDG_DATA_HOME", Path.Combine(Dir, "data"));
     }
+
+    public string SettingsFile => Path.Combine(Dir, "data", "SyreTo", "settings.json");
 
     public void SetEnv(string name, string? value)
     {
@@ -65,6 +69,15 @@ internal sealed class InstallerSandbox : IDisposable
         File.WriteAllText(Path.Combine(Feed, "builds.json"),
             $"[{{\"zip\":\"{Path.GetFileName(package)}\",\"sha256\":\"{sha}\",\"datetime\":\"{version}\"}}]");
         return (package, sha);
+    }
+
+    /// <summary>Writes the feed with stubs/make-feed.sh: the stand-in app and the real migration manager.</summary>
+    public void MakeFeed(string version)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("bash",
+            $"\"{Path.Combine(StubsBin(), "..", "make-feed.sh")}\" \"{Feed}\" {version}") { UseShellExecute = false })!;
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
     }
 
     /// <summary>Starts a native process named <paramref name="name"/> (a copy of sleep).</summary>

@@ -263,6 +263,9 @@ public partial class App : Application
         // Rebuild the host with updated settings so real services are available
         await app.RebuildHostAsync();
 
+        await GetService<LiveGalleryManager>().InitializeAsync();
+        ConnectIpcClient();
+
         app.RecreateShell();
 
 
@@ -404,6 +407,24 @@ public partial class App : Application
                 }
             }
 
+            ConnectIpcClient();
+
+            // Ensure the window is shown.
+            LoggerManager.LogMessage($"⚡ [T+{GlobalStartupStopwatch.ElapsedMilliseconds}ms] MainWindow.Activate() — window visible from here");
+            // The window is activated only after the IPC handlers are attached, so no early
+            // snapshot is missed by the UI.
+            MainWindow.Activate();
+            LoggerManager.LogMessage($"⚡ [T+{GlobalStartupStopwatch.ElapsedMilliseconds}ms] OnLaunched END");
+        }
+        catch (Exception ex)
+        {
+            LoggerManager.LogMessage($"❌ OnLaunched exception: {ex}");
+            throw;
+        }
+    }
+
+    private static void ConnectIpcClient()
+    {
             // Initialize IPC Client to connect to the existing Worker
             try
             {
@@ -505,19 +526,6 @@ public partial class App : Application
             {
                 LoggerManager.LogMessage($"Failed to initialize IPC connection: {ex}");
             }
-
-            // Ensure the window is shown.
-            LoggerManager.LogMessage($"⚡ [T+{GlobalStartupStopwatch.ElapsedMilliseconds}ms] MainWindow.Activate() — window visible from here");
-            // The window is activated only after the IPC handlers are attached, so no early
-            // snapshot is missed by the UI.
-            MainWindow.Activate();
-            LoggerManager.LogMessage($"⚡ [T+{GlobalStartupStopwatch.ElapsedMilliseconds}ms] OnLaunched END");
-        }
-        catch (Exception ex)
-        {
-            LoggerManager.LogMessage($"❌ OnLaunched exception: {ex}");
-            throw;
-        }
     }
 
 

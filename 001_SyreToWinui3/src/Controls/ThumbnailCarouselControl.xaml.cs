@@ -55,6 +55,7 @@ public sealed partial class ThumbnailCarouselControl : UserControl
     private Microsoft.UI.Xaml.Controls.Border? _overlayBorder;
     private Microsoft.UI.Xaml.Controls.Image? _overlayImage;
     private Storyboard? _activeOverlaySb;
+    private int _loadVersion;
 
     public event EventHandler<SyreTo.Core.Models.ImageModel>? ImageTapped;
     public event EventHandler? PreviousRequested;
@@ -185,6 +186,9 @@ public sealed partial class ThumbnailCarouselControl : UserControl
         if (DatabaseService == null || CurrentImage == null)
             return;
 
+        // Only the most recently started load may replace the items.
+        int version = ++_loadVersion;
+
         // On any failure the strip keeps its previous items.
         try
         {
@@ -193,6 +197,8 @@ public sealed partial class ThumbnailCarouselControl : UserControl
                 availableWidth, TileWidthPixels, TileSpacingPixels);
 
             var images = await FetchAdjacentImagesAsync(CurrentImage, maxThumbnails);
+            if (version != _loadVersion)
+                return;
             ApplyItemsSource(images);
         }
         catch (Exception)

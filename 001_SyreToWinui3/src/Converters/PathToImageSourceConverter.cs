@@ -49,8 +49,11 @@ public class PathToImageSourceConverter : IValueConverter
         Interlocked.Increment(ref _convertAttemptCount);
         if (value is string path && !string.IsNullOrEmpty(path))
         {
+            // Bitmaps are cached per decode size, so each size gets its own entry.
+            var cacheKey = $"{DecodeSize}|{path}";
+
             // A cache hit counts as a success without creating a new bitmap.
-            if (TryGetCachedBitmap(path, out var cached) && cached != null)
+            if (TryGetCachedBitmap(cacheKey, out var cached) && cached != null)
             {
                 Interlocked.Increment(ref _convertSuccessCount);
                 return cached;
@@ -71,7 +74,7 @@ public class PathToImageSourceConverter : IValueConverter
                     DecodePixelType = Microsoft.UI.Xaml.Media.Imaging.DecodePixelType.Logical,
                     DecodePixelHeight = DecodeSize
                 };
-                CacheBitmap(path, bitmap);
+                CacheBitmap(cacheKey, bitmap);
                 Interlocked.Increment(ref _convertSuccessCount);
                 return bitmap;
             }

@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml.Data;
 using System;
+using System.Globalization;
 
 namespace SyreTo.Winui3.Converters;
 
@@ -17,9 +18,9 @@ public class ScaleValueConverter : IValueConverter
         }
 
         double scale = 1d;
-        // Parsed with the current culture. A missing or unparseable factor leaves scale at 1. For
+        // Parsed with the invariant culture. A missing or unparseable factor leaves scale at 1. For
         // example, "0.5" with 200 gives 100.
-        if (parameter is string factor && double.TryParse(factor, out var parsed))
+        if (parameter is string factor && double.TryParse(factor, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed))
         {
             scale = parsed;
         }

@@ -118,11 +118,10 @@ internal sealed class AdjacentImageBuffer
         var before = TailSlice(_before, sideCount);
         var after = HeadSlice(_after, sideCount);
 
-        // A side is at its edge if the loaded window already reached it, or if the cache holds
-        // fewer than sideCount items and all of them were taken. For example, with sideCount 5 and
-        // 3 cached items, before holds all 3, so atStart is true.
-        var atStart = _isAtStart || (before.Count < sideCount && before.Count == _before.Count);
-        var atEnd = _isAtEnd || (after.Count < sideCount && after.Count == _after.Count);
+        // A side is at its edge only if the loaded window already reached it. For example, with
+        // sideCount 5 and 3 cached items, before holds all 3, and atStart follows the loaded window.
+        var atStart = _isAtStart;
+        var atEnd = _isAtEnd;
 
         // A short side that is not known to be an edge means the cache lacks neighbours. Returning
         // null sends the caller back to a database load.

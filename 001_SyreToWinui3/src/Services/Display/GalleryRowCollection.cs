@@ -41,11 +41,11 @@ public sealed class GalleryRowCollection : ObservableCollection<IGalleryRow>
 
         try
         {
-            // With ConfigureAwait(false), the rest, including the change notification, may run off
+            // With ConfigureAwait(true), the rest, including the change notification, resumes on
             // the calling thread.
             FlatGalleryPageResult page = await searchService
                 .GetFlatGalleryStreamAsync(filter, thumbnailDir, offset: _nextOffset, limit: 200, cancellationToken)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
 
             _totalRowCount = page.TotalRowCount;
             // Advancing by the rows actually returned means a short page skips nothing.

@@ -136,7 +136,7 @@ public class VirtualizingCollection : ObservableCollection<SyreTo.Core.Models.Im
                 // Each fetch asks for _pageSize items (400) starting at _currentOffset, whatever
                 // count was requested.
                 int take = _pageSize;
-                ImageModelCollection? result = await _fetchFunc(_currentOffset, _pageSize).ConfigureAwait(false);
+                ImageModelCollection? result = await _fetchFunc(_currentOffset, _pageSize);
 
                 int loaded = 0;
                 if (result != null && result.ImageModels != null)

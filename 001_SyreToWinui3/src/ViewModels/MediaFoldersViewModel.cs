@@ -246,6 +246,9 @@ public partial class MediaFoldersViewModel : ObservableRecipient
             RootDirectories.Add(dir);
         }
         OnPropertyChanged(nameof(RootDirectories));
+        OnPropertyChanged(nameof(CanNavigateToProcessingStatus));
+        OnPropertyChanged(nameof(CanAddRootDirectory));
+        AddRootDirectoryCommand.NotifyCanExecuteChanged();
     }
 
     public async Task RefreshRootDirectoriesAsync()
@@ -381,8 +384,8 @@ public partial class MediaFoldersViewModel : ObservableRecipient
     }
 
     /// <summary>
-    /// async void because it backs a RelayCommand; an exception thrown by the database call is not
-    /// caught here. The list entry is removed only after the database removal succeeds.
+    /// async void because it backs a RelayCommand; an exception thrown by the database call is
+    /// logged here. The list entry is removed only after the database removal succeeds.
     /// </summary>
     private async void RemoveSelectedRootDirectory()
     {
@@ -394,7 +397,15 @@ public partial class MediaFoldersViewModel : ObservableRecipient
         // awaited.
         var directoryToRemove = SelectedRootDirectory;
 
-        await _liveGalleryManager.DatabaseService.RemoveMediaSourceDirectoryAsync(directoryToRemove, CancellationToken.None).ConfigureAwait(true);
+        try
+        {
+            await _liveGalleryManager.DatabaseService.RemoveMediaSourceDirectoryAsync(directoryToRemove, CancellationToken.None).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "RemoveSelectedRootDirectory failed");
+            return;
+        }
         RootDirectories.Remove(directoryToRemove);
 
         SelectedRootDirectory = string.Empty;

@@ -5,6 +5,7 @@ using SyreTo.Core.DataBase;
 using SyreTo.Core.Models;
 using System;
 using System.Collections.ObjectModel;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Foundation;
 
@@ -23,6 +24,7 @@ namespace SyreTo.Winui3.ViewModels
         private int _currentOffset;
         private bool _isLoading;
         private bool _hasMoreItems = true;
+        private int _generation;
 
         /// <summary>
         /// A pageSize of zero or less falls back to 50, so every page request asks for at least one
@@ -48,6 +50,7 @@ namespace SyreTo.Winui3.ViewModels
         /// </summary>
         public void Reset()
         {
+            _generation++;
             _currentOffset = 0;
             _hasMoreItems = true;
             Clear();
@@ -76,14 +79,19 @@ namespace SyreTo.Winui3.ViewModels
                 {
                     int take = _pageSize;
 
+                    int generation = _generation;
                     var entities = await _databaseService.GetPeopleSegmentAsync(_currentOffset, take);
+                    if (generation != _generation)
+                    {
+                        return new LoadMoreItemsResult { Count = 0 };
+                    }
 
                     foreach (var entity in entities)
                     {
                         var model = PersonModel.FromEntity(entity);
                         // Items are added on the main window's dispatcher queue, because the
                         // collection is bound to the UI.
-                        App.MainWindow.DispatcherQueue.TryEnqueue(() => Add(model));
+                        App.MainWindow.DispatcherQueue.TryEnqueue(() => { if (generation == _generation) Add(model); });
                         loadedCount++;
                     }
 
@@ -137,7 +145,30 @@ namespace SyreTo.Winui3.ViewModels
                 return _task.GetAwaiter().GetResult();
             }
 
-            public AsyncOperationCompletedHandler<LoadMoreItemsResult> Completed { get; set; }
+            private AsyncOperationCompletedHandler<LoadMoreItemsResult> _completed;
+            private int _completedInvoked;
+
+            public AsyncOperationCompletedHandler<LoadMoreItemsResult> Completed
+            {
+                get => _completed;
+                set
+                {
+                    _completed = value;
+                    if (_task.IsCompleted)
+                    {
+                        InvokeCompleted();
+                    }
+                }
+            }
+
+            private void InvokeCompleted()
+            {
+                var handler = _completed;
+                if (handler != null && Interlocked.Exchange(ref _completedInvoked, 1) == 0)
+                {
+                    handler(this, Status);
+                }
+            }
 
             public uint Id => 0;
 
@@ -182,8 +213,8 @@ namespace SyreTo.Winui3.ViewModels
                 finally
                 {
                     // Runs in finally so the handler also sees faulted tasks. A handler assigned
-                    // after completion is never invoked.
-                    Completed?.Invoke(this, Status);
+                    // after completion is invoked by the Completed setter.
+                    InvokeCompleted();
                 }
             }
         }

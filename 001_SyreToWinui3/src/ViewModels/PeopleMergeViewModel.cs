@@ -72,9 +72,14 @@ namespace SyreTo.Winui3.ViewModels
             _peopleIds = peopleIds;
 
             PeopleToMerge.Clear();
-            // Only the first 1000 people are searched. Requested ids outside that segment, or ids
-            // not found, are left out of PeopleToMerge.
-            var allEntities = await _databaseService.GetPeopleSegmentAsync(0, 1000);
+            // People are read in segments of 1000 until a shorter segment is returned. Requested
+            // ids not found are left out of PeopleToMerge.
+            var allEntities = (await _databaseService.GetPeopleSegmentAsync(0, 1000)).ToList();
+            for (var segment = allEntities; segment.Count == 1000; )
+            {
+                segment = (await _databaseService.GetPeopleSegmentAsync(allEntities.Count, 1000)).ToList();
+                allEntities.AddRange(segment);
+            }
             foreach (var id in peopleIds)
             {
                 var entity = allEntities.FirstOrDefault(p => p.Id == id);
@@ -187,8 +192,17 @@ namespace SyreTo.Winui3.ViewModels
                     // When the name belongs to a person outside the selection, every selected
                     // person is merged into that existing person. In that case the target is
                     // neither renamed nor used.
-                    var existing = (await _databaseService.GetPeopleSegmentAsync(0, 1000)).FirstOrDefault(p
+                    var offset = 0;
+                    var segment = (await _databaseService.GetPeopleSegmentAsync(offset, 1000)).ToList();
+                    var existing = segment.FirstOrDefault(p
                         => string.Equals(p.Name, targetName, StringComparison.OrdinalIgnoreCase) && !_peopleIds.Contains(p.Id));
+                    while (existing == null && segment.Count == 1000)
+                    {
+                        offset += 1000;
+                        segment = (await _databaseService.GetPeopleSegmentAsync(offset, 1000)).ToList();
+                        existing = segment.FirstOrDefault(p
+                            => string.Equals(p.Name, targetName, StringComparison.OrdinalIgnoreCase) && !_peopleIds.Contains(p.Id));
+                    }
                     if (existing != null)
                     {
                         return await _databaseService.MergePeopleOptimizedAsync(_peopleIds, existing.Id)

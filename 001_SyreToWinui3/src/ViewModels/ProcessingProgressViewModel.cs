@@ -814,13 +814,13 @@ public partial class ProcessingProgressViewModel : ObservableObject
             // Refresh DB stats so panorama/hidden counters and media folder state are current
             try
             {
-                // ConfigureAwait(false) can leave the rest of this method off the UI thread, yet
-                // TotalImageCount is set directly here, unlike on the re-navigation path.
+                // ConfigureAwait(false) can leave the rest of this method off the UI thread, so
+                // TotalImageCount is set through the dispatcher, as on the re-navigation path.
                 await _telemetryService.RefreshDatabaseStatsAsync().ConfigureAwait(false);
                 int refreshCount = _telemetryService.DatabaseStats.TotalMediaItems;
                 if (refreshCount != TotalImageCount)
                 {
-                    TotalImageCount = refreshCount;
+                    _ = _dispatcher.TryEnqueue(() => TotalImageCount = refreshCount);
                 }
             }
             catch (Exception ex)
@@ -932,11 +932,14 @@ public partial class ProcessingProgressViewModel : ObservableObject
     {
         try
         {
-            IsScanningDirectories = true;
-            DirectoriesScanned = 0;
-            DirectoryScanStatusText = "Preparing folder scan...";
-            DirectoryScanSummaryText = string.Empty;
-            IsDirectoryScanSummaryVisible = true;
+            _ = _dispatcher.TryEnqueue(() =>
+            {
+                IsScanningDirectories = true;
+                DirectoriesScanned = 0;
+                DirectoryScanStatusText = "Preparing folder scan...";
+                DirectoryScanSummaryText = string.Empty;
+                IsDirectoryScanSummaryVisible = true;
+            });
             _logger.LogInformation("[ProcessingProgressViewModel] 🔍 Starting directory scan for totals...");
             var scanStart = Stopwatch.StartNew();
 
@@ -945,7 +948,7 @@ public partial class ProcessingProgressViewModel : ObservableObject
             var aggregateExtensions = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
             List<MediaSourceDirectoryEntity> mediaDirectories = await _liveGalleryManager.DatabaseService.GetMediaSourceDirectoriesAsync(cancellationToken);
-            TotalDirectoriesToScan = mediaDirectories.Count;
+            _ = _dispatcher.TryEnqueue(() => TotalDirectoriesToScan = mediaDirectories.Count);
             // TotalDirectoriesToScan is set before this return, so an empty list shows 0 of 0; the
             // finally block still clears the scanning flag.
             if (mediaDirectories.Count == 0)
@@ -973,10 +976,13 @@ public partial class ProcessingProgressViewModel : ObservableObject
                 string dirPath = directory.Path;
                 try
                 {
-                    // These assignments run on the background thread started in InitializeAsync,
-                    // while the per-summary updates below are enqueued to the dispatcher.
-                    LoadingStatusMessage = $"Scanning {Path.GetFileName(dirPath)}...";
-                    DirectoryScanStatusText = $"Scanning {Path.GetFileName(dirPath)} ({DirectoriesScanned + 1}/{TotalDirectoriesToScan})...";
+                    // These assignments are enqueued to the dispatcher, like the per-summary
+                    // updates below.
+                    _ = _dispatcher.TryEnqueue(() =>
+                    {
+                        LoadingStatusMessage = $"Scanning {Path.GetFileName(dirPath)}...";
+                        DirectoryScanStatusText = $"Scanning {Path.GetFileName(dirPath)} ({DirectoriesScanned + 1}/{TotalDirectoriesToScan})...";
+                    });
 
                     // Pre-filter BEFORE enumeration using allowedExtensions and exclusion patterns
                     // Stream directory summary — stop blocking and yield per-folder (progressive UI)
@@ -1034,29 +1040,36 @@ public partial class ProcessingProgressViewModel : ObservableObject
                 {
                     _logger.LogWarning($"[ProcessingProgressViewModel] ⚠️ Failed to scan {dirPath}: {ex.Message}");
                     // A folder that fails still counts as scanned, so the counter reaches the
-                    // total; it is increased here off the dispatcher, unlike in the success path.
-                    DirectoriesScanned++;
+                    // total; it is increased through the dispatcher, as in the success path.
+                    _ = _dispatcher.TryEnqueue(() => DirectoriesScanned++);
                 }
             }
 
             scanStart.Stop();
             _logger.LogInformation($"[ProcessingProgressViewModel] ✅ Directory scan complete: {DirectoriesScanned}/{TotalDirectoriesToScan} in {scanStart.Elapsed.TotalSeconds:F1}s");
-            LoadingStatusMessage = "Directory scan complete";
-            DirectoryScanStatusText = "Folder scan complete";
-            DirectoryScanSummaryText = BuildDirectoryScanSummaryText(aggregateDiscoverable, aggregateHiddenOrSystem, aggregateExtensions);
-            IsDirectoryScanSummaryVisible = true;
+            string summaryText = BuildDirectoryScanSummaryText(aggregateDiscoverable, aggregateHiddenOrSystem, aggregateExtensions);
+            _ = _dispatcher.TryEnqueue(() =>
+            {
+                LoadingStatusMessage = "Directory scan complete";
+                DirectoryScanStatusText = "Folder scan complete";
+                DirectoryScanSummaryText = summaryText;
+                IsDirectoryScanSummaryVisible = true;
+            });
         }
         catch (Exception ex)
         {
             _logger.LogError($"[ProcessingProgressViewModel] ❌ Directory scan failed: {ex.Message}");
-            LoadingStatusMessage = $"Directory scan failed: {ex.Message}";
-            DirectoryScanStatusText = "Folder scan failed";
-            DirectoryScanSummaryText = string.Empty;
-            IsDirectoryScanSummaryVisible = true;
+            _ = _dispatcher.TryEnqueue(() =>
+            {
+                LoadingStatusMessage = $"Directory scan failed: {ex.Message}";
+                DirectoryScanStatusText = "Folder scan failed";
+                DirectoryScanSummaryText = string.Empty;
+                IsDirectoryScanSummaryVisible = true;
+            });
         }
         finally
         {
-            IsScanningDirectories = false;
+            _ = _dispatcher.TryEnqueue(() => IsScanningDirectories = false);
         }
     }
 
@@ -1207,13 +1220,17 @@ public partial class ProcessingProgressViewModel : ObservableObject
             }
 
             // After the timeout the worker process is ended only if it is still running; otherwise
-            // the state can stay at Stopping until a Stopped report arrives.
+            // the state is set to Stopped directly.
             if (ProcessingState != ServiceOrchestrator.ProcessingState.Stopped && _workerController.IsWorkerRunning)
             {
                 _logger.LogWarning("[ProcessingProgressViewModel] Stop command timeout; force-stopping worker process.");
                 await _workerController.StopWorkerAsync();
                 ProcessingState = ServiceOrchestrator.ProcessingState.Stopped;
                 DebugMessages.Insert(0, $"[{DateTime.Now:HH:mm:ss}] Worker force-stopped after stop timeout.");
+            }
+            else if (ProcessingState == ServiceOrchestrator.ProcessingState.Stopping)
+            {
+                ProcessingState = ServiceOrchestrator.ProcessingState.Stopped;
             }
         }
         catch (Exception ex)

@@ -1454,6 +1454,8 @@ public partial class SettingsViewModel : ObservableRecipient
             // ValidateGalleryRootAsync.
             var myPictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
             Directory_LiveGalleryRoot = Path.Combine(myPictures, "LiveGallery");
+            _settings.Directory_LiveGalleryRoot = Directory_LiveGalleryRoot;
+            _dirty = true;
         }
 
         // Set default media folders if none are configured
@@ -1492,12 +1494,16 @@ public partial class SettingsViewModel : ObservableRecipient
         if (string.IsNullOrWhiteSpace(SearchPattern))
         {
             SearchPattern = "*.*";
+            _settings.SearchPattern = SearchPattern;
+            _dirty = true;
         }
 
         // Set default face models path
         if (string.IsNullOrWhiteSpace(FaceModelsPath))
         {
             FaceModelsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "LiveGallery", "Models");
+            _settings.FaceModelsPath = FaceModelsPath;
+            _dirty = true;
         }
     }
 
@@ -1969,20 +1975,30 @@ public partial class SettingsViewModel : ObservableRecipient
             if (!System.IO.Directory.Exists(candidate))
             {
                 var tcs = new TaskCompletionSource<ContentDialogResult>();
-                // The dialog result comes back through the completion source. If queueing fails or
-                // ShowAsync throws, nothing completes it and this await never finishes.
-                App.MainWindow.DispatcherQueue.TryEnqueue(async () =>
+                // The dialog result comes back through the completion source. If queueing fails the
+                // result is None, and if ShowAsync throws the exception is passed to this await.
+                if (!App.MainWindow.DispatcherQueue.TryEnqueue(async () =>
                 {
-                    var dlg = new ContentDialog
+                    try
                     {
-                        Title = "Directory not found",
-                        Content = $"The directory '{candidate}' does not exist. Would you like to create it?",
-                        PrimaryButtonText = "Create",
-                        CloseButtonText = "Cancel"
-                    };
-                    var res = await dlg.ShowAsync();
-                    tcs.SetResult(res);
-                });
+                        var dlg = new ContentDialog
+                        {
+                            Title = "Directory not found",
+                            Content = $"The directory '{candidate}' does not exist. Would you like to create it?",
+                            PrimaryButtonText = "Create",
+                            CloseButtonText = "Cancel"
+                        };
+                        var res = await dlg.ShowAsync();
+                        tcs.TrySetResult(res);
+                    }
+                    catch (Exception dialogEx)
+                    {
+                        tcs.TrySetException(dialogEx);
+                    }
+                }))
+                {
+                    tcs.TrySetResult(ContentDialogResult.None);
+                }
 
                 var result = await tcs.Task;
                 if (result == ContentDialogResult.Primary)
@@ -2036,7 +2052,7 @@ public partial class SettingsViewModel : ObservableRecipient
     }
 
     /// <summary>
-    /// async void, so an exception from the database call is not observed by the command. The list
+    /// async void, so an exception from the database call is caught and logged here. The list
     /// is changed only after the database removal succeeds.
     /// </summary>
     private async void RemoveSelectedRootDirectory()
@@ -2046,11 +2062,18 @@ public partial class SettingsViewModel : ObservableRecipient
 
         var dirToRemove = SelectedRootDirectory;
 
-        // Remove from database immediately
-        await _liveGalleryManager.DatabaseService.RemoveMediaSourceDirectoryAsync(dirToRemove, CancellationToken.None);
-        RootDirectories.Remove(dirToRemove);
-        SelectedRootDirectory = string.Empty;
-        MarkDirty();
+        try
+        {
+            // Remove from database immediately
+            await _liveGalleryManager.DatabaseService.RemoveMediaSourceDirectoryAsync(dirToRemove, CancellationToken.None);
+            RootDirectories.Remove(dirToRemove);
+            SelectedRootDirectory = string.Empty;
+            MarkDirty();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to remove root directory", nameof(RemoveSelectedRootDirectory));
+        }
     }
 
     /// <summary>

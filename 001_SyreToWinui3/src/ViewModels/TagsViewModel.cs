@@ -182,11 +182,11 @@ public sealed class TagsViewModel : ObservableObject
         IsLoading = true;
         try
         {
-            // ConfigureAwait(false) means the code after this await, including the updates to the
-            // observable collections, may run off the thread that started the load.
+            // ConfigureAwait(true) keeps the code after this await, including the updates to the
+            // observable collections, on the thread that started the load.
             List<TagPhotoCountRow> rows = await _databaseService
                 .GetNonPrivateTagsWithPhotoCountsAsync()
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
 
             // _allTags is cleared only after the fetch succeeds, so if the load fails the
             // previously loaded tags stay in place.
@@ -284,7 +284,7 @@ public sealed class TagsViewModel : ObservableObject
         {
             TagEntity? created = await _databaseService.TryCreateTagAsync(
                 trimmedName,
-                TagType.Custom).ConfigureAwait(false);
+                TagType.Custom).ConfigureAwait(true);
 
             // A null result from TryCreateTagAsync is handled as a name clash found by the
             // database, for example a tag added elsewhere since the last load, and is shown
@@ -339,7 +339,7 @@ public sealed class TagsViewModel : ObservableObject
             return;
         }
 
-        bool deleted = await _databaseService.DeleteTagAsync(tag.TagId).ConfigureAwait(false);
+        bool deleted = await _databaseService.DeleteTagAsync(tag.TagId).ConfigureAwait(true);
         if (!deleted)
         {
             return;
@@ -386,7 +386,7 @@ public sealed class TagsViewModel : ObservableObject
         bool updated = await _databaseService.UpdateTagAsync(
             request.Tag.TagId,
             requestedName,
-            tagType: null).ConfigureAwait(false);
+            tagType: null).ConfigureAwait(true);
 
         if (!updated)
         {
@@ -427,14 +427,14 @@ public sealed class TagsViewModel : ObservableObject
 
         List<int> imageIds = await _databaseService
             .GetImageIdsByTagAsync(sourceTagId)
-            .ConfigureAwait(false);
+            .ConfigureAwait(true);
 
         // Source assignments are copied onto the target before the source is deleted; reversing
         // these two steps would drop the image list the target needs. The results of these three
         // database calls are not checked, so a later step runs even if an earlier one reports
         // failure.
-        await _databaseService.BulkTagImagesAsync(targetTagId, imageIds).ConfigureAwait(false);
-        await _databaseService.DeleteTagAsync(sourceTagId).ConfigureAwait(false);
+        await _databaseService.BulkTagImagesAsync(targetTagId, imageIds).ConfigureAwait(true);
+        await _databaseService.DeleteTagAsync(sourceTagId).ConfigureAwait(true);
 
         // A null or blank NameToKeep keeps the target's current name; only a non-blank value
         // renames the target after the merge.
@@ -443,12 +443,12 @@ public sealed class TagsViewModel : ObservableObject
         {
             await _databaseService
                 .UpdateTagAsync(targetTagId, nameToKeep, tagType: null)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
         }
 
         // Merge reloads everything from the database instead of patching _allTags, so photo counts
         // for the target and the removal of the source both come from stored data.
-        await LoadAsync().ConfigureAwait(false);
+        await LoadAsync().ConfigureAwait(true);
     }
 
     /// <summary>

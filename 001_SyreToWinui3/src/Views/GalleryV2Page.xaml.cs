@@ -86,8 +86,8 @@ public sealed partial class GalleryV2Page : Page
     {
         activeTagNavigation = null;
         activePersonNavigation = null;
-        UpdateBreadcrumb();
         ApplyNavigationContext(null);
+        UpdateBreadcrumb();
         InitializeAsync(null);
     }
 
@@ -432,16 +432,11 @@ public sealed partial class GalleryV2Page : Page
             // Step 2 — Create progressive data source: sessions are loaded on demand.
             var thumbnailDirectory = liveGalleryManager.LiveGallerySettings.Directory_Thumbnails;
             // The data source loads a flat, ungrouped sequence, so GroupBy is forced to None while
-            // the tag and person restrictions are carried over; grouping comes only from the
+            // all other criteria are carried over; grouping comes only from the
             // snapshot's group headers.
-            var progressResetFilter = new SearchFilter
-            {
-                GroupBy = GroupingMode.None,
-                ThumbnailsOnly = true,
-                TagIds = filter.TagIds,
-                PersonIds = filter.PersonIds,
-                PersonFilterMode = filter.PersonFilterMode
-            };
+            var progressResetFilter = filter.Clone();
+            progressResetFilter.GroupBy = GroupingMode.None;
+            progressResetFilter.ThumbnailsOnly = true;
             var dataSource = new Gallery.FlatGalleryDataSource(searchService, progressResetFilter, thumbnailDirectory, snapshot.TotalImageCount);
             GalleryView.SetDataSource(dataSource);
 

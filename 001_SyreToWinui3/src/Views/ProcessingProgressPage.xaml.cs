@@ -35,9 +35,9 @@ public sealed partial class ProcessingProgressPage : Page
         {
             try
             {
-                // After ConfigureAwait(false), the call that follows may run off the UI thread.
-                await ViewModel.InitializeAsync().ConfigureAwait(false);
-                ViewModel.ShowWorkerConnectedBannerIfRunningAsync();
+                // Both calls resume on the UI thread.
+                await ViewModel.InitializeAsync();
+                await ViewModel.ShowWorkerConnectedBannerIfRunningAsync();
             }
             catch (Exception ex)
             {

@@ -58,6 +58,7 @@ namespace SyreTo.Winui3.Views
 
         private void SettingsLogsPage_Unloaded(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
+            ReleaseSpoolSubscription();
         }
 
         private void LiveStreamToggle_Checked(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)

@@ -48,8 +48,11 @@ public sealed partial class TagsPage : Page
     {
         if (TagListView.SelectedItem is not TagListItemModel tag)
         {
-            selectedTag = null;
-            UpdateSelectedTagToolbar();
+            if (SystemTagListView.SelectedItem == null)
+            {
+                selectedTag = null;
+                UpdateSelectedTagToolbar();
+            }
             return;
         }
 

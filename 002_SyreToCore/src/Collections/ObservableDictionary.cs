@@ -223,7 +223,15 @@ public sealed class ObservableDictionary<TKey, TValue>
           finally { _lock.ExitReadLock(); }
      }
 
-     public bool Remove(KeyValuePair<TKey, TValue> item) => Remove(item.Key);
+     public bool Remove(KeyValuePair<TKey, TValue> item)
+     {
+          bool removed;
+          _lock.EnterWriteLock();
+          try { removed = ((ICollection<KeyValuePair<TKey, TValue>>)_inner).Remove(item); }
+          finally { _lock.ExitWriteLock(); }
+          if (removed) RaiseRemove(item.Key, item.Value);
+          return removed;
+     }
 
      public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
      {

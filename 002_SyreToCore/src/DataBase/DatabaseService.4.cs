@@ -198,7 +198,7 @@ namespace SyreTo.Core.DataBase
                     .Where(encoding => encoding.Face.PersonId != null)
                     .ToListAsync(cancellationToken).ConfigureAwait(false);
 
-                var personVectors = new List<(int PersonId, float[] Vector)>(personEncodings.Count);
+                var personVectors = new List<(int FaceId, int PersonId, float[] Vector)>(personEncodings.Count);
                 foreach (var encoding in personEncodings)
                 {
                     // Lets PersonId.Value be read, which the query filter alone does not express
@@ -207,7 +207,7 @@ namespace SyreTo.Core.DataBase
                         continue;
 
                     var vector = encoding.EncodingData.ToFloatArray();
-                    personVectors.Add((encoding.Face.PersonId.Value, vector));
+                    personVectors.Add((encoding.Face.Id, encoding.Face.PersonId.Value, vector));
                 }
 
                 int updatedCount = 0;
@@ -223,6 +223,10 @@ namespace SyreTo.Core.DataBase
 
                     foreach (var person in personVectors)
                     {
+                        // A face is never matched against its own encoding.
+                        if (person.FaceId == face.Id)
+                            continue;
+
                         if (!IsEncodingWithinDistanceThreshold(vector, person.Vector, threshold))
                             continue;
 

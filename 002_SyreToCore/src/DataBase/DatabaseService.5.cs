@@ -226,15 +226,17 @@ namespace SyreTo.Core.DataBase
                 SnapshotTimestamp = DateTime.UtcNow
             };
 
-            // Run all count queries concurrently instead of serially.
+            // Run the count queries one after another, since the context allows one operation at a time.
             var totalMediaTask = context.ImageEntities.CountAsync(cancellationToken);
+            await totalMediaTask;
             var totalFacesTask = context.Faces.CountAsync(cancellationToken);
+            await totalFacesTask;
             var totalPeopleTask = context.People.CountAsync(cancellationToken);
+            await totalPeopleTask;
             var sourceDirsTask = context.MediaSourceDirectories.CountAsync(cancellationToken);
+            await sourceDirsTask;
             var totalTagsTask = context.Tags.CountAsync(cancellationToken);
-
-            await Task.WhenAll(
-                totalMediaTask, totalFacesTask, totalPeopleTask, sourceDirsTask, totalTagsTask);
+            await totalTagsTask;
 
             snapshot.TotalMediaItems = await totalMediaTask;
             snapshot.TotalPhotos = 0;

@@ -145,7 +145,7 @@ namespace SyreTo.Core.DataBase
         /// editor UI — those are set when a tag is created and should not
         /// drift from the UI affordance used to apply them.
         /// </summary>
-        /// <returns>True if the tag was found and updated; false if no tag matched the id.</returns>
+        /// <returns>True if the tag was found and updated; false if no tag matched the id or another tag already has the name.</returns>
         public async Task<bool> UpdateTagAsync(
             int tagId,
             string name,
@@ -153,6 +153,13 @@ namespace SyreTo.Core.DataBase
             string? metadata,
             CancellationToken cancellationToken = default)
         {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                throw new ArgumentException("Tag name cannot be empty.", nameof(name));
+            }
+
+            string trimmedName = name.Trim();
+
             await using var writeLock = await AsyncSemaphoreLock
                 .WaitAsync(WriteSemaphore, cancellationToken)
                 .ConfigureAwait(false);
@@ -168,9 +175,17 @@ namespace SyreTo.Core.DataBase
                 return false;
             }
 
-            // A blank name is stored as an empty string rather than rejected. Unlike create, no
-            // check is made here for another tag with the same name.
-            tag.Name = string.IsNullOrWhiteSpace(name) ? string.Empty : name.Trim();
+            // As in create, names stay case-insensitive unique; the tag may keep its own name.
+            bool nameTaken = await context.Tags
+                .AnyAsync(t => t.Id != tagId && t.Name.ToLower() == trimmedName.ToLower(), cancellationToken)
+                .ConfigureAwait(false);
+
+            if (nameTaken)
+            {
+                return false;
+            }
+
+            tag.Name = trimmedName;
             tag.Description = description?.Trim();
             tag.Metadata = metadata;
             tag.UpdatedAtUtc = DateTime.UtcNow;

@@ -17,22 +17,14 @@ public partial class DatabaseService
     /// Renames a tag, keeping its description, metadata and type: <paramref name="tagType"/> is taken
     /// for the tag screen's call shape only, as a tag's type is not mutable from the editor UI.
     /// </summary>
-    /// <returns>False when no tag has the id.</returns>
+    /// <returns>False when no tag has the id, or another tag already has the name.</returns>
     public async Task<bool> UpdateTagAsync(int tagId, string name, TagType? tagType, CancellationToken cancellationToken = default)
     {
-        await using var writeLock = await AsyncSemaphoreLock
-            .WaitAsync(WriteSemaphore, cancellationToken)
-            .ConfigureAwait(false);
-        await using var context = _dbContextFactory.CreateDbContext();
-
-        var tag = await context.Tags.FirstOrDefaultAsync(t => t.Id == tagId, cancellationToken).ConfigureAwait(false);
-        if (tag is null)
-            return false;
-
-        tag.Name = string.IsNullOrWhiteSpace(name) ? string.Empty : name.Trim();
-        tag.UpdatedAtUtc = DateTime.UtcNow;
-        await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-        return true;
+        TagEntity? tag;
+        await using (var context = _dbContextFactory.CreateDbContext())
+            tag = await context.Tags.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tagId, cancellationToken).ConfigureAwait(false);
+        return tag is not null
+            && await UpdateTagAsync(tagId, name, tag.Description, tag.Metadata, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Creates a tag with the parameter names the gallery's tag dialog uses.</summary>

@@ -67,5 +67,11 @@ public sealed class TagsViewModelTests : IAsyncLifetime
         var paris = Assert.Single(viewModel.SystemPublicTags);
         Assert.False(paris.CanManage);
         Assert.False(viewModel.DeleteTagCommand.CanExecute(paris));
+
+        viewModel.NewTagName = "Sea";
+        await viewModel.AddTagCommand.ExecuteAsync(null);
+        var sea = viewModel.Tags.Single(t => t.Name == "Sea");
+        await viewModel.RenameTagCommand.ExecuteAsync(new RenameTagRequest(sea, "BEACH"));
+        Assert.Equal("Sea", (await library.Db.GetTagByIdAsync(sea.TagId))!.Name);
     }
 }

@@ -331,7 +331,7 @@ namespace SyreTo.Core.DataBase
             ArgumentNullException.ThrowIfNull( votesByPerson );
 
             // Keep explicit manual names untouched.
-            if (!string.IsNullOrWhiteSpace( person.Name ))
+            if (!string.IsNullOrWhiteSpace( person.Name ) && !votesByPerson.ContainsKey( person ))
                 return;
 
             // Each unnamed person gets one case-insensitive tally that is shared by all of its
@@ -365,8 +365,8 @@ namespace SyreTo.Core.DataBase
             // Apply the most frequent name
             if (!string.IsNullOrWhiteSpace( bestName ))
             {
-                // This sets Name, so once a person is named, the guard above skips all later votes
-                // for that person and the first leader stays.
+                // This sets Name; the person keeps its tally, so later votes still count and the
+                // current leader replaces the name.
                 person.Name = bestName;
             }
         }

@@ -313,9 +313,9 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
     }
 
     /// <summary>
-    /// Retrieves the first image record whose storage directory name matches the given path.
+    /// Retrieves the first image record whose storage directory name and file name match the given full path.
     /// </summary>
-    /// <param name="filePath">Exact path to compare against the storage directory name.</param>
+    /// <param name="filePath">Full file path of the image to look up.</param>
     /// <param name="cancellationToken">Cancels the database query.</param>
     /// <returns>ImageEntity if found, null otherwise.</returns>
     public async Task<ImageEntity?> GetImageByPathAsync(string filePath, CancellationToken cancellationToken)
@@ -327,14 +327,16 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
         }
 
         using var db = _dbContextFactory.CreateDbContext();
+        var directoryName = Helpers.DriveHelp.GetRelative(Path.GetDirectoryName(filePath) ?? string.Empty);
+        var fileName = Path.GetFileName(filePath);
 
-        // The path is compared for exact equality with the storage directory name, not with the
-        // file's full path. With no ordering, which of several matching rows comes back is not
-        // fixed. The context is disposed on return, so edits to the returned entity are not saved
-        // through it.
+        // The path's directory part, without its root, is compared for exact equality with the
+        // storage directory name, and its file part with the file name. With no ordering, which
+        // of several matching rows comes back is not fixed. The context is disposed on return, so
+        // edits to the returned entity are not saved through it.
         return await db.ImageEntities.Include(i => i.MetadataItems)
                                      .Include(p => p.StorageDirectory)
-                                     .FirstOrDefaultAsync(i => i.StorageDirectory.DirectoryName == filePath, cancellationToken)
+                                     .FirstOrDefaultAsync(i => i.StorageDirectory.DirectoryName == directoryName && i.FileName == fileName, cancellationToken)
                                      .ConfigureAwait(false);
     }
 

@@ -41,9 +41,9 @@ public static class HtmlFaceGroupingHelper
         foreach (var image in images)
         {
             sb.AppendLine("<div class=\"image-container\">");
-            // The thumbnail path goes into the attribute without HTML encoding, unlike the person
+            // The thumbnail path goes into the attribute HTML encoded, like the person
             // name below.
-            sb.AppendLine($"<img src=\"{image.ThumbnailPath}\" alt=\"Image thumbnail\" class=\"thumbnail\" />");
+            sb.AppendLine($"<img src=\"{WebUtility.HtmlEncode(image.ThumbnailPath)}\" alt=\"Image thumbnail\" class=\"thumbnail\" />");
 
             sb.AppendLine("<div class=\"face-group\">");
             foreach (var face in image.Faces)
@@ -53,7 +53,7 @@ public static class HtmlFaceGroupingHelper
                 // .face-thumb size, so grid cells keep aligned.
                 if (!string.IsNullOrWhiteSpace(face.CroppedFaceThumbnailPath))
                 {
-                    sb.AppendLine($"<img src=\"{face.CroppedFaceThumbnailPath}\" alt=\"Face thumbnail\" class=\"face-thumb\" />");
+                    sb.AppendLine($"<img src=\"{WebUtility.HtmlEncode(face.CroppedFaceThumbnailPath)}\" alt=\"Face thumbnail\" class=\"face-thumb\" />");
                 }
                 else
                 {

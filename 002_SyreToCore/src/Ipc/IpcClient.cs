@@ -35,6 +35,7 @@ public class IpcClient : IDisposable
   private readonly TimeSpan maxReconnectDelay = TimeSpan.FromSeconds(30);
   private TimeSpan currentReconnectDelay;
   private Task? heartbeatTask;
+  private readonly SemaphoreSlim writeLock = new SemaphoreSlim(1, 1);
 
   public IpcClient(string pipeName, ILiveGalleryLogger logger)
     {
@@ -230,7 +231,15 @@ public class IpcClient : IDisposable
           break;
 
         // Send a lightweight heartbeat packet to keep the pipe active
-        await IpcSerializer.WritePacketAsync<object?>(pipe, PacketType.Health, null, cancellationToken).ConfigureAwait(false);
+        await writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+          await IpcSerializer.WritePacketAsync<object?>(pipe, PacketType.Health, null, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+          writeLock.Release();
+        }
 			}
     }
     catch (OperationCanceledException)
@@ -250,7 +259,15 @@ public class IpcClient : IDisposable
 
     try
     {
-      await IpcSerializer.WritePacketAsync(pipeClient, PacketType.Command, command, cancellationToken);
+      await writeLock.WaitAsync(cancellationToken);
+      try
+      {
+        await IpcSerializer.WritePacketAsync(pipeClient, PacketType.Command, command, cancellationToken);
+      }
+      finally
+      {
+        writeLock.Release();
+      }
     }
     catch (Exception ex)
     {
@@ -266,7 +283,15 @@ public class IpcClient : IDisposable
 
     try
     {
-      await IpcSerializer.WritePacketAsync<object?>(pipeClient, PacketType.Health, null, cancellationToken);
+      await writeLock.WaitAsync(cancellationToken);
+      try
+      {
+        await IpcSerializer.WritePacketAsync<object?>(pipeClient, PacketType.Health, null, cancellationToken);
+      }
+      finally
+      {
+        writeLock.Release();
+      }
     }
     catch (Exception ex)
     {

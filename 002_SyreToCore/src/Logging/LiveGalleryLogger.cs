@@ -922,9 +922,11 @@ public sealed class LiveGalleryLogger : ILiveGalleryLogger, IDisposable
             if (_serilogLogger != null)
             {
                 // CloseAndFlushAsync closes the global Serilog logger, which this code sets to
-                // this instance's logger. Writes that follow are handled by Serilog's closed
-                // pipeline, not by FallbackLog.
+                // this instance's logger. The field is cleared first so writes during the flush
+                // go to FallbackLog, and a fresh logger is created afterwards.
+                _serilogLogger = null;
                 await Serilog.Log.CloseAndFlushAsync().ConfigureAwait(false);
+                if (!_disposed) InitializeSerilog();
             }
         }
         catch (Exception)

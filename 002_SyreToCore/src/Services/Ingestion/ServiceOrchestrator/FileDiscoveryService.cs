@@ -137,7 +137,7 @@ public class FileDiscoveryService : IFileDiscoveryService
             try
             {
                 processingResults.Add(first);
-                for (var i = 1; i < _configuration.MinimumBatchProcessingSize_FileSystem; i++)
+                for (var i = 1; i < (_configuration?.MinimumBatchProcessingSize_FileSystem ?? 1); i++)
                 {
                     if (!reader.TryRead(out var next))
                         break;

@@ -37,6 +37,8 @@ namespace SyreTo.Core.Services.Ingestion.ServiceOrchestrator
         private double _overallThroughput = 0;
         private int _exifThumbnailsThisSession;
         private int _totalThumbnailsThisSession;
+        // Guards read-modify-write and initialization of ResultsProcessedPerService entries.
+        private readonly object _countsLock = new();
 
         // Optional UI dispatcher action injected from higher layer (e.g. DispatcherQueue.TryEnqueue)
         private Action<Action>? _uiDispatcher;
@@ -171,10 +173,13 @@ namespace SyreTo.Core.Services.Ingestion.ServiceOrchestrator
         /// </summary>
         public void EnsureServiceCounterInitialized(string serviceName)
         {
-            if (!ResultsProcessedPerService.ContainsKey(serviceName))
+            lock (_countsLock)
             {
-                ResultsProcessedPerService[serviceName] = 0;
-                _logger.LogDebug($"[Init] Initialized ResultsProcessedPerService counter for service: {serviceName}");
+                if (!ResultsProcessedPerService.ContainsKey(serviceName))
+                {
+                    ResultsProcessedPerService[serviceName] = 0;
+                    _logger.LogDebug($"[Init] Initialized ResultsProcessedPerService counter for service: {serviceName}");
+                }
             }
 
             if (!ItemsPerSecondPerService.ContainsKey(serviceName))
@@ -196,14 +201,18 @@ namespace SyreTo.Core.Services.Ingestion.ServiceOrchestrator
         {
             // Defensive fallback: ensure the dictionary contains an entry for the service
             // so UI bindings will find the key.
-            if (!ResultsProcessedPerService.ContainsKey(serviceName))
+            int updatedValue;
+            lock (_countsLock)
             {
-                EnsureServiceCounterInitialized(serviceName);
-            }
+                if (!ResultsProcessedPerService.ContainsKey(serviceName))
+                {
+                    EnsureServiceCounterInitialized(serviceName);
+                }
 
-            // Update UI-bound dictionary directly
-            ResultsProcessedPerService[serviceName] += delta;
-            var updatedValue = ResultsProcessedPerService[serviceName];
+                // Update UI-bound dictionary directly
+                ResultsProcessedPerService[serviceName] += delta;
+                updatedValue = ResultsProcessedPerService[serviceName];
+            }
 
             _logger.LogDebug($"[ProcessedCount] Service: {serviceName}, Count: {updatedValue}");
 

@@ -96,6 +96,7 @@ public sealed class ThumbnailService : PhotoProcessingServiceBase, IPhotoProcess
         // The cache is reloaded from disk at the start of every batch, replacing whatever was held
         // in memory.
         _cache = await LoadCacheAsync().ConfigureAwait(false);
+        var bag = new ConcurrentBag<IPhotoProcessingResult>();
 
         // The loop runs at most once on the normal path; it only repeats after an
         // OperationCanceledException, and then the token is already cancelled so the condition
@@ -109,7 +110,6 @@ public sealed class ThumbnailService : PhotoProcessingServiceBase, IPhotoProcess
                 // Process Thumbnail work items
                 int maxDegree = Math.Max(1, Environment.ProcessorCount / 2);
 
-                var bag = new ConcurrentBag<IPhotoProcessingResult>();
                 await Parallel.ForEachAsync(workItems,
                     new ParallelOptions { MaxDegreeOfParallelism = maxDegree, CancellationToken = CancellationToken },
                     async (workItem, ct) =>
@@ -137,13 +137,14 @@ public sealed class ThumbnailService : PhotoProcessingServiceBase, IPhotoProcess
                     Logger.LogInformation($"{nameof(ThumbnailService)}: Cancellation requested after {results.Count} completed items — flushing.");
                 }
 
-                // Skipped when cancellation throws, so thumbnails made in a cancelled batch are
-                // not recorded on disk and may be regenerated.
+                // Skipped when cancellation throws; the catch below saves the cache in that case.
                 await SaveCacheAsync().ConfigureAwait(false);
                 break;
             }
             catch (OperationCanceledException)
             {
+                results.AddRange(bag);
+                await SaveCacheAsync().ConfigureAwait(false);
                 // We were cancelled - exit loop. Finally block will flush results.
                 // Log and continue to finally that will attempt banking.
                 Logger.LogInformation($"{nameof(ThumbnailService)}: OperationCanceledException — {results.Count} completed items will be banked.");

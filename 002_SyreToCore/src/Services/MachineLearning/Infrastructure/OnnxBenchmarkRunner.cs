@@ -199,7 +199,7 @@ public static class OnnxBenchmarkRunner
                     true,
                     "GPU init failed with COM exception; ran CPU fallback");
             }
-            catch (Exception fallbackEx)
+            catch (Exception fallbackEx) when (fallbackEx is not OperationCanceledException)
             {
                 stopwatch.Stop();
                 // If the fallback itself fails, every image is counted as failed regardless of how
@@ -213,7 +213,7 @@ public static class OnnxBenchmarkRunner
                     fallbackEx.Message);
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             stopwatch.Stop();
             logger.LogWarning($"[OnnxBenchmarkRunner] Pipeline init failed (mode={mode}, device={gpuDeviceId}): {ex.Message}");

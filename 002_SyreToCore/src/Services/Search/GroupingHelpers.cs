@@ -90,13 +90,14 @@ public static class GroupingHelpers
             return new SearchFilter();
 
         var year = dateMetadata.Year;
-        // A group with only a year has a null month, so it starts from January; the range is then
-        // only that first month, not the whole year.
+        // A group with only a year has a null month, so the range runs from January through
+        // December of that year.
         var month = dateMetadata.Month ?? 1;
+        var lastMonth = dateMetadata.Month ?? 12;
         var from = new DateTime(year, month, 1);
-        // The range ends at the month's last second, for example 2024-02 gives 2024-02-01 00:00:00
+        // The range ends at the last month's last second, for example 2024-02 gives 2024-02-01 00:00:00
         // through 2024-02-29 23:59:59; fractions of a second after 23:59:59 fall outside it.
-        var to = new DateTime(year, month, DateTime.DaysInMonth(year, month), 23, 59, 59);
+        var to = new DateTime(year, lastMonth, DateTime.DaysInMonth(year, lastMonth), 23, 59, 59);
 
         return new SearchFilter
         {

@@ -281,6 +281,7 @@ public partial class SearchService : ISearchService
             {
                 hash = hash * 31 + filter.Offset;
                 hash = hash * 31 + filter.Take;
+                hash = hash * 31 + (int)filter.SortOrder;
             }
             
             // Include grouping mode

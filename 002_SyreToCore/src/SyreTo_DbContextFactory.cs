@@ -139,7 +139,7 @@ public partial class SyreTo_DbContextFactory : IDbContextFactory<SyreTo_DbContex
             busyTimeoutCommand.CommandText = "PRAGMA busy_timeout = 5000;";
             busyTimeoutCommand.ExecuteNonQuery();
         }
-        optionsBuilder.UseSqlite(connection);
+        optionsBuilder.UseSqlite(connection, contextOwnsConnection: true);
         optionsBuilder.LogTo(
             filter: (eventId, level) =>
             {

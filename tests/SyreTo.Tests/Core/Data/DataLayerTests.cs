@@ -60,6 +60,10 @@ public sealed class DataLayerTests : IAsyncLifetime
         using var db = factory.CreateDbContext();
         Assert.Empty(db.Database.GetPendingMigrations());
         Assert.False(db.Database.HasPendingModelChanges());
+
+        var connection = db.Database.GetDbConnection();
+        db.Dispose();
+        Assert.Equal(System.Data.ConnectionState.Closed, connection.State);
     }
 
     [Fact]

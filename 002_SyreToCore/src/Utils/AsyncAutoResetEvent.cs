@@ -17,6 +17,7 @@ namespace SyreTo.Core.Utils
         private static readonly Task completed = Task.FromResult(true);
         private readonly Lock mutex      = new();
         private          bool signaled;
+        private          int waiters;
         /// <summary>
         /// Continuations run asynchronously so that Set, which completes this under the lock, does
         /// not run waiter code while holding it.
@@ -34,6 +35,7 @@ namespace SyreTo.Core.Utils
             if (!initialState) return;
 
             this.tcs.SetResult(true);
+            this.tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);
             this.signaled = true;
         }
 
@@ -62,6 +64,7 @@ namespace SyreTo.Core.Utils
                 // All waiters share the current source; Set completes it and replaces it, so
                 // waiters queued before a Set are released together.
                 var current = this.tcs;
+                this.waiters++;
 
                 // Pre-cache so the continuation closure doesn't alloc per invocation
                 if (!cancellationToken.CanBeCanceled)
@@ -69,19 +72,23 @@ namespace SyreTo.Core.Utils
                     return current.Task;
                 }
 
-                // Cancelling one waiter cancels the shared source, which also ends every other
-                // waiter sharing it.
-                var registration = cancellationToken.UnsafeRegister(
-                    static (state, ct) => ((TaskCompletionSource<bool>)state!).TrySetCanceled(ct), current);
+                // Cancelling one waiter ends only its own task; the shared source stays for the
+                // others.
+                var waitTask = current.Task.WaitAsync(cancellationToken);
 
-                // The continuation disposes the registration once the wait ends either way, so the
-                // token does not hold the source alive.
-                return current.Task.ContinueWith(
-                    static (_, state) => ((CancellationTokenRegistration)state!).Dispose(),
-                    registration,
+                // A cancelled waiter no longer counts towards the pending waiters of its source.
+                _ = waitTask.ContinueWith(
+                    _ =>
+                    {
+                        using (this.mutex.EnterScope())
+                        {
+                            if (this.tcs == current) this.waiters--;
+                        }
+                    },
                     CancellationToken.None,
-                    TaskContinuationOptions.ExecuteSynchronously,
+                    TaskContinuationOptions.OnlyOnCanceled,
                     TaskScheduler.Default);
+                return waitTask;
             }
         }
 
@@ -111,7 +118,13 @@ namespace SyreTo.Core.Utils
                 // Signals do not accumulate: a second Set before any wait is ignored.
                 if (this.signaled) return;
 
-                this.signaled = true;
+                if (this.waiters == 0)
+                {
+                    this.signaled = true;
+                    return;
+                }
+
+                this.waiters = 0;
                 this.tcs.TrySetResult(true);
                 // A fresh source ensures later waits block until the next Set.
                 this.tcs = new(TaskCreationOptions.RunContinuationsAsynchronously);

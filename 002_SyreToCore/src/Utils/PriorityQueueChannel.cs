@@ -119,9 +119,9 @@ namespace SyreTo.Core.Utils
                         static (t, state) =>
                         {
                             ((CancellationTokenRegistration)state!).Dispose();
-                            // A cancelled wait yields false instead of throwing, so callers cannot
-                            // tell cancellation from completion.
-                            return t.IsCompletedSuccessfully && t.Result;
+                            // A cancelled wait throws, so callers can tell cancellation from
+                            // completion.
+                            return t.GetAwaiter().GetResult();
                         },
                         registration,
                         CancellationToken.None,

@@ -13,13 +13,13 @@
 set -euo pipefail
 feed=$(realpath -m "$1"); version=${2:-1.0.0}
 here=$(cd "$(dirname "$0")" && pwd)
-installer_bin="$here/../004_SyreToInstaller/bin/Debug/net48"
+installer_bin="$here/../SyreTo.Installer/bin/Debug/net48"
 work=$(mktemp -d); trap 'rm -rf "$work"' EXIT
 mkdir -p "$feed" "$work/pkg/App" "$work/pkg/Installer"
 
 mcs -nologo -out:"$work/pkg/App/SyreTo.exe" -r:System.Core "$here/app/SyreTo.cs"
 rid=$(dotnet --info | awk '/RID:/ { print $2; exit }')   # this machine's native libraries only
-dotnet publish "$here/../003_SyreToDatabaseMigrationManager/SyreTo.DatabaseMigrationManager.csproj" -c Debug -r "$rid" \
+dotnet publish "$here/../SyreTo.DatabaseMigrationManager/SyreTo.DatabaseMigrationManager.csproj" -c Debug -r "$rid" \
   --self-contained false -p:UseAppHost=false -o "$work/pkg/App" --nologo -v q >&2
 mcs -nologo -out:"$work/pkg/App/SyreTo.DatabaseMigrationManager.exe" -r:System.Core "$here/app/MigrationManagerLauncher.cs"
 if [ -d "$installer_bin" ]; then cp "$installer_bin"/*.exe "$installer_bin"/*.dll "$installer_bin"/*.config "$work/pkg/Installer/"; fi

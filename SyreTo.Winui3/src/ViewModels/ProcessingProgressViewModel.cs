@@ -862,7 +862,7 @@ public partial class ProcessingProgressViewModel : ObservableObject
                 _logger.LogWarning($"[ProcessingProgressViewModel] ⚠️ Failed to seed source folders before scan: {ex.Message}");
             }
 
-            // 🔧 PERFORMANCE FIX: Run heavy scans in background with small delay for UI responsiveness
+            // Run heavy scans in background with small delay for UI responsiveness
             // The delay ensures the UI has finished rendering before we start background work
 
             Task.Run(async () =>
@@ -875,7 +875,7 @@ public partial class ProcessingProgressViewModel : ObservableObject
                     _logger.LogInformation("[ProcessingProgressViewModel] 🔄 Starting background initialization...");
                     var bgStart = Stopwatch.StartNew();
 
-                    // OPTIONAL: Phase 2 - Scan directories for totals (helps cold start)
+                    // Scan directories for totals (helps cold start)
                     try
                     {
                         // The scan runs before the database statistics, and the later database

@@ -22,9 +22,9 @@ namespace SalesEssistant.Core.Utils
 
         public static byte[] CalculateHash_SHA_512(byte[] input)
         {
-            using (SHA512 md5 = SHA512.Create())
+            using (SHA512 sha512Hash = SHA512.Create())
             {
-                return md5.ComputeHash(input);
+                return sha512Hash.ComputeHash(input);
             }
         }
 

@@ -26,8 +26,8 @@ public static class PackageInstaller
             if (!string.IsNullOrEmpty(expectedSha256))
             {
                 using var sha = SHA256.Create();
-                using var fs2 = File.OpenRead(zipPath);
-                var hash = sha.ComputeHash(fs2);
+                using var zipStream = File.OpenRead(zipPath);
+                var hash = sha.ComputeHash(zipStream);
                 var hex = BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
                 var expected = expectedSha256.Replace("-", string.Empty).ToLowerInvariant();
                 if (hex != expected) return false;

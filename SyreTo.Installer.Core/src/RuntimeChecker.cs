@@ -428,13 +428,13 @@ namespace SyreTo.Installer.Core
                                 {
                                     try
                                     {
-                                        using (var key2 = baseKey.OpenSubKey(sk))
+                                        using (var installKey = baseKey.OpenSubKey(sk))
                                         {
-                                            if (key2 is null) continue;
+                                            if (installKey is null) continue;
                                             // The first non-null value among InstallLocation,
                                             // InstallPath and the default value is used as the
                                             // install folder.
-                                            var instVal = key2.GetValue("InstallLocation") ?? key2.GetValue("InstallPath") ?? key2.GetValue(null);
+                                            var instVal = installKey.GetValue("InstallLocation") ?? installKey.GetValue("InstallPath") ?? installKey.GetValue(null);
                                             if (instVal is not null)
                                             {
                                                 var inst = instVal.ToString() ?? string.Empty;

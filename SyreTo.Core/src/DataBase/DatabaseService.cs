@@ -151,15 +151,15 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
             using var context = _dbContextFactory.CreateDbContext();
             // The row is read again in a fresh context by Id. Only IsValidImage is copied from the
             // passed entity, and any other changes on it are not saved.
-            var entityTmp = await EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(context.ImageEntities, i => i.Id == entity.Id, cancellationToken)
+            var storedEntity = await EntityFrameworkQueryableExtensions.FirstOrDefaultAsync(context.ImageEntities, i => i.Id == entity.Id, cancellationToken)
                 .ConfigureAwait(false);
             // An Id with no matching row saves nothing and returns null.
-            if (entityTmp is not null)
+            if (storedEntity is not null)
             {
-                entityTmp.IsValidImage = entity.IsValidImage;
+                storedEntity.IsValidImage = entity.IsValidImage;
                 await context.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
                 // The model is built after the save, so it reflects the stored state.
-                output = entityTmp.ToImageModel(_liveGallerySettings);
+                output = storedEntity.ToImageModel(_liveGallerySettings);
             }
         }
         return output;

@@ -269,7 +269,7 @@ public sealed partial class ThumbnailCarouselControl : UserControl
             return items;
         }
 
-        var result2 = new List<SyreTo.Core.Models.ImageModel>(maxThumbnails);
+        var walkedImages = new List<SyreTo.Core.Models.ImageModel>(maxThumbnails);
         var before = new List<SyreTo.Core.Models.ImageModel>(beforeCount);
         // One query per neighbour. Each walk stops early at the end of the collection, so the list
         // can be shorter than maxThumbnails.
@@ -281,18 +281,18 @@ public sealed partial class ThumbnailCarouselControl : UserControl
             before.Insert(0, prev);
             prev = await DatabaseService.GetPreviousImageModelAsync(prev.Id);
         }
-        result2.AddRange(before);
+        walkedImages.AddRange(before);
 
-        result2.Add(currentImage);
+        walkedImages.Add(currentImage);
 
         var next = await DatabaseService!.GetNextImageModelAsync(currentImage.Id);
         for (int i = 0; i < afterCount && next != null; i++)
         {
-            result2.Add(next);
+            walkedImages.Add(next);
             next = await DatabaseService.GetNextImageModelAsync(next.Id);
         }
 
-        return result2;
+        return walkedImages;
     }
 
     private async void ApplyItemsSource(List<SyreTo.Core.Models.ImageModel> items)

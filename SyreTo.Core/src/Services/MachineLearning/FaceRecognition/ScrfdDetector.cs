@@ -177,7 +177,7 @@ public sealed class ScrfdDetector : IDisposable
 
 				var scores = scoreMaps[levelIdx];
 				var bboxes = bboxMaps[levelIdx];
-				var kpses = kpsMaps[levelIdx];
+				var keypoints = kpsMaps[levelIdx];
 
 				for (int anchorIdx = 0; anchorIdx < numAnchors; anchorIdx++)
 				{
@@ -212,8 +212,8 @@ public sealed class ScrfdDetector : IDisposable
 					for (int pt = 0; pt < 5; pt++)
 					{
 						kps[pt] = new PointF(
-							(cx + kpses[anchorIdx, pt * 2] * stride) * inverseScale,
-							(cy + kpses[anchorIdx, pt * 2 + 1] * stride) * inverseScale);
+							(cx + keypoints[anchorIdx, pt * 2] * stride) * inverseScale,
+							(cy + keypoints[anchorIdx, pt * 2 + 1] * stride) * inverseScale);
 					}
 
 					candidates.Add(new DetectedFace

@@ -46,7 +46,7 @@ namespace SyreTo.Installer
                 // check; their flags are matched anywhere in the argument list, and uninstall wins
                 // if several are given.
                 ApplicationConfiguration.Initialize();
-                Application.Run(new Form1(LaunchMode.Repair));
+                Application.Run(new WizardForm(LaunchMode.Repair));
                 return;
             }
 
@@ -54,7 +54,7 @@ namespace SyreTo.Installer
             if (args != null && args.Contains("--modify"))
             {
                 ApplicationConfiguration.Initialize();
-                Application.Run(new Form1(LaunchMode.Maintenance));
+                Application.Run(new WizardForm(LaunchMode.Maintenance));
                 return;
             }
 
@@ -240,7 +240,7 @@ namespace SyreTo.Installer
             // Reached only when elevation is held, the admin check threw, or the user kept this
             // older copy.
             ApplicationConfiguration.Initialize();
-            Application.Run(new Form1());
+            Application.Run(new WizardForm());
         }
     }
 }

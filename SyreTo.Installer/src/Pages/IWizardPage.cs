@@ -4,13 +4,13 @@ using System.Windows.Forms;
 namespace SyreTo.Installer.Pages
 {
     /// <summary>
-    /// One step of the installer wizard hosted by Form1.
+    /// One step of the installer wizard hosted by WizardForm.
     /// </summary>
     public interface IWizardPage
     {
         UserControl Control { get; }
 
-        /// <summary>The shell buttons for this page; null takes Form1's defaults.</summary>
+        /// <summary>The shell buttons for this page; null takes WizardForm's defaults.</summary>
         PageButtonConfig? ButtonConfig { get; }
 
         Task OnEnterAsync();

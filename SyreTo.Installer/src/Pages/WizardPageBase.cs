@@ -16,8 +16,8 @@ namespace SyreTo.Installer.Pages
         public void SetNextButtonEnabled(bool enabled)
         {
             // Every helper here does nothing when the page has no parent form yet or the form is
-            // not Form1, so calling them early is harmless.
-            if (FindForm() is Form1 form)
+            // not WizardForm, so calling them early is harmless.
+            if (FindForm() is WizardForm form)
             {
                 form.SetNextButtonEnabled(enabled);
             }
@@ -29,7 +29,7 @@ namespace SyreTo.Installer.Pages
         /// <param name="enabled">True to enable the button, false to disable it.</param>
         public void SetBackButtonEnabled(bool enabled)
         {
-            if (FindForm() is Form1 form)
+            if (FindForm() is WizardForm form)
             {
                 form.SetBackButtonEnabled(enabled);
             }
@@ -44,7 +44,7 @@ namespace SyreTo.Installer.Pages
             // Runs on the caller's context so TriggerNextAsync reaches the form from the thread
             // that called this method.
             await Task.Delay(delayMs);
-            if (FindForm() is Form1 form)
+            if (FindForm() is WizardForm form)
             {
                 await form.TriggerNextAsync();
             }
@@ -52,7 +52,7 @@ namespace SyreTo.Installer.Pages
 
         public async Task SwitchToRepairFlowAsync()
         {
-            if (FindForm() is Form1 form)
+            if (FindForm() is WizardForm form)
             {
                 await form.SwitchToRepairFlow();
             }
@@ -60,7 +60,7 @@ namespace SyreTo.Installer.Pages
 
         public async Task SwitchToUninstallFlowAsync()
         {
-            if (FindForm() is Form1 form)
+            if (FindForm() is WizardForm form)
             {
                 await form.SwitchToUninstallFlow();
             }
@@ -72,7 +72,7 @@ namespace SyreTo.Installer.Pages
         /// </summary>
         public void RequestMinimumClientHeight(int clientHeight)
         {
-            if (FindForm() is Form1 form)
+            if (FindForm() is WizardForm form)
             {
                 form.EnsureMinimumClientHeight(clientHeight);
             }

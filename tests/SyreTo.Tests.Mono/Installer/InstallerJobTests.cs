@@ -7,7 +7,7 @@ using Xunit;
 
 namespace SyreTo.Tests.Mono.Installer;
 
-/// <summary>One test per installer job, run through Form1 and the pages as Program.Main starts them.</summary>
+/// <summary>One test per installer job, run through WizardForm and the pages as Program.Main starts them.</summary>
 public class InstallerJobTests
 {
     [Fact]
@@ -17,7 +17,7 @@ public class InstallerJobTests
         box.MakeFeed("1.0.0");
         var gallery = Path.Combine(box.Dir, "gallery");
 
-        using (var form = Wizard.Show(new Form1()))
+        using (var form = Wizard.Show(new WizardForm()))
         {
             Wizard.WaitFor<WelcomePage>(form);
             Wizard.Next(form);
@@ -37,7 +37,7 @@ public class InstallerJobTests
         var database = File.ReadAllText(Path.Combine(gallery, "Data", "SyreTo.db"));
         Assert.StartsWith("SQLite format 3", database);
         Assert.Contains("_InitialCreate", database);   // a row of __EFMigrationsHistory
-        using var again = Wizard.Show(new Form1());
+        using var again = Wizard.Show(new WizardForm());
         Wizard.WaitFor<ExistingInstallationPage>(again);
     }
 
@@ -51,7 +51,7 @@ public class InstallerJobTests
         Directory.CreateDirectory(Path.GetDirectoryName(box.SettingsFile)!);
         File.WriteAllText(box.SettingsFile, "{\"Directory_LiveGalleryRoot\": \"/srv/gallery\"}");
 
-        using var form = Wizard.Show(new Form1(LaunchMode.Repair));
+        using var form = Wizard.Show(new WizardForm(LaunchMode.Repair));
         var options = Wizard.WaitFor<OptionsPage>(form);
 
         Assert.Equal("app 1.0.0", File.ReadAllText(box.AppExe));
@@ -65,7 +65,7 @@ public class InstallerJobTests
         var (package, sha) = box.PublishBuild("1.0.0");
         Assert.True(PackageInstaller.InstallFromZip(package, sha, box.Root));
 
-        using var form = Wizard.Show(new Form1(LaunchMode.Maintenance));
+        using var form = Wizard.Show(new WizardForm(LaunchMode.Maintenance));
         var page = Wizard.WaitFor<MaintenancePage>(form);
         Wizard.Find<RadioButton>(page, r => r.Text.StartsWith("Uninstall")).Checked = true;
         Wizard.Next(form);

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace SyreTo.Tests.Mono.Installer;
 
-/// <summary>Drives the installer's Form1 on the test thread (needs a display: run under xvfb-run).</summary>
+/// <summary>Drives the installer's WizardForm on the test thread (needs a display: run under xvfb-run).</summary>
 internal static class Wizard
 {
     public static T Show<T>(T form) where T : Form

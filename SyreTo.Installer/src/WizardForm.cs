@@ -11,17 +11,17 @@ using System.Drawing;
 
 namespace SyreTo.Installer
 {
-    public partial class Form1 : Form
+    public partial class WizardForm : Form
     {
         private readonly List<IWizardPage> pages;
         private int currentIndex;
 
-        public Form1() : this(LaunchMode.Normal)
+        public WizardForm() : this(LaunchMode.Normal)
         {
         }
 
         // Primary constructor supporting maintenance/repair modes
-        public Form1(LaunchMode launchMode)
+        public WizardForm(LaunchMode launchMode)
         {
             InitializeComponent();
 
@@ -89,7 +89,7 @@ namespace SyreTo.Installer
             };
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void WizardForm_Load(object sender, EventArgs e)
         {
             // Load installer logo from embedded resource; prefer logo_text (text+icon) for the dedicated strip.
             try
@@ -635,7 +635,7 @@ namespace SyreTo.Installer
             footerLinksPanel.Controls.Add(labelContactEmail);
             footerLinksPanel.Controls.Add(buttonCopyEmail);
             // 
-            // Form1
+            // WizardForm
             // 
             AutoScaleDimensions = new SizeF(7F, 15F);
             AutoScaleMode = AutoScaleMode.Font;
@@ -648,9 +648,9 @@ namespace SyreTo.Installer
             Controls.Add(contentPanel);
             Controls.Add(logoStripPanel);
             Controls.Add(labelStep);
-            Name = "Form1";
+            Name = "WizardForm";
             Text = "SyreTo Installer";
-            Load += Form1_Load;
+            Load += WizardForm_Load;
             ResumeLayout(false);
             PerformLayout();
             // restore icons (removed from designer, set manually)

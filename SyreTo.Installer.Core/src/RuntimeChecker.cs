@@ -470,8 +470,7 @@ namespace SyreTo.Installer.Core
 
             public static Task<bool> IsAspNetCoreRuntimeInstalledAsync()
             {
-                // Uses a 10 second timeout, the same length as DetectionTimeout.
-                return IsAspNetCoreRuntimeInstalledAsync(TimeSpan.FromSeconds(10));
+                return IsAspNetCoreRuntimeInstalledAsync(DetectionTimeout);
             }
 
             private static async Task<bool> IsAspNetCoreRuntimeInstalledAsync(TimeSpan timeout)

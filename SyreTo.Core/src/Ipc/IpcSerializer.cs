@@ -63,7 +63,7 @@ public static class IpcSerializer
         CancellationToken cancellationToken = default)
     {
         // Read header
-        byte[] headerBytes = new byte[6];
+        byte[] headerBytes = new byte[PacketHeader.Size];
         // The header is a fixed 6 bytes, and the reader keeps reading until all 6 arrive or the
         // stream ends.
         int bytesRead = await ReadFullyAsync(stream, headerBytes, cancellationToken);
@@ -77,11 +77,11 @@ public static class IpcSerializer
         }
         
         // Handle partial read
-        if (bytesRead < 6)
+        if (bytesRead < PacketHeader.Size)
         {
             // A short header means the stream ended mid-packet, and the packet boundaries are
             // lost.
-            throw new InvalidOperationException($"Incomplete header: expected {6} bytes, got {bytesRead}");
+            throw new InvalidOperationException($"Incomplete header: expected {PacketHeader.Size} bytes, got {bytesRead}");
         }
 
         PacketHeader header;
@@ -111,7 +111,7 @@ public static class IpcSerializer
         CancellationToken cancellationToken = default)
     {
         // Read header
-        byte[] headerBytes = new byte[6];
+        byte[] headerBytes = new byte[PacketHeader.Size];
         int bytesRead = await ReadFullyAsync(stream, headerBytes, cancellationToken);
         
         // Handle EOF (0 bytes = no more data, throw EndOfStreamException)
@@ -122,9 +122,9 @@ public static class IpcSerializer
         }
         
         // Handle partial read
-        if (bytesRead < 6)
+        if (bytesRead < PacketHeader.Size)
         {
-            throw new InvalidOperationException($"Incomplete header: expected {6} bytes, got {bytesRead}");
+            throw new InvalidOperationException($"Incomplete header: expected {PacketHeader.Size} bytes, got {bytesRead}");
         }
 
         PacketHeader header;

@@ -66,7 +66,7 @@ namespace SyreTo.Core.Services.Search
                 // overhead. A size is set on each entry, which a cache with a SizeLimit requires.
                 var size = ListOverheadBytes + result.Count * 192L;
                 var cacheOptions = new MemoryCacheEntryOptions()
-                    .SetAbsoluteExpiration(TimeSpan.FromMinutes(5))
+                    .SetAbsoluteExpiration(TimeSpan.FromMinutes(CacheDurationMinutes))
                     .SetSize(size);
                 _cache.Set(cacheKey, result, cacheOptions);
 
@@ -129,7 +129,7 @@ namespace SyreTo.Core.Services.Search
             // The estimate is about 200 bytes per display model plus list overhead.
             var size = ListOverheadBytes + result.Count * 200L;
             var cacheOptions = new MemoryCacheEntryOptions()
-                .SetAbsoluteExpiration(TimeSpan.FromMinutes(5))
+                .SetAbsoluteExpiration(TimeSpan.FromMinutes(CacheDurationMinutes))
                 .SetSize(size);
             _cache.Set(cacheKey, result, cacheOptions);
 

@@ -21,8 +21,8 @@ namespace SyreTo.Core.Services.MachineLearning.FaceRecognition;
 public sealed class ScrfdDetector : IDisposable
 {
 	/// <summary>
-	/// The 640 literals in the tensor sizes and in BuildLetterboxTensor must change together with
-	/// this value.
+	/// The side of the square input the detector takes; the tensor sizes and BuildLetterboxTensor
+	/// follow it.
 	/// </summary>
 	private const int InputSize = 640;
 
@@ -80,7 +80,7 @@ public sealed class ScrfdDetector : IDisposable
 		// full load → letterbox → fill pipeline, and the image objects are released
 		// as soon as 'tensor' is filled.
 
-		const int ChannelSize = 640 * 640;     // 409,600
+		const int ChannelSize = InputSize * InputSize;     // 409,600
 		// This is 3 × 640 × 640 floats in NCHW order, matching the [1, 3, 640, 640] input shape.
 		const int TensorSize = 3 * ChannelSize; // 1,228,800
 
@@ -255,7 +255,7 @@ public sealed class ScrfdDetector : IDisposable
 	private static void BuildLetterboxTensor(byte[] rgbHwc, int imageW, int imageH, float[] tensor)
 	{
 		// Pre-fill entire tensor with (0 - 127.5) / 128.
-		Array.Fill(tensor, (0f - 127.5f) / 128f, 0, 3 * 640 * 640);
+		Array.Fill(tensor, (0f - 127.5f) / 128f, 0, 3 * InputSize * InputSize);
 
 		// Copy thumbnail pixels into the top-left corner of the tensor.
 		for (int y = 0; y < imageH; y++)
@@ -264,8 +264,8 @@ public sealed class ScrfdDetector : IDisposable
 			// planar CHW with a row stride of 640 and one 640×640 plane per channel.
 			int spatialBase = y * imageW * 3;
 			int chOffset0 = y * InputSize;
-			int chOffset1 = 640 * 640 + y * InputSize;
-			int chOffset2 = 640 * 640 * 2 + y * InputSize;
+			int chOffset1 = InputSize * InputSize + y * InputSize;
+			int chOffset2 = InputSize * InputSize * 2 + y * InputSize;
 
 			for (int x = 0; x < imageW; x++)
 			{

@@ -73,7 +73,7 @@ public class ServiceStatsModel : INotifyPropertyChanged
             // plus 200 processed of 1000 files gives 50.00%.
             if (total > 0 && CombinedTotal > 0)
             {
-                return (double)CombinedTotal / (double)total * 100.0;
+                return (double)CombinedTotal / total * 100.0;
             }
             return 0.0;
         }

@@ -87,7 +87,7 @@ public partial class SearchService : ISearchService
             // Tag names in this filter are ORed: one link to any listed name is enough. Links
             // whose Tag is null never match.
             query = query.Where(i => taggedEntities
-                .Any(link => (int)link.EntityType == (int)TaggedEntityType.Image
+                .Any(link => link.EntityType == TaggedEntityType.Image
                     && link.EntityId == i.Id
                     && link.Tag != null
                     && filter.Tags.Contains(link.Tag.Name)));
@@ -99,7 +99,7 @@ public partial class SearchService : ISearchService
             // Each image is matched to its tag links through EntityId plus the Image entity type,
             // so links to other entity kinds with the same id are excluded.
             query = query.Where(i => taggedEntities
-                .Any(link => (int)link.EntityType == (int)TaggedEntityType.Image
+                .Any(link => link.EntityType == TaggedEntityType.Image
                     && link.EntityId == i.Id
                     && filter.TagIds.Contains(link.TagId)));
         }

@@ -170,7 +170,7 @@ namespace SyreTo.Core.Services.Telemetry.Models
         ///   = Total Bytes / 1,048,576
         /// </summary>
         public double TotalStorageMB =>
-            ((long)TotalDatabaseSizeBytes + TotalThumbnailSizeBytes + TotalCroppedFacesSizeBytes) / (1024.0 * 1024.0);
+            (TotalDatabaseSizeBytes + TotalThumbnailSizeBytes + TotalCroppedFacesSizeBytes) / (1024.0 * 1024.0);
 
 
         /// <summary>

@@ -11,7 +11,6 @@ public static class LiveGallerySettingsUtil
     public static async Task<LiveGallerySettings> GetLiveGallerySettingsAsync()
     {
         var settingService = App.GetService<LiveGallerySettingsService>();
-        var settings = await settingService.LoadSettingsAsync();
-        return settings;
+        return await settingService.LoadSettingsAsync();
     }
 }

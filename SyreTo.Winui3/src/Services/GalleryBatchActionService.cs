@@ -122,8 +122,7 @@ public sealed class GalleryBatchActionService : IGalleryBatchActionService
     {
         if (selectionResult.SelectedTagId.HasValue)
         {
-            var existingTag = await databaseService.GetTagByIdAsync(selectionResult.SelectedTagId.Value);
-            return existingTag;
+            return await databaseService.GetTagByIdAsync(selectionResult.SelectedTagId.Value);
         }
 
         // The dialog already rejects a blank name with no pick, so this guards results built

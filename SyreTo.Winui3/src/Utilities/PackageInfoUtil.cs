@@ -66,8 +66,7 @@ public static class PackageInfoUtil
         DateTime utcTime = GetBuildDateUtc(filePath);
         // SpecifyKind forces the value to be read as UTC, so ToLocalTime always shifts it, even if
         // the incoming Kind were Local.
-        DateTime localTime = DateTime.SpecifyKind(utcTime, DateTimeKind.Utc).ToLocalTime();
-        return localTime;
+        return DateTime.SpecifyKind(utcTime, DateTimeKind.Utc).ToLocalTime();
     }
 
 
@@ -81,8 +80,7 @@ public static class PackageInfoUtil
     /// format.</returns>
     public static string GetBuildDateLocalString(string filePath, string format = "yyyy-MM-dd HH:mm:ss")
     {
-        DateTime buildDate = GetBuildDateLocal(filePath);
-        return buildDate.ToString(format);
+        return GetBuildDateLocal(filePath).ToString(format);
     }
 
 

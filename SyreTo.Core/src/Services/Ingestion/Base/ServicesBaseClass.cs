@@ -34,8 +34,7 @@ namespace SyreTo.Core.Services.Ingestion.Base
             var serviceDataRoot = System.IO.Path.Combine(LiveGallerySettings.Directory_LiveGalleryRoot, "Services");
             // GetType().Name is the runtime type, so each concrete service gets its own folder,
             // and renaming a class changes where its data lives.
-            var serviceDir = CreateDirectoryIfNotExists(serviceDataRoot, GetType().Name);
-            return serviceDir;
+            return CreateDirectoryIfNotExists(serviceDataRoot, GetType().Name);
         }
 
         public string CreateDirectoryIfNotExists(string baseDirectoryPath, string directory)

@@ -185,7 +185,7 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
     /// <param name="searchText">Optional search filter.</param>
     /// <param name="cancellationToken">Cancels the database query.</param>
     /// <returns>Collection with ImageModels and total counts.</returns>
-    [Obsolete("Use ISearchService.SearchAsync which returns ImageSummaryCollection. This method will be removed once all callers are migrated (W17+).", false)]
+    [Obsolete("Use ISearchService.SearchAsync which returns ImageSummaryCollection. This method will be removed once all callers are migrated.", false)]
     public async Task<ImageModelCollection> GetAllImagesAsync(int currentPage, int pageSize, string? searchText, CancellationToken cancellationToken)
     {
         var output = new ImageModelCollection();
@@ -257,7 +257,7 @@ public partial class DatabaseService : IAsyncDisposable, IDisposable, IImageRepo
     /// <param name="searchText">Optional search filter.</param>
     /// <param name="cancellationToken">Cancels the database query.</param>
     /// <returns>Collection with ImageModels and total counts.</returns>
-    [Obsolete("Use ISearchService.SearchAsync which returns ImageSummaryCollection. This method will be removed once all callers are migrated (W17+).")]
+    [Obsolete("Use ISearchService.SearchAsync which returns ImageSummaryCollection. This method will be removed once all callers are migrated.")]
     public async Task<ImageModelCollection> GetAllImagesByOffsetAsync(int offset, int take, string? searchText, CancellationToken cancellationToken)
     {
         var output = new ImageModelCollection();

@@ -12,7 +12,7 @@ namespace SyreTo.Winui3.ViewModels;
 /// Legacy incremental collection that wraps DatabaseService.GetAllImagesByOffsetAsync.
 /// </summary>
 [Obsolete("Use VirtualizingCollection<ImageSummaryDto> wired to ISearchService.SearchAsync instead. " +
-          "SimpleImageIncrementalCollection will be removed once SimpleImageGridViewModel is migrated (W17+).")]
+          "SimpleImageIncrementalCollection will be removed once SimpleImageGridViewModel is migrated.")]
 public class SimpleImageIncrementalCollection
     : System.Collections.ObjectModel.ObservableCollection<ImageModel>, ISupportIncrementalLoading
 {

@@ -231,15 +231,7 @@ public class IpcClient : IDisposable
           break;
 
         // Send a lightweight heartbeat packet to keep the pipe active
-        await writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-          await IpcSerializer.WritePacketAsync<object?>(pipe, PacketType.Health, null, cancellationToken).ConfigureAwait(false);
-        }
-        finally
-        {
-          writeLock.Release();
-        }
+        await WritePacketLockedAsync<object?>(pipe, PacketType.Health, null, cancellationToken).ConfigureAwait(false);
 			}
     }
     catch (OperationCanceledException)
@@ -259,15 +251,7 @@ public class IpcClient : IDisposable
 
     try
     {
-      await writeLock.WaitAsync(cancellationToken);
-      try
-      {
-        await IpcSerializer.WritePacketAsync(pipeClient, PacketType.Command, command, cancellationToken);
-      }
-      finally
-      {
-        writeLock.Release();
-      }
+      await WritePacketLockedAsync(pipeClient, PacketType.Command, command, cancellationToken);
     }
     catch (Exception ex)
     {
@@ -283,20 +267,26 @@ public class IpcClient : IDisposable
 
     try
     {
-      await writeLock.WaitAsync(cancellationToken);
-      try
-      {
-        await IpcSerializer.WritePacketAsync<object?>(pipeClient, PacketType.Health, null, cancellationToken);
-      }
-      finally
-      {
-        writeLock.Release();
-      }
+      await WritePacketLockedAsync<object?>(pipeClient, PacketType.Health, null, cancellationToken);
     }
     catch (Exception ex)
     {
             _logger.LogError(ex, "Error requesting health");
       throw;
+    }
+  }
+
+  /// <summary>Writes one packet while holding the write lock, so the heartbeat and commands never interleave on the pipe.</summary>
+  private async Task WritePacketLockedAsync<T>(Stream pipe, PacketType packetType, T payload, CancellationToken cancellationToken)
+  {
+    await writeLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+    try
+    {
+      await IpcSerializer.WritePacketAsync(pipe, packetType, payload, cancellationToken).ConfigureAwait(false);
+    }
+    finally
+    {
+      writeLock.Release();
     }
   }
 

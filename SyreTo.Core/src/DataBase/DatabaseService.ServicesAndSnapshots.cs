@@ -226,25 +226,14 @@ namespace SyreTo.Core.DataBase
                 SnapshotTimestamp = DateTime.UtcNow
             };
 
-            // Run the count queries one after another, since the context allows one operation at a time.
-            var totalMediaTask = context.ImageEntities.CountAsync(cancellationToken);
-            await totalMediaTask;
-            var totalFacesTask = context.Faces.CountAsync(cancellationToken);
-            await totalFacesTask;
-            var totalPeopleTask = context.People.CountAsync(cancellationToken);
-            await totalPeopleTask;
-            var sourceDirsTask = context.MediaSourceDirectories.CountAsync(cancellationToken);
-            await sourceDirsTask;
-            var totalTagsTask = context.Tags.CountAsync(cancellationToken);
-            await totalTagsTask;
-
-            snapshot.TotalMediaItems = await totalMediaTask;
+            // The count queries run one after another, since the context allows one operation at a time.
+            snapshot.TotalMediaItems = await context.ImageEntities.CountAsync(cancellationToken);
             snapshot.TotalPhotos = 0;
             snapshot.TotalVideos = 0;
-            snapshot.TotalFaces = await totalFacesTask;
-            snapshot.TotalPeople = await totalPeopleTask;
-            snapshot.TotalTags = await totalTagsTask;
-            snapshot.MediaSourceDirectories = await sourceDirsTask;
+            snapshot.TotalFaces = await context.Faces.CountAsync(cancellationToken);
+            snapshot.TotalPeople = await context.People.CountAsync(cancellationToken);
+            snapshot.TotalTags = await context.Tags.CountAsync(cancellationToken);
+            snapshot.MediaSourceDirectories = await context.MediaSourceDirectories.CountAsync(cancellationToken);
 
             // An image counts as pending when it has no thumbnail items at all.
             snapshot.ItemsPendingThumbnails = await context.ImageEntities

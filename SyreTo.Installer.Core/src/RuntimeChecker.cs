@@ -637,8 +637,8 @@ namespace SyreTo.Installer.Core
             public static async Task<bool> IsWindowsAppSdkVersionOrGreaterInstalledAsync(Version? minVersion = null)
             {
                 // The default is 1.8. Any installed package whose name matches *appruntime* and
-                // whose version is at least this value satisfies the check, whatever its
-                // architecture.
+                // whose package version stands for at least this release satisfies the check,
+                // whatever its architecture.
                 minVersion ??= new Version(1, 8);
                 var psCommand = "Get-AppxPackage *appruntime* | Select-Object -ExpandProperty Version";
                 var psStartInfo = new System.Diagnostics.ProcessStartInfo
@@ -678,7 +678,9 @@ namespace SyreTo.Installer.Core
                     // Lines that do not parse as a Version, such as blank lines or PowerShell
                     // messages, are ignored. With no package at all the output is empty and the
                     // result is false.
-                    if (System.Version.TryParse(line, out var v) && v >= minVersion)
+                    // Package versions carry the SDK's minor release in thousands (1.8 ships as
+                    // 8000.x), so 8000.616.304.0 reads as 1.8.
+                    if (System.Version.TryParse(line, out var v) && new Version(1, v.Major / 1000) >= minVersion)
                         return true;
                 }
                 return false;
@@ -1049,7 +1051,7 @@ namespace SyreTo.Installer.Core
             }
 
             /// <summary>
-            /// The "runtime" files are searched before the release-level "files" array. Within
+            /// The "windowsdesktop" files are searched before the release-level "files" array. Within
             /// each, the first name containing both "windowsdesktop-runtime" and "x64" wins.
             /// Releases are taken in metadata order, so the first release matching the prefix
             /// decides the result.
@@ -1084,7 +1086,7 @@ namespace SyreTo.Installer.Core
                                 // start with the prefix, are skipped entirely.
                                 if (relVersion is null || !relVersion.StartsWith(versionPrefix, StringComparison.OrdinalIgnoreCase)) continue;
 
-                                if (rel.TryGetProperty("runtime", out var runtime) && runtime.ValueKind == System.Text.Json.JsonValueKind.Object)
+                                if (rel.TryGetProperty("windowsdesktop", out var runtime) && runtime.ValueKind == System.Text.Json.JsonValueKind.Object)
                                 {
                                     if (runtime.TryGetProperty("files", out var rfiles) && rfiles.ValueKind == System.Text.Json.JsonValueKind.Array)
                                     {

@@ -35,10 +35,11 @@
                 .ToDictionaryAsync(x => x.DirectoryId, x => x.Count, cancellationToken)
                 .ConfigureAwait(false);
 
-            // Counts are loaded in a separate grouped query, so only the directory rows and their
-            // storage directories are materialised here, not the images.
+            // Counts are loaded in a separate grouped query, so only the directory rows, their
+            // storage directories and those directories' volumes are materialised here, not the images.
             var directories = await context.MediaSourceDirectories
                 .Include(d => d.StorageDirectories)
+                .ThenInclude(s => s.StorageVolume)
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
 
@@ -62,8 +63,6 @@
                     // TryGetValue leaves mediaCount at 0 and the row is still listed.
                     directoryCounts.TryGetValue(storageDir.Id, out int mediaCount);
 
-                    // StorageVolume is not included by the query above, so this relies on it being
-                    // loaded some other way; a null volume throws here.
                     FolderSourceType folderType = storageDir.StorageVolume.IsMobileDevice
                         ? FolderSourceType.MobileDeviceFolder
                         : FolderSourceType.WindowsFolder;

@@ -225,9 +225,11 @@ public sealed class ImageResizer
         try
         {
             using Image image = Image.Thumbnail(inputPath, maxDimension);
+            // The thumbnail is already scaled; the original's size comes from the file's header.
+            using Image original = Image.NewFromFile(inputPath);
 
-            int origWidth = image.Width;
-            int origHeight = image.Height;
+            int origWidth = original.Width;
+            int origHeight = original.Height;
 
             jpegBytes = image.WriteToBuffer(JpegExtension);
 
@@ -236,8 +238,8 @@ public sealed class ImageResizer
                 Success = true,
                 OriginalWidth = origWidth,
                 OriginalHeight = origHeight,
-                DecodedWidth = origWidth,
-                DecodedHeight = origHeight,
+                DecodedWidth = image.Width,
+                DecodedHeight = image.Height,
                 LibraryUsed = "NetVips"
             };
         }

@@ -146,10 +146,9 @@ namespace SyreTo.Installer.Pages
 
             try
             {
-                // The token is only checked before the work is queued; once Uninstall is running,
-                // cancelling does not stop it, so the cancel path is reached only if the token is
-                // set first.
-                await Task.Run(() => manager.Uninstall(), cancellationSource.Token);
+                // Uninstall checks the token once the processes are stopped, so a cancel until then
+                // keeps the program files.
+                await Task.Run(() => manager.Uninstall(cancellationSource.Token), cancellationSource.Token);
 
                 uninstallSucceeded = true;
                 InstallerLogger.Info("Uninstall completed successfully.");

@@ -190,7 +190,7 @@ namespace SyreTo.Installer.Pages
             {
                 // ConfigureAwait(false) means the code after this may run on a pool thread, so
                 // every UI change below goes through RunOnUi.
-                var updated = await installerManager.CheckUpdate(installerManager.GetDefaultInstallPath(), allowDangerous: true).ConfigureAwait(false);
+                var updated = await installerManager.CheckUpdate(installerManager.GetDefaultInstallPath(), allowDangerous: true, cancellationSource.Token).ConfigureAwait(false);
                 // Set before the UI update so OnNextAsync already allows leaving when
                 // AutoAdvanceAsync triggers Next.
                 updateSucceeded = true;
@@ -249,8 +249,8 @@ namespace SyreTo.Installer.Pages
         {
             try
             {
-                // Null before the first run; cancelling twice is harmless, but this token only
-                // matters if the update honours it.
+                // Null before the first run; cancelling twice is harmless. The update stops before
+                // its next component.
                 cancellationSource?.Cancel();
                 RunOnUi(() => {
                     cancelButton.Enabled = false;

@@ -16,15 +16,15 @@ internal sealed class AdjacentImageBuffer
     /// </summary>
     private List<ImageModel> _before = [];
     private List<ImageModel> _after = [];
+    private ImageModel? _centre;
     private bool _isAtStart;
     private bool _isAtEnd;
 
     /// <summary>
-    /// Replaces the buffer with a freshly loaded adjacency result and records the Id of
-    /// the image that sits between <paramref name="result"/>.Before and
-    /// <paramref name="result"/>.After.
+    /// Replaces the buffer with a freshly loaded adjacency result and records the image that
+    /// sits between <paramref name="result"/>.Before and <paramref name="result"/>.After.
     /// </summary>
-    public void Replace(AdjacentImagesResult result, int centreImageId)
+    public void Replace(AdjacentImagesResult result, ImageModel centreImage)
     {
         ArgumentNullException.ThrowIfNull(result);
 
@@ -34,9 +34,10 @@ internal sealed class AdjacentImageBuffer
         _after = [.. result.After];
         _isAtStart = result.IsAtStart;
         _isAtEnd = result.IsAtEnd;
+        _centre = centreImage;
         // The centre Id is the only field IsEmpty reads, so setting it is what marks the buffer as
         // holding data.
-        CentreImageId = centreImageId;
+        CentreImageId = centreImage.Id;
     }
 
     /// <summary>
@@ -47,6 +48,7 @@ internal sealed class AdjacentImageBuffer
     {
         _before = [];
         _after = [];
+        _centre = null;
         _isAtStart = false;
         _isAtEnd = false;
         CentreImageId = null;
@@ -79,7 +81,7 @@ internal sealed class AdjacentImageBuffer
     /// <item>
     ///   <description>
     ///     <c>currentImageId</c> is in <see cref="_after"/>: the caller's centre has shifted
-    ///     rightward. We build the new before/after from: old-Before +
+    ///     rightward. We build the new before/after from: old-Before + old centre +
     ///     old-After[0..newCentreIndex-1] for the before side, and
     ///     old-After[newCentreIndex+1..] for the after side.
     ///   </description>
@@ -88,7 +90,7 @@ internal sealed class AdjacentImageBuffer
     ///   <description>
     ///     <c>currentImageId</c> is in <see cref="_before"/>: the caller's centre has shifted
     ///     leftward. We slice: old-Before[0..newCentreIndex-1] for the before side; and
-    ///     old-Before[newCentreIndex+1..] + old-After for the after side.
+    ///     old-Before[newCentreIndex+1..] + old centre + old-After for the after side.
     ///   </description>
     /// </item>
     /// </list>
@@ -141,14 +143,15 @@ internal sealed class AdjacentImageBuffer
 
     private AdjacentImagesResult? SliceAroundAfterIndex(int afterIndex, int sideCount)
     {
-        // Current centre is now one step right: everything before it (old _before + old _after[0..afterIndex-1]) is its new left side.
+        // Current centre is now one step right: everything before it (old _before + old centre + old _after[0..afterIndex-1]) is its new left side.
         var leftAll = new List<ImageModel>(_before.Count + 1 + afterIndex);
         leftAll.AddRange(_before);
+        leftAll.Add(_centre!);
         leftAll.AddRange(_after.Take(afterIndex));
         // The items after the new centre: old _after[afterIndex+1..].
         var rightAll = _after.Skip(afterIndex + 1).ToList();
 
-        // For example, with 5 items in _before, afterIndex 2 and sideCount 5, leftAll holds 7
+        // For example, with 5 items in _before, afterIndex 2 and sideCount 5, leftAll holds 8
         // items and before takes the last 5. rightAll then begins at _after[3].
         var before = TailSlice(leftAll, sideCount);
         var after = HeadSlice(rightAll, sideCount);
@@ -168,11 +171,12 @@ internal sealed class AdjacentImageBuffer
     {
         // Current centre is one step left: everything up to old _before[0..beforeIndex-1] is its new left side.
         var leftAll = _before.Take(beforeIndex).ToList();
-        // Items after the new centre: old _before[beforeIndex+1..] followed by old _after.
+        // Items after the new centre: old _before[beforeIndex+1..], the old centre, then old _after.
         var rightAll = new List<ImageModel>(_before.Count - beforeIndex + 1 + _after.Count);
-        // For example, with 5 items in _before and beforeIndex 3, rightAll holds _before[4]
-        // followed by all of _after.
+        // For example, with 5 items in _before and beforeIndex 3, rightAll holds _before[4], the
+        // old centre, then all of _after.
         rightAll.AddRange(_before.Skip(beforeIndex + 1));
+        rightAll.Add(_centre!);
         rightAll.AddRange(_after);
 
         var before = TailSlice(leftAll, sideCount);

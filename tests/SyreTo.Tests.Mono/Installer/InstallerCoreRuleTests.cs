@@ -73,7 +73,7 @@ public class InstallerCoreRuleTests
         using var box = new InstallerSandbox();
         var store = Path.Combine(box.Dir, "appx");
         Directory.CreateDirectory(store);
-        File.WriteAllText(Path.Combine(store, "Microsoft.WindowsAppRuntime.1.7"), "1.7.0.0");
+        File.WriteAllText(Path.Combine(store, "Microsoft.WindowsAppRuntime.1.7"), "7000.498.2246.0");
 
         Assert.False(await RuntimeChecker.IsWindowsAppSdkInstalledAsync());
         var result = await RuntimeChecker.InstallWindowsAppSdkAsync();

@@ -76,6 +76,27 @@ public class InstallerJobTests
     }
 
     [Fact]
+    public void Uninstall_CancelledWhileTheTrayHostStops_KeepsProgramFiles()
+    {
+        using var box = new InstallerSandbox();
+        var (package, sha) = box.PublishBuild("1.0.0");
+        Assert.True(PackageInstaller.InstallFromZip(package, sha, box.Root));
+        using var tray = box.StartFakeProcess("SyreTo.TrayHost");
+
+        using var form = Wizard.Show(new WizardForm(LaunchMode.Maintenance));
+        var page = Wizard.WaitFor<MaintenancePage>(form);
+        Wizard.Find<RadioButton>(page, r => r.Text.StartsWith("Uninstall")).Checked = true;
+        Wizard.Next(form);
+        var uninstall = Wizard.WaitFor<UninstallPage>(form);
+        var cancel = Wizard.Find<Button>(uninstall, b => b.Text == "Cancel");
+        Wizard.Pump(() => cancel.Enabled);
+        cancel.PerformClick();
+        Wizard.Pump(() => Wizard.Find<Label>(uninstall, l => l.Text == "Uninstall was cancelled.") != null);
+
+        Assert.True(Directory.Exists(box.Root));
+    }
+
+    [Fact]
     public void Uninstall_ShutsDownWorkerOverPipe_AndRemovesRoot()
     {
         using var box = new InstallerSandbox();

@@ -72,6 +72,12 @@ public sealed class GallerySearchTests : IAsyncLifetime
         Assert.Equal(2, snapshot.TotalImageCount);
         var personRows = await library.Search.GetFlatGalleryStreamAsync(byPerson, library.Settings.Directory_Thumbnails, 0, 100);
         Assert.Equal(["#2024-03", "b.jpg", "#2023-12", "c.jpg"], Names(personRows.Rows));
+
+        // Two people together, then one id that equals their ids combined bit by bit: each
+        // selection counts its own images.
+        var people = (await library.Db.GetPeopleSegmentAsync(0, 10)).Select(p => p.Id).ToList();
+        Assert.Equal(3, await library.Search.GetCountAsync(new SearchFilter { PersonIds = people }));
+        Assert.Equal(0, await library.Search.GetCountAsync(new SearchFilter { PersonIds = [people[0] ^ people[1]] }));
     }
 
     [Fact]

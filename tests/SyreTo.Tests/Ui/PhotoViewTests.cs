@@ -37,10 +37,13 @@ public sealed class PhotoViewTests : IAsyncLifetime
         Assert.True(result.IsAtEnd);
 
         var buffer = new AdjacentImageBuffer();
-        buffer.Replace(result, library.Ids["a.jpg"]);
+        buffer.Replace(result, new ImageModel { Id = library.Ids["a.jpg"] });
         var narrower = buffer.TrySlice(library.Ids["a.jpg"], 1)!;
         Assert.Equal(["b.jpg"], narrower.Before.Select(Name));
         Assert.Equal(["c.jpg"], narrower.After.Select(Name));
+        // One step either way keeps the image just viewed as the nearest neighbour.
+        Assert.Equal(["a.jpg"], buffer.TrySlice(library.Ids["c.jpg"], 1)!.Before.Select(Name));
+        Assert.Equal(["a.jpg"], buffer.TrySlice(library.Ids["b.jpg"], 1)!.After.Select(Name));
 
         var outside = await library.Search.GetAdjacentImagesAsync(library.Ids["a.jpg"], new SearchFilter { TagIds = [999] }, 1, 1);
         Assert.Same(AdjacentImagesResult.Empty, outside);

@@ -1,5 +1,7 @@
 using Xunit;
+using SyreTo.Core.Helpers;
 using SyreTo.Core.Ipc;
+using SyreTo.Core.Logging;
 using SyreTo.Core.Models;
 using SyreTo.Core.Services.Ingestion.ServiceOrchestrator;
 
@@ -36,6 +38,9 @@ public sealed class WorkerIpcTests
         // One thumbnail file each.
         Assert.Equal(3, harness.Scalar("SELECT COUNT(DISTINCT ImageEntityId) FROM Thumbnails"));
         Assert.Equal(3, Directory.GetFiles(harness.Settings.Directory_Thumbnails, "*.jpg").Length);
+        // Decoding a photo to JPEG bytes reports its own size beside the reduced one.
+        var decoded = new ImageResizer(LiveGalleryLogger.Instance!).TryDecodeToJpegBytes(Path.Combine(harness.Photos, "photo1.jpg"), 64, out _);
+        Assert.Equal((640, 64), (decoded.OriginalWidth, decoded.DecodedWidth));
         // No face models: the face stage records a failed result per image and identity resolution skips them.
         Assert.Equal(3, harness.Scalar("SELECT COUNT(*) FROM ImageProcessingServiceResults r JOIN ImageProcessingServices s ON s.Id = r.ServiceId WHERE s.ServiceName = 'FacialRecognitionService' AND r.Success = 0"));
         Assert.Equal(0, harness.Scalar("SELECT COUNT(*) FROM ImageProcessingServiceResults r JOIN ImageProcessingServices s ON s.Id = r.ServiceId WHERE s.ServiceName = 'FaceIdentityResolutionService'"));

@@ -219,22 +219,22 @@ public partial class SearchService : ISearchService
                 
             if (filter.PersonIds.Count > 0)
             {
-                // XOR makes the combined value independent of list order. For example, ids {3, 5}
-                // and {5, 3} both give 3 ^ 5 = 6, so the same selection in a different order maps
-                // to the same key.
-                int personHash = 0;
-                foreach (var pid in filter.PersonIds)
-                    personHash ^= pid;
-                hash = hash * 31 + personHash;
+                // Sorting makes the combined value independent of list order: ids {3, 5} and {5, 3}
+                // both add 3 then 5, so the same selection in a different order maps to the same
+                // key, while HashCode mixes each id so another selection such as {6} gets its own.
+                var personHash = new HashCode();
+                foreach (var pid in filter.PersonIds.Order())
+                    personHash.Add(pid);
+                hash = hash * 31 + personHash.ToHashCode();
                 hash = hash * 31 + (int)filter.PersonFilterMode;
             }
 
             if (filter.TagIds.Count > 0)
             {
-                int tagIdHash = 0;
-                foreach (var tagId in filter.TagIds)
-                    tagIdHash ^= tagId;
-                hash = hash * 31 + tagIdHash;
+                var tagIdHash = new HashCode();
+                foreach (var tagId in filter.TagIds.Order())
+                    tagIdHash.Add(tagId);
+                hash = hash * 31 + tagIdHash.ToHashCode();
             }
             
             if (filter.DateTaken != null)

@@ -141,6 +141,7 @@ public class VirtualizingCollection : ObservableCollection<SyreTo.Core.Models.Im
                 int loaded = 0;
                 if (result != null && result.ImageModels != null)
                 {
+                    _totalCount = result.TotalImages;
                     foreach (var model in result.ImageModels)
                     {
                         Add(model);

@@ -38,8 +38,8 @@ public sealed class DataLayerTests : IAsyncLifetime
     private async Task<List<ImageEntity>> SeedImagesAsync(params ImageEntity[] images)
     {
         using var db = factory.CreateDbContext();
-        var source = new MediaSourceDirectoryEntity { Path = "/photos" };
         var directory = new StorageDirectory { DirectoryName = "photos", StorageVolume = new StorageVolume { VolumeName = "/" } };
+        var source = new MediaSourceDirectoryEntity { Path = "/photos", StorageDirectories = [directory] };
         foreach (var image in images)
         {
             image.MediaSourceDirectoryEntity = source;
@@ -80,6 +80,7 @@ public sealed class DataLayerTests : IAsyncLifetime
         Assert.Equal(0, stats.NearDuplicateCount);
         Assert.Equal([".jpg", ".png"], stats.ByFileExtension.Select(c => c.Label).Order());
         Assert.Equal(["2021", "2020"], stats.ByYear.Select(c => c.Label));
+        Assert.Equal(2, (await service.GetFolderServiceStatisticsAsync()).Single().MediaItemsCount);
     }
 
     [Fact]

@@ -34,10 +34,9 @@ internal sealed class AdjacentImageBuffer
         _after = [.. result.After];
         _isAtStart = result.IsAtStart;
         _isAtEnd = result.IsAtEnd;
+        // The centre image is the only field IsEmpty reads (through CentreImageId), so setting it
+        // is what marks the buffer as holding data.
         _centre = centreImage;
-        // The centre Id is the only field IsEmpty reads, so setting it is what marks the buffer as
-        // holding data.
-        CentreImageId = centreImage.Id;
     }
 
     /// <summary>
@@ -51,7 +50,6 @@ internal sealed class AdjacentImageBuffer
         _centre = null;
         _isAtStart = false;
         _isAtEnd = false;
-        CentreImageId = null;
     }
 
     /// <summary>True when the buffer holds no usable data.</summary>
@@ -61,7 +59,7 @@ internal sealed class AdjacentImageBuffer
     /// The Id of the image that was the centre of the most recently loaded window, or
     /// <see langword="null"/> if the buffer is empty.
     /// </summary>
-    public int? CentreImageId { get; private set; }
+    public int? CentreImageId => _centre?.Id;
 
     /// <summary>
     /// Tries to produce a new centred window for <paramref name="currentImageId"/> by
